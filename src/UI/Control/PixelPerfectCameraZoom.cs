@@ -1,0 +1,102 @@
+using System.Collections;
+using Configs;
+using Reflex.Attributes;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering.Universal;
+
+namespace Ui.Control
+{
+    /// <summary>
+    /// Зум пиксель-перфект камеры. Конфиг зума приходит
+    /// через DI (IConfigService).
+    /// </summary>
+    public class PixelPerfectCameraZoom : MonoBehaviour
+    {
+        [Inject] private Interfaces.IConfigService configService;
+
+        [SerializeField] private PixelPerfectCamera camera;
+
+        PlayerInput input;
+
+        float zoomSpeed;
+        float zoomMin;
+        float zoomMax;
+
+        void Awake()
+        {
+            // Zoom input is live from OnEnable, but until the config is read zoomSpeed is 0, so
+            // zoom presses do nothing useful and the clamp range is 0 to 0.
+            input = new PlayerInput();
+            input.UI.ZoomIn.started += _ => Zoom(true);
+            input.UI.ZoomOut.started += _ => Zoom(false);
+        }
+
+        private void Start()
+        {
+            StartCoroutine(InitializeFromConfig());
+        }
+
+        private void OnEnable()
+        {
+            input.Enable();
+        }
+
+        private void OnDisable()
+        {
+            input.Disable();
+        }
+
+        private void Zoom(bool zoomIn)
+        {
+            if (zoomIn)
+            {
+                camera.assetsPPU += (int)zoomSpeed;
+            }
+            else
+            {
+                camera.assetsPPU -= (int)zoomSpeed;
+            }
+
+            // Pixels per unit are clamped into the configured range after each step; a larger PPU
+            // zooms in.
+            camera.assetsPPU = (int)Mathf.Clamp(camera.assetsPPU, zoomMin, zoomMax);
+        }
+
+        private IEnumerator InitializeFromConfig()
+        {
+            // Waits for injection and then for the config to load before reading the zoom values.
+            while (configService == null)
+            {
+                yield return null;
+            }
+
+            while (!configService.IsConfigLoaded)
+            {
+                yield return null;
+            }
+
+            // Only PlayerConfig is checked, while the zoom values come from AppConfig.
+            if (configService.PlayerConfig == null)
+            {
+                Debug.LogError("[PlayerController] PlayerConfig == null после загрузки конфигов");
+                yield break;
+            }
+            
+            zoomSpeed = configService.AppConfig.CameraZoomSpeed;
+            zoomMin = configService.AppConfig.CameraZoomMin;
+            zoomMax = configService.AppConfig.CameraZoomMax;
+            
+            SetInitialZoom();
+        }
+        
+        private void SetInitialZoom()
+        {
+            // Starting PPU is the midpoint snapped to the zoom step grid from zoomMin, e.g. min
+            // 16, max 48, step 5: (32-16)/5=3.2 rounds to 3, giving 31. Assumes zoomSpeed is not
+            // zero.
+            int midPoint = (int)Mathf.Clamp(Mathf.Round(((zoomMin + zoomMax) / 2f - zoomMin) / zoomSpeed) * zoomSpeed + zoomMin, zoomMin, zoomMax);
+            this.camera.assetsPPU = midPoint;
+        }
+    }
+}
