@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Network;
 using Network.Data;
 using Nakama;
 

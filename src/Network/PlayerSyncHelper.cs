@@ -1,6 +1,5 @@
 using System;
 using Characters.Player;
-using Characters.Player.Data;
 using Common.Logging;
 using Interfaces;
 using UnityEngine;

@@ -8,6 +8,7 @@ using Common.Logging;
 using UnityEngine;
 using UnityEngine.Networking;
 using Interfaces;
+using Logger = Common.Logging.Logger;
 
 namespace Services
 {

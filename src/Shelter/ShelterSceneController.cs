@@ -1,6 +1,5 @@
 using Common.Logging;
 using Data;
-using Interactive;
 using SceneBootLoaders;
 using UnityEngine;
 using UnityEngine.Serialization;

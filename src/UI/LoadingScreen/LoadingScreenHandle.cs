@@ -30,7 +30,7 @@ namespace Ui.LoadingScreen
         /// Empty or null texts leave the controller's defaults in place. Progress is always reset
         /// to zero.
         /// </summary>
-        public static async Task<LoadingScreenHandle> ShowAsync(string title, string mapName = null, string status = null)
+        public static async Task<LoadingScreenHandle> ShowAsync(string title, string subtitle = null, string status = null)
         {
             GameObject go = new GameObject("LoadingScreen");
             LoadingScreenController controller = go.AddComponent<LoadingScreenController>();
@@ -39,7 +39,7 @@ namespace Ui.LoadingScreen
             Object.DontDestroyOnLoad(go);
 
             if (!string.IsNullOrEmpty(title)) controller.SetTitle(title);
-            if (!string.IsNullOrEmpty(mapName)) controller.SetMapName(mapName);
+            if (!string.IsNullOrEmpty(subtitle)) controller.SetMapName(subtitle);
             if (!string.IsNullOrEmpty(status)) controller.SetStatus(status);
             controller.SetProgress(0f);
 

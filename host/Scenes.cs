@@ -1,0 +1,55 @@
+// The host's scene builders: the objects a Unity scene of each name holds for this code (not Unity scenes).
+using System;
+using System.Reflection;
+using SceneBootLoaders;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Scenes
+    {
+        public static void Register()
+        {
+            EngineHost.RegisterScene("Boot", Boot);
+            EngineHost.RegisterScene("MainMenu", MainMenu);
+        }
+
+        private static void Boot()
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(UnityEngine.Canvas));
+            var loader = new GameObject("Loader", typeof(RectTransform));
+            loader.transform.SetParent(canvas.transform, false);
+            new GameObject("BootSceneLoader").AddComponent<BootSceneLoader>();
+        }
+
+        private static void MainMenu()
+        {
+            new GameObject("MainBootLoader").AddComponent<MainBootLoader>();
+            new GameObject("AuthScreen").AddComponent<Ui.Auth.AuthScreenController>();
+            new GameObject("HubScreen").AddComponent<Ui.Hub.HubScreenController>();
+            Inactive("ProfileOverlay").AddComponent<Ui.Profile.ProfileOverlayController>();
+            Inactive("SettingsOverlay").AddComponent<Ui.Settings.SettingsOverlayController>();
+        }
+
+        /// <summary>A new object that starts inactive, as a screen placed disabled in a scene.</summary>
+        private static GameObject Inactive(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>Sets a serialized field, as the scene file would.</summary>
+        private static T Set<T>(T component, string field, object value) where T : Component
+        {
+            for (var type = component.GetType(); type != null; type = type.BaseType)
+            {
+                var info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (info == null) continue;
+                info.SetValue(component, value);
+                return component;
+            }
+            throw new ArgumentException($"{component.GetType().Name} has no field {field}");
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Configs
+{
+    /// <summary>
+    /// The "enemy_config" RPC data.
+    /// </summary>
+    public class EnemyConfig
+    {
+        public float EnemyHumanWalkingSpeed;
+    }
+}

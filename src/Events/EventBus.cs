@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+
+namespace Events
+{
+    /// <summary>
+    /// Calls the handlers of exactly the published type synchronously, in subscription order.
+    /// A publish walks a snapshot, so handlers may subscribe or unsubscribe meanwhile; a handler
+    /// that throws is logged and the others still run.
+    /// </summary>
+    public class EventBus : IEventBus
+    {
+        private readonly Dictionary<Type, List<Delegate>> handlers = new Dictionary<Type, List<Delegate>>();
+
+        public void Publish<T>(T evt)
+        {
+            if (!handlers.TryGetValue(typeof(T), out var list)) return;
+            foreach (var handler in list.ToArray())
+            {
+                try
+                {
+                    ((Action<T>)handler)(evt);
+                }
+                catch (Exception e)
+                {
+                    Common.Logging.Logger.Error($"{typeof(T).Name} handler failed: {e}", nameof(EventBus));
+                }
+            }
+        }
+
+        public void Subscribe<T>(Action<T> handler)
+        {
+            if (handler == null) return;
+            if (!handlers.TryGetValue(typeof(T), out var list))
+                handlers[typeof(T)] = list = new List<Delegate>();
+            list.Add(handler);
+        }
+
+        public void Unsubscribe<T>(Action<T> handler)
+        {
+            if (handler != null && handlers.TryGetValue(typeof(T), out var list))
+                list.Remove(handler);
+        }
+    }
+}

@@ -1,0 +1,257 @@
+// Stand-in for the game's metaserver REST API (Laravel-style), not the real metaserver.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+
+namespace GameServer
+{
+    /// <summary>
+    /// Accounts with signed bearer tokens (a token names its account, so a token kept by the
+    /// client outlives a restart of this process unless logged out), locations, loadouts,
+    /// matchmaking tickets, raid results, and the content files of <see cref="Content"/>.
+    /// Replies wrap their data as {"data": ...}; errors are {"message": ...}.
+    /// </summary>
+    public sealed class Metaserver
+    {
+        private sealed class Account
+        {
+            public int Id;
+            public string Email, Username, PasswordHash, GamepushKey;
+            public bool Guest;
+        }
+
+        private sealed class Ticket
+        {
+            public string Slug;
+            public int Polls;
+        }
+
+        private static readonly byte[] Secret = SHA256.HashData(Encoding.UTF8.GetBytes("metaserver stand-in token key"));
+        private static readonly object[] Loadouts = { new { id = 1, name = "Стандарт" }, new { id = 2, name = "Налегке" }, new { id = 3, name = "Штурм" } };
+
+        private readonly object gate = new object();
+        private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
+        private readonly HashSet<string> revoked = new HashSet<string>();
+        private readonly Dictionary<int, Ticket> queue = new Dictionary<int, Ticket>();
+        private readonly Content content;
+        private readonly Realtime realtime;
+
+        public Metaserver(Content content, Realtime realtime)
+        {
+            this.content = content;
+            this.realtime = realtime;
+        }
+
+        public void Map(IEndpointRouteBuilder app)
+        {
+            app.MapPost("/auth/register", async (HttpContext ctx) =>
+            {
+                var body = await Program.Body(ctx);
+                string email = Program.Str(body, "email")?.Trim(), password = Program.Str(body, "password");
+                if (string.IsNullOrEmpty(email))
+                    return Invalid("email", "The email field is required.");
+                if (!email.Contains('@'))
+                    return Invalid("email", "The email field must be a valid email address.");
+                if (string.IsNullOrEmpty(password))
+                    return Invalid("password", "The password field is required.");
+                lock (gate)
+                {
+                    if (accounts.Values.Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)))
+                        return Invalid("email", "The email has already been taken.");
+                    var username = Program.Str(body, "username");
+                    var account = Add(email, string.IsNullOrEmpty(username) ? email.Split('@')[0] : username);
+                    account.PasswordHash = Hash(account.Id, password);
+                    return SignedIn(201, account);
+                }
+            });
+
+            app.MapPost("/auth/login", async (HttpContext ctx) =>
+            {
+                var body = await Program.Body(ctx);
+                string email = Program.Str(body, "email")?.Trim(), password = Program.Str(body, "password");
+                if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+                    return Invalid(string.IsNullOrEmpty(email) ? "email" : "password", "The email and password fields are required.");
+                lock (gate)
+                {
+                    var account = accounts.Values.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+                    if (account?.PasswordHash == null || account.PasswordHash != Hash(account.Id, password))
+                        return Program.Reply(401, new { message = "Invalid credentials." });
+                    return SignedIn(200, account);
+                }
+            });
+
+            app.MapPost("/auth/guest", () =>
+            {
+                lock (gate)
+                {
+                    var account = Add(null, null);
+                    account.Username = "Guest" + account.Id;
+                    account.Guest = true;
+                    return SignedIn(201, account);
+                }
+            });
+
+            app.MapPost("/auth/gamepush", async (HttpContext ctx) =>
+            {
+                var body = await Program.Body(ctx);
+                var token = Program.Str(body, "gamepush_token");
+                if (string.IsNullOrEmpty(token))
+                    return Invalid("gamepush_token", "The gamepush token field is required.");
+                var key = (Program.Str(body, "platform") ?? "") + ":" + token;
+                lock (gate)
+                {
+                    var account = accounts.Values.FirstOrDefault(a => a.GamepushKey == key);
+                    if (account != null)
+                        return SignedIn(200, account);
+                    account = Add(null, "Player" + (accounts.Count + 1));
+                    account.GamepushKey = key;
+                    return SignedIn(201, account);
+                }
+            });
+
+            app.MapPost("/auth/refresh", (HttpContext ctx) => Authed(ctx, (account, jti) =>
+            {
+                revoked.Add(jti);
+                return SignedIn(200, account);
+            }));
+
+            app.MapPost("/auth/logout", (HttpContext ctx) => Authed(ctx, (account, jti) =>
+            {
+                revoked.Add(jti);
+                return Program.Reply(200, new { message = "Logged out." });
+            }));
+
+            app.MapGet("/locations", (HttpContext ctx) => Authed(ctx, (a, _) =>
+                Program.Reply(200, new { data = Content.Maps.Select(Content.Location).ToArray() })));
+
+            app.MapGet("/loadouts", (HttpContext ctx) => Authed(ctx, (a, _) => Program.Reply(200, new { data = Loadouts })));
+
+            app.MapPost("/matchmaking/queue", async (HttpContext ctx) =>
+            {
+                var body = await Program.Body(ctx);
+                return Authed(ctx, (account, _) =>
+                {
+                    var slug = Program.Str(body, "location_slug");
+                    var map = Content.Maps.FirstOrDefault(m => m.Slug == slug);
+                    if (map == null)
+                        return Invalid("location_slug", "The selected location slug is invalid.");
+                    if (map.Type != "raid")
+                        return Invalid("location_slug", $"Location '{slug}' is entered without matchmaking.");
+                    queue[account.Id] = new Ticket { Slug = slug };
+                    return Program.Reply(200, new { data = new { status = "queued", location_slug = slug } });
+                });
+            });
+
+            app.MapGet("/matchmaking/status", (HttpContext ctx) => Authed(ctx, (account, _) =>
+            {
+                if (!queue.TryGetValue(account.Id, out var ticket))
+                    return Program.Reply(200, new { data = new { status = "not_queued" } });
+                ticket.Polls++;
+                return Program.Reply(200, new { data = new { status = ticket.Polls >= 2 ? "ready" : "queued", location_slug = ticket.Slug } });
+            }));
+
+            app.MapPost("/matchmaking/accept", (HttpContext ctx) => Authed(ctx, (account, _) =>
+            {
+                if (!queue.TryGetValue(account.Id, out var ticket) || ticket.Polls < 2)
+                    return Program.Reply(409, new { message = "No match is ready to accept." });
+                queue.Remove(account.Id);
+                var matchId = realtime.FindOrCreateMatch(ticket.Slug, Content.Map(ticket.Slug).MaxPlayers);
+                var session = realtime.AddSession(account.Id, ticket.Slug, matchId);
+                return Program.Reply(200, new
+                {
+                    data = new { nakama_match_id = matchId, session_token = session.Token, session_id = session.Id, location_slug = ticket.Slug }
+                });
+            }));
+
+            app.MapPost("/matchmaking/cancel", (HttpContext ctx) => Authed(ctx, (account, _) =>
+            {
+                queue.Remove(account.Id);
+                return Program.Reply(200, new { data = new { status = "not_queued" } });
+            }));
+
+            app.MapGet("/results/{sessionId}", (HttpContext ctx, string sessionId) => Authed(ctx, (account, _) =>
+            {
+                var s = realtime.FindSession(sessionId);
+                if (s == null)
+                    return Program.Reply(404, new { message = "Raid session not found." });
+                if (s.MetaUserId != account.Id)
+                    return Program.Reply(403, new { message = "This action is unauthorized." });
+                var outcome = s.Left ? "extracted" : s.Joined ? "in_raid" : "missing";
+                return Program.Reply(200, new
+                {
+                    data = new { session_id = s.Id, location_slug = s.Slug, outcome, coins_gained = s.Left ? 25 + 10 * s.ItemsFound : 0, items_found = s.ItemsFound }
+                });
+            }));
+
+            app.MapGet("/content/catalog", (HttpContext ctx) => Authed(ctx, (a, _) =>
+                Results.Text(content.CatalogJson, "application/json", Encoding.UTF8)));
+
+            app.MapGet("/ui-theme", () => Results.Text(content.ThemeJson, "application/json", Encoding.UTF8));
+
+            app.MapGet("/downloads/latest", () => Program.Reply(200, content.Latest()));
+
+            app.MapGet("/{**path}", (HttpContext ctx) => content.Files.TryGetValue(ctx.Request.Path.Value ?? "", out var file)
+                ? Results.Bytes(file.Bytes, file.Type)
+                : Program.Reply(404, new { message = "Not Found." }));
+        }
+
+        private Account Add(string email, string username)
+        {
+            var account = new Account { Id = accounts.Count == 0 ? 1 : accounts.Keys.Max() + 1, Email = email, Username = username };
+            accounts[account.Id] = account;
+            return account;
+        }
+
+        private static string Hash(int id, string password) =>
+            Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(id + ":" + password)));
+
+        private static IResult Invalid(string field, string message) =>
+            Program.Reply(422, new { message, errors = new Dictionary<string, string[]> { [field] = new[] { message } } });
+
+        private static IResult SignedIn(int status, Account a)
+        {
+            var claims = new JsonObject { ["uid"] = a.Id, ["email"] = a.Email, ["usn"] = a.Username, ["guest"] = a.Guest, ["jti"] = Guid.NewGuid().ToString("N") };
+            var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+            var token = payload + "." + Convert.ToHexStringLower(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(payload)));
+            return Program.Reply(status, new
+            {
+                data = new { token, token_type = "Bearer", user = new { id = a.Id, email = a.Email, username = a.Username, is_guest = a.Guest } }
+            });
+        }
+
+        /// <summary>
+        /// Runs the action for the bearer token's account (under the state lock), or answers 401.
+        /// An account named by a valid token but unknown here (the process restarted) is taken
+        /// back from the token's claims.
+        /// </summary>
+        private IResult Authed(HttpContext ctx, Func<Account, string, IResult> action)
+        {
+            var header = ctx.Request.Headers.Authorization.ToString();
+            var parts = header.StartsWith("Bearer ") ? header.Substring(7).Split('.') : new string[0];
+            lock (gate)
+            {
+                if (parts.Length == 2 && parts[1] == Convert.ToHexStringLower(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(parts[0]))))
+                {
+                    var claims = JsonNode.Parse(Convert.FromBase64String(parts[0]));
+                    var jti = Program.Str(claims, "jti");
+                    var id = claims["uid"].GetValue<int>();
+                    if (!accounts.TryGetValue(id, out var account))
+                        accounts[id] = account = new Account
+                        {
+                            Id = id, Email = Program.Str(claims, "email"), Username = Program.Str(claims, "usn"), Guest = claims["guest"]?.GetValue<bool>() == true
+                        };
+                    if (!revoked.Contains(jti) && account.Email == Program.Str(claims, "email"))
+                        return action(account, jti);
+                }
+            }
+            return Program.Reply(401, new { message = "Unauthenticated." });
+        }
+    }
+}
