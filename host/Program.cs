@@ -37,7 +37,7 @@ namespace Host
                 lines.CompleteAdding();
             }) { IsBackground = true }.Start();
 
-            while (true)
+            while (!EngineHost.QuitRequested)
             {
                 if (lines.TryTake(out var line))
                 {
@@ -63,8 +63,8 @@ namespace Host
             Application.persistentDataPath = dataPath;
             Application.version = "1.0.0";
             Scenes.Register();
-            var installer = new GameObject("ProjectScope").AddComponent<ProjectInstaller>();
-            ProjectScope.Build(installer);
+            var scope = EngineHost.Prefab("ProjectScope", go => go.AddComponent<ProjectInstaller>());
+            ProjectScope.Build(scope.GetComponent<ProjectInstaller>());
             EngineHost.Start(scene);
         }
 

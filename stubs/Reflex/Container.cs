@@ -81,8 +81,6 @@ namespace Reflex.Core
             return this;
         }
 
-        public bool HasBinding(Type type) => Bindings.Any(b => b.contract == type);
-
         public Container Build() => new Container(this);
     }
 
@@ -107,7 +105,6 @@ namespace Reflex.Core
 
         public string Name { get; }
         public Container Parent { get; }
-        public IReadOnlyList<Container> Children => children;
 
         public bool HasBinding(Type type) => type == typeof(Container) || bindings.ContainsKey(type) || (Parent?.HasBinding(type) ?? false);
         public bool HasBinding<T>() => HasBinding(typeof(T));
@@ -130,8 +127,6 @@ namespace Reflex.Core
             }
             throw new UnknownContractException(type, Name);
         }
-
-        public T Single<T>() => Resolve<T>();
 
         private object Get(Binding b)
         {
@@ -188,14 +183,6 @@ namespace Reflex.Core
         }
 
         public T Construct<T>() => (T)Construct(typeof(T));
-
-        /// <summary>A child container whose parent is this one.</summary>
-        public Container Scope(Action<ContainerBuilder> extend = null)
-        {
-            var b = new ContainerBuilder().SetName(Name + ".Scope").SetParent(this);
-            extend?.Invoke(b);
-            return b.Build();
-        }
 
         /// <summary>Disposes the child containers, then the IDisposable singletons this container built (newest first).</summary>
         public void Dispose()

@@ -47,15 +47,6 @@ namespace Reflex.Injectors
             }
         }
 
-        public static void InjectSingle(GameObject gameObject, Container container)
-        {
-            MonoBehaviour mb = gameObject.GetComponent<MonoBehaviour>();
-            if (mb != null)
-            {
-                AttributeInjector.Inject(mb, container);
-            }
-        }
-
         /// <summary>Injects the components of the object and all its children, inactive ones included.</summary>
         public static void InjectRecursive(GameObject gameObject, Container container)
         {

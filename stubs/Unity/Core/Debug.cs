@@ -46,7 +46,7 @@ namespace UnityEngine
             string result = "";
             foreach (string line in (e.StackTrace ?? "").Split('\n'))
             {
-                if (line.Trim().Length > 0 && !line.Contains(" System.Reflection.") && !line.Contains(" UnityEngine.Lifecycle.") && !line.Contains(" UnityEngine.MainThreadContext."))
+                if (line.Trim().Length > 0 && !line.Contains(" System.Reflection.") && !line.Contains(" InvokeStub_") && !line.Contains(" UnityEngine.Lifecycle.") && !line.Contains(" UnityEngine.MainThreadContext."))
                 {
                     result += Environment.NewLine + line.TrimEnd('\r');
                 }

@@ -102,20 +102,29 @@ namespace UnityEngine
         /// <summary>Every live object (roots and children) of the loaded scenes and DontDestroyOnLoad.</summary>
         public static IEnumerable<GameObject> AllObjects(bool includeInactive) => SceneRegistry.AllObjects(includeInactive);
 
-        /// <summary>Builds an asset (prefab): objects made in <paramref name="build"/> belong to no scene and are never woken.</summary>
-        public static GameObject Prefab(string name, Action<GameObject> build = null)
+        /// <summary>Builds assets (prefabs): objects made in <paramref name="build"/> belong to no scene and are never woken.</summary>
+        public static T BuildAsset<T>(Func<T> build)
         {
             SceneRegistry.AssetDepth++;
             try
             {
-                var root = new GameObject(name);
-                build?.Invoke(root);
-                return root;
+                return build();
             }
             finally
             {
                 SceneRegistry.AssetDepth--;
             }
+        }
+
+        /// <summary>A prefab root named <paramref name="name"/>, filled by <paramref name="build"/> (see BuildAsset).</summary>
+        public static GameObject Prefab(string name, Action<GameObject> build = null)
+        {
+            return BuildAsset(() =>
+            {
+                var root = new GameObject(name);
+                build?.Invoke(root);
+                return root;
+            });
         }
 
         /// <summary>Forgets all scenes, objects, timers and time (between tests); registered builders stay.</summary>

@@ -44,8 +44,6 @@ namespace UnityEngine.Localization
 
         private ChangeHandler handlers;
 
-        public LocalizedString() { }
-
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
         {
             TableReference = tableReference;
@@ -225,8 +223,5 @@ namespace UnityEngine.Localization.Settings
 
 namespace UnityEngine.Localization.Components
 {
-    public class LocalizeStringEvent : MonoBehaviour
-    {
-        public LocalizedString StringReference { get; set; } = new LocalizedString();
-    }
+    public class LocalizeStringEvent : MonoBehaviour { }
 }

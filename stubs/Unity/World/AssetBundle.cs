@@ -79,8 +79,6 @@ namespace UnityEngine
 
         public string[] GetAllAssetNames() => assets.Select(a => a.name).ToArray();
 
-        public bool Contains(string name) => Find(name).root != null;
-
         public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;

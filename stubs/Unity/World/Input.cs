@@ -138,27 +138,5 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => InputState.IsHeld("mouse" + button);
         public static bool GetMouseButtonUp(int button) => InputState.WasReleased("mouse" + button);
         public static Vector3 mousePosition => InputState.MousePosition;
-        public static int touchCount => 0;
-
-        /// <summary>"Horizontal" (a/d, left/right) and "Vertical" (s/w, down/up) in -1..1.</summary>
-        public static float GetAxisRaw(string axisName)
-        {
-            switch (axisName)
-            {
-                case "Horizontal": return Axis("a", "left", "d", "right");
-                case "Vertical": return Axis("s", "down", "w", "up");
-                default: return 0f;
-            }
-        }
-
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-
-        private static float Axis(string neg1, string neg2, string pos1, string pos2)
-        {
-            float v = 0f;
-            if (InputState.IsHeld(neg1) || InputState.IsHeld(neg2)) v -= 1f;
-            if (InputState.IsHeld(pos1) || InputState.IsHeld(pos2)) v += 1f;
-            return v;
-        }
     }
 }

@@ -1,9 +1,7 @@
-// Stand-in for UnityEngine.InputSystem (Keyboard, Mouse, InputAction, maps, assets), read from InputState (engine stand-in, not Unity).
+// Stand-in for UnityEngine.InputSystem (Keyboard, InputAction, maps, assets), read from InputState (engine stand-in, not Unity).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 
 namespace UnityEngine.InputSystem
 {
@@ -20,11 +18,6 @@ namespace UnityEngine.InputSystem
     public class KeyControl : ButtonControl
     {
         internal KeyControl(string key) : base(key) { }
-    }
-
-    public class Vector2Control
-    {
-        public Vector2 ReadValue() => InputState.MousePosition;
     }
 
     public class Keyboard
@@ -60,31 +53,20 @@ namespace UnityEngine.InputSystem
         public KeyControl leftArrowKey => K("left"); public KeyControl rightArrowKey => K("right");
     }
 
-    public class Mouse
-    {
-        public static Mouse current { get; } = new Mouse();
-        public Vector2Control position { get; } = new Vector2Control();
-        public ButtonControl leftButton { get; } = new ButtonControl("mouse0");
-        public ButtonControl rightButton { get; } = new ButtonControl("mouse1");
-    }
-
     public enum InputActionType { Value, Button, PassThrough }
 
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     /// <summary>
-    /// An action bound to keys ("&lt;Keyboard&gt;/escape", "&lt;Mouse&gt;/leftButton") or to a "2DVector"
-    /// composite. While enabled it raises started and performed on the frame a bound key goes down
-    /// (performed again when a Value action's value changes) and canceled when all are released.
+    /// An action bound to keys ("&lt;Keyboard&gt;/escape"). While enabled it raises started and performed
+    /// on the frame a bound key goes down and canceled when all bound keys are up again.
     /// </summary>
     public class InputAction : IDisposable
     {
         private static readonly List<InputAction> enabledActions = new List<InputAction>();
 
-        // A binding is one key (part == null) or one part (up/down/left/right) of a composite.
-        private readonly List<List<(string part, string key)>> bindings = new List<List<(string, string)>>();
+        private readonly List<string> keys = new List<string>();
         private bool active;
-        private Vector2 lastValue;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
@@ -99,20 +81,12 @@ namespace UnityEngine.InputSystem
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
-        public bool triggered => enabled && bindings.Any(b => b.Any(p => InputState.WasPressed(p.key)));
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
 
-        public void AddBinding(string path) => bindings.Add(new List<(string, string)> { (null, KeyOf(path)) });
-
-        public CompositeSyntax AddCompositeBinding(string composite)
-        {
-            var parts = new List<(string, string)>();
-            bindings.Add(parts);
-            return new CompositeSyntax(parts);
-        }
+        public void AddBinding(string path) => keys.Add(KeyOf(path));
 
         public void Enable()
         {
@@ -136,29 +110,15 @@ namespace UnityEngine.InputSystem
         public void Dispose() => Disable();
 
         public bool IsPressed() => enabled && active;
-        public bool WasPressedThisFrame() => triggered;
-        public bool WasReleasedThisFrame() => enabled && bindings.Any(b => b.Any(p => InputState.WasReleased(p.key)));
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            object v = typeof(TValue) == typeof(Vector2) ? Value()
-                : typeof(TValue) == typeof(bool) ? IsPressed()
-                : (object)(IsPressed() ? 1f : 0f);
-            return (TValue)v;
-        }
 
         public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
 
-        /// <summary>Maps a binding path to an InputState key name; null when not a keyboard or mouse button.</summary>
-        internal static string KeyOf(string path)
+        /// <summary>Maps "&lt;Keyboard&gt;/x" to an InputState key name; null for other devices.</summary>
+        private static string KeyOf(string path)
         {
-            if (string.IsNullOrEmpty(path)) return null;
-            int slash = path.IndexOf('/');
-            string device = slash > 0 ? path.Substring(0, slash).Trim('<', '>') : "";
-            string control = (slash >= 0 ? path.Substring(slash + 1) : path).ToLowerInvariant();
-            if (device == "Mouse")
-                return control == "leftbutton" ? "mouse0" : control == "rightbutton" ? "mouse1" : null;
-            if (device != "Keyboard") return null;
+            const string prefix = "<Keyboard>/";
+            if (path == null || !path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return null;
+            string control = path.Substring(prefix.Length).ToLowerInvariant();
             switch (control)
             {
                 case "uparrow": return "up";
@@ -166,51 +126,22 @@ namespace UnityEngine.InputSystem
                 case "leftarrow": return "left";
                 case "rightarrow": return "right";
                 case "leftshift": return "shift";
-                case "numpadenter": return "enter";
                 default: return control;
             }
         }
 
-        private Vector2 Value()
-        {
-            var v = Vector2.zero;
-            foreach (var b in bindings)
-            {
-                foreach (var (part, key) in b)
-                {
-                    if (!InputState.IsHeld(key)) continue;
-                    switch (part)
-                    {
-                        case "up": v.y += 1; break;
-                        case "down": v.y -= 1; break;
-                        case "left": v.x -= 1; break;
-                        case "right": v.x += 1; break;
-                    }
-                }
-            }
-            return new Vector2(Mathf.Clamp(v.x, -1, 1), Mathf.Clamp(v.y, -1, 1));
-        }
-
         private void Update()
         {
-            bool now = bindings.Any(b => b.Any(p => InputState.IsHeld(p.key)));
-            var value = Value();
+            bool now = keys.Any(InputState.IsHeld);
             if (now && !active)
             {
                 active = true;
-                lastValue = value;
                 Raise(started, InputActionPhase.Started);
-                Raise(performed, InputActionPhase.Performed);
-            }
-            else if (now && type == InputActionType.Value && value != lastValue)
-            {
-                lastValue = value;
                 Raise(performed, InputActionPhase.Performed);
             }
             else if (!now && active)
             {
                 active = false;
-                lastValue = Vector2.zero;
                 Raise(canceled, InputActionPhase.Canceled);
                 phase = InputActionPhase.Waiting;
             }
@@ -229,6 +160,7 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        /// <summary>Called by InputState at the start of each frame.</summary>
         internal static void UpdateAll()
         {
             foreach (var a in enabledActions.ToArray())
@@ -250,47 +182,17 @@ namespace UnityEngine.InputSystem
             public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
             public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => action.ReadValue<TValue>();
-            public bool ReadValueAsButton() => action.IsPressed();
-        }
-
-        public struct CompositeSyntax
-        {
-            private readonly List<(string, string)> parts;
-            internal CompositeSyntax(List<(string, string)> parts) { this.parts = parts; }
-
-            /// <summary>Adds a part ("Up", "Down", "Left", "Right") bound to a key path.</summary>
-            public CompositeSyntax With(string part, string path)
-            {
-                parts.Add((part.ToLowerInvariant(), KeyOf(path)));
-                return this;
-            }
         }
     }
 
-    public interface IInputActionCollection : IEnumerable<InputAction>
-    {
-        bool Contains(InputAction action);
-        void Enable();
-        void Disable();
-    }
-
-    public interface IInputActionCollection2 : IInputActionCollection
-    {
-        InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false);
-    }
-
-    public class InputActionMap : IInputActionCollection2, IDisposable
+    public class InputActionMap : IDisposable
     {
         private readonly List<InputAction> list = new List<InputAction>();
 
         public InputActionMap(string name = null) { this.name = name; }
 
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
         public IReadOnlyList<InputAction> actions => list;
-        public bool enabled => list.Count > 0 && list.All(a => a.enabled);
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null,
             string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
@@ -307,15 +209,12 @@ namespace UnityEngine.InputSystem
             return a;
         }
 
-        public bool Contains(InputAction action) => list.Contains(action);
         public void Enable() { foreach (var a in list) a.Enable(); }
         public void Disable() { foreach (var a in list) a.Disable(); }
         public void Dispose() => Disable();
-        public IEnumerator<InputAction> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class InputActionAsset : ScriptableObject, IInputActionCollection2
+    public class InputActionAsset : ScriptableObject
     {
         private readonly List<InputActionMap> maps = new List<InputActionMap>();
 
@@ -323,7 +222,7 @@ namespace UnityEngine.InputSystem
 
         public InputActionMap AddActionMap(string name)
         {
-            var m = new InputActionMap(name) { asset = this };
+            var m = new InputActionMap(name);
             maps.Add(m);
             return m;
         }
@@ -335,51 +234,7 @@ namespace UnityEngine.InputSystem
             return m;
         }
 
-        /// <summary>An action by "Map/Action" or by its name in any map.</summary>
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            int slash = actionNameOrId.IndexOf('/');
-            var a = slash > 0
-                ? FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1))
-                : maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(x => x != null);
-            if (a == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in asset");
-            return a;
-        }
-
-        public bool Contains(InputAction action) => maps.Any(m => m.Contains(action));
         public void Enable() { foreach (var m in maps) m.Enable(); }
         public void Disable() { foreach (var m in maps) m.Disable(); }
-        public IEnumerator<InputAction> GetEnumerator() => maps.SelectMany(m => m).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        /// <summary>
-        /// Reads the .inputactions JSON: maps[].name, maps[].actions[].name/type, maps[].bindings[] with
-        /// path/action, composites ("isComposite") and their parts ("isPartOfComposite", part in "name").
-        /// </summary>
-        public static InputActionAsset FromJson(string json)
-        {
-            var asset = CreateInstance<InputActionAsset>();
-            foreach (var jm in (JArray)JObject.Parse(json)["maps"] ?? new JArray())
-            {
-                var map = asset.AddActionMap((string)jm["name"]);
-                foreach (var ja in (JArray)jm["actions"] ?? new JArray())
-                {
-                    Enum.TryParse((string)ja["type"] ?? "Value", out InputActionType type);
-                    map.AddAction((string)ja["name"], type);
-                }
-                InputAction.CompositeSyntax? composite = null;
-                foreach (var jb in (JArray)jm["bindings"] ?? new JArray())
-                {
-                    var action = map.FindAction((string)jb["action"] ?? "");
-                    if ((bool?)jb["isComposite"] == true)
-                        composite = action?.AddCompositeBinding((string)jb["path"]);
-                    else if ((bool?)jb["isPartOfComposite"] == true)
-                        composite?.With((string)jb["name"], (string)jb["path"]);
-                    else
-                        action?.AddBinding((string)jb["path"]);
-                }
-            }
-            return asset;
-        }
     }
 }

@@ -38,14 +38,10 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private UnityWebRequestAsyncOperation operation;
         private long received, expected = -1;
@@ -74,7 +70,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone => operation != null && operation.isDone;
-        public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
 
         public float downloadProgress
         {
@@ -89,18 +84,7 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var up = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), up);
-        }
-
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
-
-        public string GetResponseHeader(string name)
-        {
-            lock (responseHeaders) return responseHeaders.TryGetValue(name, out var v) ? v : null;
-        }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -109,8 +93,6 @@ namespace UnityEngine.Networking
             Task.Run(Transfer);
             return operation;
         }
-
-        public void Abort() => cancel.Cancel();
 
         public void Dispose()
         {
@@ -144,11 +126,6 @@ namespace UnityEngine.Networking
                 }
 
                 using var resp = await http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
-                lock (responseHeaders)
-                {
-                    foreach (var h in resp.Headers) responseHeaders[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in resp.Content.Headers) responseHeaders[h.Key] = string.Join(", ", h.Value);
-                }
                 Interlocked.Exchange(ref expected, resp.Content.Headers.ContentLength ?? -1);
                 var body = new MemoryStream();
                 using (var stream = await resp.Content.ReadAsStreamAsync(cancel.Token))

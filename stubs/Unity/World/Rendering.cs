@@ -121,12 +121,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            return new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
         }
     }
 
@@ -149,9 +147,7 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     /// <summary>Draws nothing; keeps the settings the code reads back.</summary>
@@ -169,8 +165,6 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
     }
 
     /// <summary>Orthographic camera; screen math uses Screen.width/height.</summary>
@@ -178,7 +172,6 @@ namespace UnityEngine
     {
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public Color backgroundColor { get; set; } = Color.black;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>

@@ -62,18 +62,10 @@ namespace UnityEngine.Tilemaps
         }
 
         public TileBase GetTile(Vector3Int position) => tiles.TryGetValue(position, out var t) ? t : null;
-        public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
         public bool HasTile(Vector3Int position) => tiles.ContainsKey(position);
         public Sprite GetSprite(Vector3Int position) => GetTile(position)?.TileSprite;
         public int GetUsedTilesCount() => new HashSet<TileBase>(tiles.Values).Count;
         public void CompressBounds() => bounds = null;
-        public void RefreshAllTiles() { }
-
-        public void ClearAllTiles()
-        {
-            tiles.Clear();
-            bounds = null;
-        }
     }
 
     public class TilemapRenderer : Renderer

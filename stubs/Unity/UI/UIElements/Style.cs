@@ -9,7 +9,6 @@ namespace UnityEngine
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum DisplayStyle { Flex, None }
     public enum Position { Relative, Absolute }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
@@ -35,14 +34,9 @@ namespace UnityEngine.UIElements
 
     public struct StyleLength
     {
-        public StyleLength(Length v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
+        public StyleLength(Length v) => value = v;
 
         public Length value { get; set; }
-        public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
@@ -50,52 +44,34 @@ namespace UnityEngine.UIElements
 
     public struct StyleFloat
     {
-        public StyleFloat(float v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
+        public StyleFloat(float v) => value = v;
 
         public float value { get; set; }
-        public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
     }
 
     public struct StyleColor
     {
-        public StyleColor(Color v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
+        public StyleColor(Color v) => value = v;
 
         public Color value { get; set; }
-        public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
     }
 
     public struct StyleEnum<T> where T : struct
     {
-        public StyleEnum(T v)
-        {
-            value = v;
-            keyword = StyleKeyword.Undefined;
-        }
+        public StyleEnum(T v) => value = v;
 
         public T value { get; set; }
-        public StyleKeyword keyword { get; set; }
 
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
     }
 
     public struct StyleBackground
     {
-        public StyleBackground(Texture2D v)
-        {
-            texture = v;
-        }
+        public StyleBackground(Texture2D v) => texture = v;
 
         public Texture2D texture { get; }
     }

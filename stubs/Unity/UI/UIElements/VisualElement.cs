@@ -210,7 +210,6 @@ namespace UnityEngine.UIElements
         internal UQueryBuilder(List<T> matches) => this.matches = matches;
 
         public List<T> ToList() => new List<T>(matches);
-        public T First() => matches.Count > 0 ? matches[0] : null;
 
         public void ForEach(Action<T> funcCall)
         {

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Threading;
+using Microsoft.AspNetCore.Builder;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the game as ./run.sh joins it: the server stand-in in-process and the host's start,
+    /// with a fresh data folder, the log captured.
+    /// </summary>
+    public static class TestGame
+    {
+        private static WebApplication server;
+        private static string serverArgs;
+        private static readonly StringWriter log = new StringWriter();
+        private static readonly object sync = new object();
+
+        /// <summary>Everything the game logged since the last Start.</summary>
+        public static string Log
+        {
+            get { lock (sync) return log.ToString(); }
+        }
+
+        public static void StartServer(params string[] args)
+        {
+            string key = string.Join(" ", args);
+            if (server != null && serverArgs == key) return;
+            StopServer();
+            server = GameServer.Program.Start(args);
+            serverArgs = key;
+        }
+
+        public static void StopServer()
+        {
+            if (server == null) return;
+            server.StopAsync().GetAwaiter().GetResult();
+            server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            server = null;
+        }
+
+        /// <summary>Starts the game in <paramref name="scene"/> with a new data folder (or the given one).</summary>
+        public static string Start(string scene, string dataPath = null)
+        {
+            if (EngineHost.Started) EngineHost.Quit();
+            EngineHost.Reset();
+            lock (sync) log.GetStringBuilder().Clear();
+            Console.SetOut(TextWriter.Synchronized(log));
+            dataPath ??= Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+            Host.Program.Start(scene, dataPath);
+            return dataPath;
+        }
+
+        /// <summary>Runs typed commands as the host reads them.</summary>
+        public static void Run(params string[] commands)
+        {
+            foreach (var command in commands) Host.Program.Run(command);
+        }
+
+        /// <summary>Runs frames until <paramref name="condition"/> holds; false when time runs out.</summary>
+        public static bool WaitUntil(Func<bool> condition, float seconds = 15f)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                if (condition()) return true;
+                Host.Program.Wait(0.05f);
+            }
+            return condition();
+        }
+
+        public static bool WaitForLog(string text, float seconds = 15f) => WaitUntil(() => Log.Contains(text), seconds);
+
+        public static string Show() => UnityEngine.UIElements.UIHost.Show();
+    }
+}
