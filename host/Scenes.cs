@@ -6,13 +6,31 @@ using UnityEngine;
 
 namespace Host
 {
-    public static class Scenes
+    public static partial class Scenes
     {
         public static void Register()
         {
-            EngineHost.RegisterScene("Boot", Boot);
-            EngineHost.RegisterScene("MainMenu", MainMenu);
+            Add("Boot", Boot);
+            Add("MainMenu", MainMenu);
+            Add("Shelter", Shelter);
+            Add("Raid", Raid);
+            Add("RaidOffline", RaidOffline);
+            Add("Field", Field);
+            Add("LocationSelect", LocationSelect);
+            Add("TestStartup", TestStartup);
         }
+
+        private static void Add(string name, Action build)
+        {
+            EngineHost.RegisterScene(name, () =>
+            {
+                build();
+                Components(name);
+            });
+        }
+
+        /// <summary>Components that several scenes hold (layout helpers, language and debug displays).</summary>
+        static partial void Components(string scene);
 
         private static void Boot()
         {
@@ -32,7 +50,7 @@ namespace Host
         }
 
         /// <summary>A new object that starts inactive, as a screen placed disabled in a scene.</summary>
-        private static GameObject Inactive(string name)
+        internal static GameObject Inactive(string name)
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -40,7 +58,7 @@ namespace Host
         }
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>
-        private static T Set<T>(T component, string field, object value) where T : Component
+        internal static T Set<T>(T component, string field, object value) where T : Component
         {
             for (var type = component.GetType(); type != null; type = type.BaseType)
             {

@@ -23,9 +23,7 @@ namespace UnityEngine.Networking
         internal void Finish()
         {
             finished = true;
-            var ctx = EngineHost.MainThread;
-            if (ctx == null) SetDone();
-            else ctx.Post(_ => SetDone(), null);
+            EngineHost.MainThread.Post(_ => SetDone(), null);
         }
     }
 
@@ -139,7 +137,7 @@ namespace UnityEngine.Networking
                     }
                 }
                 responseCode = (long)resp.StatusCode;
-                downloadHandler?.Receive(body.ToArray(), this);
+                downloadHandler?.Receive(body.ToArray());
                 if (responseCode >= 400)
                 {
                     result = Result.ProtocolError;
@@ -189,7 +187,7 @@ namespace UnityEngine.Networking
         public bool isDone { get; private set; }
         public string error { get; protected set; }
 
-        internal void Receive(byte[] body, UnityWebRequest request)
+        internal void Receive(byte[] body)
         {
             data = body;
             isDone = true;
