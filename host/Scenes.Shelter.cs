@@ -1,5 +1,12 @@
 // The host's Shelter scene and the player prefab and camera rig the gameplay scenes share (not a Unity scene).
+using System.Reflection;
+using Characters.Player;
+using SceneBootLoaders;
+using Shelter;
+using Ui.Control;
+using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 namespace Host
 {
@@ -7,21 +14,53 @@ namespace Host
     {
         private static void Shelter()
         {
+            CameraRig();
+            var loader = new GameObject("ShelterBootLoader");
+            Set(loader.AddComponent<ShelterBootLoader>(), "playerPrefab", PlayerPrefab());
+            ShelterSystems(loader);
+            var bootLoader = loader.GetComponent<ShelterBootLoader>();
+            var container = typeof(ShelterBootLoader).GetField("shelterObjectsContainer", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (container.GetValue(bootLoader) == null) container.SetValue(bootLoader, new GameObject("ShelterObjects").transform);
+            new GameObject("RaidZoneManager").AddComponent<RaidZoneManager>();
+            new GameObject("ShelterSceneController").AddComponent<ShelterSceneController>();
+            // The streamer logs each chunk it loads and unloads, so they are seen in the log.
+            Reflex.Core.ProjectScope.Container.Resolve<Interfaces.IMapStreamingHandler>().Verbose = true;
         }
 
         /// <summary>Shelter systems: catalog, placement, modals, raid zones (filled by the shelter-systems part).</summary>
         static partial void ShelterSystems(GameObject bootLoader);
 
-        /// <summary>The player prefab: Rigidbody2D, box collider, PlayerController, RemotePlayerController, tag Player.</summary>
+        /// <summary>
+        /// The player prefab: Rigidbody2D, non-trigger box collider, PlayerController and
+        /// RemotePlayerController (both off: the spawner enables one), tag Player.
+        /// </summary>
         internal static GameObject PlayerPrefab()
         {
-            return EngineHost.Prefab("Player");
+            return EngineHost.Prefab("Player", go =>
+            {
+                go.tag = "Player";
+                go.AddComponent<Rigidbody2D>();
+                go.AddComponent<BoxCollider2D>().size = new Vector2(0.8f, 0.8f);
+                go.AddComponent<PlayerController>().enabled = false;
+                go.AddComponent<RemotePlayerController>().enabled = false;
+            });
         }
 
-        /// <summary>The main camera with its follow and zoom components.</summary>
+        /// <summary>
+        /// The main camera (tag MainCamera): Camera, PixelPerfectCamera, PixelPerfectCameraZoom and
+        /// CameraFollowController, which sets the Cinemachine camera child on the local player.
+        /// </summary>
         internal static GameObject CameraRig()
         {
-            return new GameObject("Main Camera");
+            var rig = new GameObject("Main Camera") { tag = "MainCamera" };
+            rig.transform.position = new Vector3(0, 0, -10);
+            var virtualCamera = new GameObject("CinemachineCamera");
+            virtualCamera.transform.SetParent(rig.transform, false);
+            virtualCamera.AddComponent<CinemachineCamera>();
+            rig.AddComponent<Camera>();
+            Set(rig.AddComponent<PixelPerfectCameraZoom>(), "camera", rig.AddComponent<PixelPerfectCamera>());
+            rig.AddComponent<CameraFollowController>();
+            return rig;
         }
     }
 }

@@ -43,10 +43,10 @@ namespace Host
         private static void MainMenu()
         {
             new GameObject("MainBootLoader").AddComponent<MainBootLoader>();
-            new GameObject("AuthScreen").AddComponent<Ui.Auth.AuthScreenController>();
-            new GameObject("HubScreen").AddComponent<Ui.Hub.HubScreenController>();
-            Inactive("ProfileOverlay").AddComponent<Ui.Profile.ProfileOverlayController>();
-            Inactive("SettingsOverlay").AddComponent<Ui.Settings.SettingsOverlayController>();
+            Inactive("AuthScreen").AddComponent<Ui.Auth.AuthScreenController>();
+            Inactive("HubScreen").AddComponent<Ui.Hub.HubScreenController>();
+            Inactive("ProfileOverlay").AddComponent<Ui.Profile.ProfileOverlayController>().GetComponent<UnityEngine.UIElements.UIDocument>().sortingOrder = 10;
+            Inactive("SettingsOverlay").AddComponent<Ui.Settings.SettingsOverlayController>().GetComponent<UnityEngine.UIElements.UIDocument>().sortingOrder = 10;
         }
 
         /// <summary>A new object that starts inactive, as a screen placed disabled in a scene.</summary>

@@ -38,8 +38,14 @@ namespace Tests
         public static void StopServer()
         {
             if (server == null) return;
-            server.StopAsync().GetAwaiter().GetResult();
-            server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            // The engine's main-thread context runs posted work only during frames, so the stop
+            // runs off it.
+            var app = server;
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                await app.StopAsync();
+                await app.DisposeAsync();
+            }).GetAwaiter().GetResult();
             server = null;
         }
 

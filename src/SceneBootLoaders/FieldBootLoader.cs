@@ -19,9 +19,12 @@ namespace SceneBootLoaders
         [Inject] private INakamaService nakamaService;
         [Inject] private INetworkingManager networkingManager;
         [Inject] private IMatchmakingService matchmakingService;
+        [Inject] private IMapReadyGate mapReadyGate;
         
         private void Start()
         {
+            // The scene's built-in map is there from the start, so the players' controllers may run.
+            mapReadyGate?.MarkReady();
             InitializeMultiplayer();
         }
         

@@ -185,6 +185,7 @@ namespace SceneBootLoaders
       if (raidModalController != null)
       {
         raidModalController.gameObject.SetActive(false);
+        raidModalController.OnRaidStarted += slug => raidLauncher?.LaunchRaidAsync(slug);
       }
 
       if (questModalController != null)
@@ -251,8 +252,8 @@ namespace SceneBootLoaders
         }
       };
 
-      raidModalController.SetMaps(maps);
       raidModalController.Show();
+      raidModalController.SetMaps(maps);
     }
 
     public void ShowQuestModal(Ui.Quest.QuestModalController.QuestInfo quest)
@@ -262,8 +263,8 @@ namespace SceneBootLoaders
         return;
       }
 
-      questModalController.SetQuest(quest);
       questModalController.Show();
+      questModalController.SetQuest(quest);
     }
 
     private void OnApplicationQuit()
@@ -301,8 +302,8 @@ namespace SceneBootLoaders
 
     private async Task LoadShelterMapAsync()
     {
-      // An empty session slug falls back to the shelter map.
-      string locationSlug = string.IsNullOrEmpty(Services.RaidSessionContext.LocationSlug)
+      // The session slug is used only for a shelter location; otherwise the shelter map.
+      string locationSlug = Services.RaidSessionContext.LocationType != "shelter" || string.IsNullOrEmpty(Services.RaidSessionContext.LocationSlug)
         ? DefaultShelterSlug
         : Services.RaidSessionContext.LocationSlug;
 
@@ -526,6 +527,15 @@ namespace SceneBootLoaders
     private void OnShelterObjectPlaced(Data.ShelterObjectData shelterData)
     {
       Logger.Info($"Объект размещен в убежище: {shelterData.CatalogId}", TAG);
+      var catalogItem = shelterCatalog?.GetItem(shelterData.CatalogId);
+      if (catalogItem?.prefab != null && shelterObjectsContainer != null)
+      {
+        GameObject instance = Instantiate(catalogItem.prefab, shelterData.Position, Quaternion.Euler(0f, 0f, shelterData.Rotation), shelterObjectsContainer);
+        var shelterObject = instance.GetComponent<Shelter.ShelterObject>();
+        if (shelterObject == null) shelterObject = instance.AddComponent<Shelter.ShelterObject>();
+        shelterObject.Initialize(shelterData);
+        instantiatedShelterObjects.Add(shelterObject);
+      }
       // Not awaited; errors are only logged inside the save method.
       SaveShelterStateAsync();
     }
@@ -631,6 +641,11 @@ namespace SceneBootLoaders
         {
           inventoryController.gameObject.SetActive(false);
         }
+
+        Services.RaidSessionContext.Reset();
+        Services.RaidSessionContext.LocationSlug = locationSlug;
+        Services.RaidSessionContext.LocationType = Models.GameLocationType.Raid;
+        Services.RaidSessionContext.NakamaMatchId = acceptData.nakama_match_id;
 
         // The flag stays set on success because the scene is replaced.
         await LoadRaidSceneAsync(locationSlug);

@@ -53,6 +53,7 @@ namespace Shelter
 
             rotation = ((rotation + angleDegrees) % 360f + 360f) % 360f;
             preview.transform.rotation = Quaternion.Euler(0f, 0f, rotation);
+            Logger.Debug($"Поворот превью: {rotation}°", TAG);
         }
 
         public void CancelPlacement()
@@ -91,7 +92,7 @@ namespace Shelter
                 Rotation = rotation
             };
             RemovePreview();
-            Logger.Debug($"Объект {data.CatalogId} размещён в {data.Position}", TAG);
+            Logger.Debug($"Объект {data.CatalogId} размещён в {data.Position}, поворот {data.Rotation}°", TAG);
             OnObjectPlaced?.Invoke(data);
         }
 

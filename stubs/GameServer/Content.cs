@@ -1,8 +1,6 @@
 // Stand-in for the game's content (locations, map bundles, UI theme, app release), generated at start-up; not the real content.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -38,6 +36,9 @@ namespace GameServer
             new MapDef { Slug = "abandoned_mine", Type = "raid", Name = "Заброшенная шахта", Description = "Кристаллы и легендарные находки.", Ground = "stone", Width = 40, Height = 40, MinLevel = 3, MaxPlayers = 6 },
             new MapDef { Slug = "raid_field", Type = "raid", Name = "Поле", Description = "Открытое поле для совместного рейда.", Ground = "dirt", Width = 56, Height = 40, MinLevel = 1, MaxPlayers = 12 }
         };
+
+        /// <summary>A blank 1x1 dark RGB PNG, the placeholder art of every theme background.</summary>
+        private static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGMQkdAAAACYAFWND3SNAAAAAElFTkSuQmCC");
 
         public static readonly string[] ThemeBackgrounds = { "auth", "hub", "loading", "profile", "results", "character_silhouette" };
 
@@ -77,13 +78,12 @@ namespace GameServer
             for (int i = 0; i < ThemeBackgrounds.Length; i++)
             {
                 var path = $"/ui-theme/backgrounds/{ThemeBackgrounds[i]}.png";
-                Files[path] = (Png(8, 8, (byte)(20 + i * 10), (byte)(24 + i * 8), (byte)(40 + i * 6)), "image/png");
+                Files[path] = (BlankPng, "image/png");
                 backgrounds[ThemeBackgrounds[i]] = Program.MetaUrl + path;
             }
             var colors = new JsonObject
             {
-                ["primary"] = "#DAA520", ["secondary"] = "#2C3E50", ["background"] = "#111525", ["text"] = "#F0F0F0",
-                ["accent"] = "#E67E22", ["danger"] = "#C0392B", ["success"] = "#27AE60"
+                ["primary"] = "#DAA520", ["accent"] = "#E67E22", ["background"] = "#111525", ["text"] = "#F0F0F0"
             };
             var themeHash = Md5(colors.ToJsonString() + backgrounds.ToJsonString());
             ThemeJson = new JsonObject
@@ -165,55 +165,12 @@ namespace GameServer
             return new JsonObject
             {
                 ["name"] = name, ["depends_on"] = new JsonArray(dependsOn.Select(d => (JsonNode)d).ToArray()),
-                ["platforms"] = new JsonObject { ["windows"] = info, ["android"] = info.DeepClone() }
+                ["platforms"] = new JsonObject { ["windows"] = info }
             };
         }
 
         private static string Md5(string text) => Md5(Encoding.UTF8.GetBytes(text));
 
         private static string Md5(byte[] bytes) => Convert.ToHexStringLower(MD5.HashData(bytes));
-
-        /// <summary>A blank one-colour RGB PNG.</summary>
-        private static byte[] Png(int width, int height, byte r, byte g, byte b)
-        {
-            var raw = new byte[(width * 3 + 1) * height];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                {
-                    int i = y * (width * 3 + 1) + 1 + x * 3;
-                    raw[i] = r; raw[i + 1] = g; raw[i + 2] = b;
-                }
-            var zipped = new MemoryStream();
-            using (var z = new ZLibStream(zipped, CompressionLevel.Optimal, true))
-                z.Write(raw);
-            var png = new MemoryStream();
-            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            var header = new byte[13];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-            header[8] = 8; header[9] = 2;
-            Chunk(png, "IHDR", header);
-            Chunk(png, "IDAT", zipped.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            var n = new byte[4];
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(n, data.Length);
-            s.Write(n);
-            s.Write(body);
-            uint crc = 0xFFFFFFFF;
-            foreach (var c in body)
-            {
-                crc ^= c;
-                for (int k = 0; k < 8; k++)
-                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(n, ~crc);
-            s.Write(n);
-        }
     }
 }

@@ -66,9 +66,6 @@ namespace GameServer
         private readonly float walkSpeed, runSpeed;
         private readonly bool binaryDeltas;
 
-        /// <summary>Runs an RPC for the socket's "rpc" envelope: (user id, rpc id, payload) → (payload, error).</summary>
-        public Func<string, string, string, (string Payload, string Error)> Rpc;
-
         public Realtime(JsonNode appConfig, JsonNode playerConfig)
         {
             binaryDeltas = appConfig?["UseBinaryProtocol"]?.GetValue<bool>() == true;
@@ -109,12 +106,6 @@ namespace GameServer
         {
             lock (gate)
                 return sessions.FirstOrDefault(s => s.Id == id);
-        }
-
-        public object MatchData(string matchId)
-        {
-            lock (gate)
-                return matches.TryGetValue(matchId ?? "", out var m) ? Describe(m) : null;
         }
 
         public object[] ActiveMatches()
@@ -160,7 +151,8 @@ namespace GameServer
 
         // ==================== socket ====================
 
-        public async Task RunSocket(WebSocket ws, string userId, string username)
+        /// <summary>Serves one socket until the client closes it or <paramref name="stopping"/> (server shutdown) fires.</summary>
+        public async Task RunSocket(WebSocket ws, string userId, string username, CancellationToken stopping)
         {
             var conn = new Conn { UserId = userId, Username = username, SessionId = Guid.NewGuid().ToString() };
             var writer = Task.Run(async () =>
@@ -174,7 +166,7 @@ namespace GameServer
                 var message = new MemoryStream();
                 while (ws.State == WebSocketState.Open)
                 {
-                    var result = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                    var result = await ws.ReceiveAsync(buffer, stopping);
                     if (result.MessageType == WebSocketMessageType.Close)
                         break;
                     message.Write(buffer, 0, result.Count);
@@ -192,7 +184,7 @@ namespace GameServer
                     }
                 }
             }
-            catch (WebSocketException)
+            catch (Exception e) when (e is WebSocketException || e is OperationCanceledException)
             {
             }
             finally
@@ -230,11 +222,6 @@ namespace GameServer
             else if (envelope["match_data_send"] is JsonObject data)
                 MatchDataSend(conn, Program.Str(data, "match_id"), long.Parse(Program.Str(data, "op_code") ?? "0"),
                     Convert.FromBase64String(Program.Str(data, "data") ?? ""));
-            else if (envelope["rpc"] is JsonObject rpc && Rpc != null)
-            {
-                var (payload, error) = Rpc(conn.UserId, Program.Str(rpc, "id"), Program.Str(rpc, "payload") ?? "");
-                conn.Send(error == null ? new { cid, rpc = new { id = Program.Str(rpc, "id"), payload } } : new { cid, error = new { code = 6, message = error } });
-            }
             else if (cid != null)
                 conn.Send(new { cid, error = new { code = 1, message = "Not supported by the game server stand-in: " + string.Join(",", envelope.Select(p => p.Key)) } });
         }

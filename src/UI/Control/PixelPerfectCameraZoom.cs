@@ -76,10 +76,9 @@ namespace Ui.Control
                 yield return null;
             }
 
-            // Only PlayerConfig is checked, while the zoom values come from AppConfig.
-            if (configService.PlayerConfig == null)
+            if (configService.AppConfig == null)
             {
-                Debug.LogError("[PlayerController] PlayerConfig == null после загрузки конфигов");
+                Debug.LogError("[PixelPerfectCameraZoom] AppConfig == null после загрузки конфигов");
                 yield break;
             }
             

@@ -183,14 +183,15 @@ namespace Ui.Hub
 
                 var progress = playerProgressService.PlayerProgress;
                 // A player counts as having progress if anything differs from a fresh save: level
-                // above 1, or any experience, coins, inventory or shelter objects. The same rule
-                // is repeated in OnStartGame and both copies must stay in step.
+                // above 1, or any experience, coins, inventory, shelter objects or a saved shelter
+                // position. The same rule is repeated in OnStartGame and both copies must stay in step.
                 bool hasProgress = progress != null &&
                     (progress.Level > 1 ||
                      progress.Experience > 0 ||
                      progress.Coins > 0 ||
                      progress.Inventory.Count > 0 ||
-                     progress.ShelterObjects.Count > 0);
+                     progress.ShelterObjects.Count > 0 ||
+                     progress.LastShelterPosition != Vector2.zero);
 
                 // With progress the button reads as "continue" and shows level and coins, for
                 // example "Уровень 3 · Монет 120"; otherwise it offers a new game.
@@ -244,7 +245,8 @@ namespace Ui.Hub
                      progress.Experience > 0 ||
                      progress.Coins > 0 ||
                      progress.Inventory.Count > 0 ||
-                     progress.ShelterObjects.Count > 0);
+                     progress.ShelterObjects.Count > 0 ||
+                     progress.LastShelterPosition != Vector2.zero);
 
                 // An empty save is reset to a clean state and saved before the scene loads. The
                 // save is not awaited, so it may still be running when Shelter starts.
@@ -300,6 +302,9 @@ namespace Ui.Hub
             // first locale is chosen.
             int next = (index + 1) % locales.Count;
             LocalizationSettings.SelectedLocale = locales[next];
+            PlayerPrefs.SetString("selected-locale", locales[next].Identifier.Code);
+            PlayerPrefs.Save();
+            UI.Localizaton.RefreshCurrentLocale.TriggerLanguageChangeEvent();
             Logger.Info("Локаль переключена: " + locales[next].Identifier.Code, TAG);
         }
 

@@ -173,10 +173,10 @@ namespace Ui.Inventory
         public void SetSpecialSlot(int index, string emoji, string label)
         {
             // The conditional access skips the emoji when the special slot element is absent.
-            Label emojiLabel = root.Q<Label>($"slot-special-{index}")?.Q<Label>(className: "inv-slot-mini-emoji");
+            Label emojiLabel = root.Q($"slot-special-{index}")?.Q<Label>(className: "inv-slot-mini-emoji");
             if (emojiLabel != null) emojiLabel.text = emoji;
 
-            Label labelLabel = root.Q<Label>($"slot-special-{index}-label");
+            Label labelLabel = root.Q<Label>($"slot-special-{index}-item");
             if (labelLabel != null) labelLabel.text = label;
         }
 

@@ -46,6 +46,7 @@ namespace UI.Localizaton
             // reads back.
             PlayerPrefs.SetString("selected-locale", locale.Identifier.Code);
             PlayerPrefs.Save();
+            RefreshCurrentLocale.TriggerLanguageChangeEvent();
         }
 
         private void OnLocaleChanged(Locale newLocale)

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Reflex.Attributes;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Utils;
 
 namespace Ui.Raid
 {
@@ -71,11 +72,12 @@ namespace Ui.Raid
 
             btnClose.clicked += Close;
 
-            // Subscribes only if the socket exists at initialization; a socket created later is
-            // not picked up.
-            if (nakamaService?.SocketClient != null)
+            // Subscribes to the socket that exists now and, as MatchEventHandler does, to one
+            // created later.
+            if (nakamaService != null)
             {
-                nakamaService.SocketClient.ReceivedMatchState += HandleMatchState;
+                SubscribeToSocket();
+                nakamaService.OnSocketReady += SubscribeToSocket;
             }
 
             Common.Logging.Logger.Debug("ContainerView initialized", TAG);
@@ -83,11 +85,20 @@ namespace Ui.Raid
 
         private void OnDisable()
         {
+            if (nakamaService != null) nakamaService.OnSocketReady -= SubscribeToSocket;
             if (nakamaService?.SocketClient != null)
             {
-                nakamaService.SocketClient.ReceivedMatchState -= HandleMatchState;
+                nakamaService.SocketClient.ReceivedMatchState -= OnMatchState;
             }
         }
+
+        private void SubscribeToSocket()
+        {
+            if (nakamaService.SocketClient != null) nakamaService.SocketClient.ReceivedMatchState += OnMatchState;
+        }
+
+        /// <summary>Socket messages come on the socket's thread; they are handled on the main thread.</summary>
+        private void OnMatchState(IMatchState matchState) => MainThreadDispatcher.Enqueue(() => HandleMatchState(matchState));
 
         /// <summary>
         /// Match state payloads are UTF-8 JSON; other opcodes are ignored.

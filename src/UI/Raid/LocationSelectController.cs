@@ -45,9 +45,15 @@ namespace Ui.Raid
         private GameLocationInfo selectedLocation;
         /// <summary>
         /// True from a successful queue request until cancel, failure, leaving the queue or
-        /// timeout; while set, the raid button acts as cancel and polling keeps running.
+        /// timeout; while set, the raid button acts as cancel and polling keeps running. Clearing
+        /// it gives the button back its "В рейд!" label.
         /// </summary>
-        private bool isProcessing;
+        private bool isProcessing
+        {
+            get => processing;
+            set { processing = value; if (!value && btnRaid != null) btnRaid.text = "В рейд!"; }
+        }
+        private bool processing;
 
         private void OnEnable()
         {
@@ -225,12 +231,10 @@ namespace Ui.Raid
 
         private async Task OnRaidClicked()
         {
-            // While queued, the same button cancels the queue and restores its label instead of
-            // queueing again.
+            // While queued, the same button cancels the queue instead of queueing again.
             if (isProcessing)
             {
                 await CancelQueue();
-                btnRaid.text = "В рейд!";
                 return;
             }
 

@@ -95,7 +95,7 @@ namespace Ui.Raid
 
             btnMenu?.RegisterCallback<ClickEvent>(_ =>
             {
-                SceneManager.LoadScene("Hub");
+                SceneManager.LoadScene("MainMenu");
             });
 
             // With no session id, nothing is fetched and the card keeps whatever the UXML or a

@@ -58,6 +58,7 @@ namespace Ui.Settings
         {
             closeBtn = root.Q<Label>("settings-close");
             toggleMusicMenu = root.Q("toggle-music-menu");
+            toggleMusicMenu?.EnableInClassList("settings-toggle-on", musicMenuEnabled);
             btnResetProfile = root.Q("btn-reset-profile");
             btnDeleteAccount = root.Q("btn-delete-account");
             btnLogout = root.Q("btn-logout");

@@ -139,6 +139,7 @@ namespace UnityEngine
             QuitRequested = false;
             Started = false;
             startup = null;
+            Localization.Settings.LocalizationSettings.Reset();
         }
 
         internal static void RaiseSceneBuilt(Scene scene)

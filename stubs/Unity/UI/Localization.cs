@@ -187,6 +187,9 @@ namespace UnityEngine.Localization.Settings
 
         public Locale GetSelectedLocale() => selected;
 
+        /// <summary>Forgets the settings, so the next use initialises them again (EngineHost.Reset, between tests).</summary>
+        internal static void Reset() => instance = null;
+
         private static LocalizationSettings Initialize()
         {
             instance = CreateInstance<LocalizationSettings>();

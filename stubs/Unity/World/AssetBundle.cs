@@ -25,6 +25,11 @@ namespace UnityEngine
         private readonly Dictionary<string, Tile> tiles = new Dictionary<string, Tile>();
         private Texture2D atlas;
 
+#pragma warning disable CA2255 // the stand-in hooks itself into the quit when loaded
+        [System.Runtime.CompilerServices.ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Hook() => Application.quitting += () => { lock (loaded) loaded.Clear(); };
+
         /// <summary>Parses and registers a bundle; null with an error text when it is no bundle or its assets are already loaded.</summary>
         internal static AssetBundle Load(byte[] data, string source, out string error)
         {

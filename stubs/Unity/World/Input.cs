@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Input, KeyCode and the host-set keyboard/pointer state (engine stand-in, not Unity).
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 

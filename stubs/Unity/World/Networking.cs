@@ -137,7 +137,7 @@ namespace UnityEngine.Networking
                     }
                 }
                 responseCode = (long)resp.StatusCode;
-                downloadHandler?.Receive(body.ToArray());
+                if (downloadHandler != null) downloadHandler.data = body.ToArray();
                 if (responseCode >= 400)
                 {
                     result = Result.ProtocolError;
@@ -182,16 +182,8 @@ namespace UnityEngine.Networking
 
     public abstract class DownloadHandler : IDisposable
     {
-        public byte[] data { get; private set; }
+        public byte[] data { get; internal set; }
         public string text => data == null ? null : Encoding.UTF8.GetString(data);
-        public bool isDone { get; private set; }
-        public string error { get; protected set; }
-
-        internal void Receive(byte[] body)
-        {
-            data = body;
-            isDone = true;
-        }
 
         /// <summary>Turns the received body into the handler's content; returns an error text or null.</summary>
         internal virtual string Process(UnityWebRequest request) => null;

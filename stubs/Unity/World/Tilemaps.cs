@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.Grid and UnityEngine.Tilemaps (tiles kept in a dictionary; engine stand-in, not Unity).
 using System.Collections.Generic;
-using UnityEngine.Tilemaps;
 
 namespace UnityEngine
 {

@@ -11,7 +11,8 @@ namespace UnityEngine.UIElements
     {
         /// <summary>Clicks a displayed UI Toolkit element named <paramref name="name"/> (else one whose
         /// text is <paramref name="name"/>): a ClickEvent bubbles from it to its ancestors. Else invokes
-        /// an active, interactable uGUI Button on a GameObject of that name. False when none is found
+        /// an active, interactable uGUI Button on a GameObject of that name (else one whose label's first
+        /// words are <paramref name="name"/>, as clones share a name). False when none is found
         /// or the element is disabled.</summary>
         public static bool Click(string name)
         {
@@ -30,7 +31,9 @@ namespace UnityEngine.UIElements
                 e?.SendEvent(new ClickEvent());
                 return e != null;
             }
-            UI.Button button = Live<UI.Button>().FirstOrDefault(b => b.name == name && b.interactable);
+            List<UI.Button> buttons = Live<UI.Button>().Where(b => b.interactable).ToList();
+            UI.Button button = buttons.FirstOrDefault(b => b.name == name)
+                ?? buttons.FirstOrDefault(b => (b.GetComponentInChildren<UI.Text>()?.text + " ").StartsWith(name + " "));
             button?.onClick.Invoke();
             return button != null;
         }
@@ -58,7 +61,9 @@ namespace UnityEngine.UIElements
             var sb = new StringBuilder();
             foreach (UIDocument doc in Documents())
             {
-                sb.AppendLine($"[UIDocument {doc.name}, sortingOrder {doc.sortingOrder}]");
+                PanelSettings ps = doc.panelSettings;
+                sb.AppendLine($"[UIDocument {doc.name}, sortingOrder {doc.sortingOrder}]"
+                    + (ps == null ? "" : System.FormattableString.Invariant($" panel {ps.scaleMode} {ps.referenceResolution.x}x{ps.referenceResolution.y} match {ps.match}")));
                 Dump(doc.rootVisualElement, "  ", sb);
             }
             foreach (Behaviour b in Live<Behaviour>())
@@ -69,6 +74,7 @@ namespace UnityEngine.UIElements
                     UI.Text t => $"\"{t.text}\"",
                     TMP_InputField i => $"value=\"{i.text}\"" + (i.interactable ? "" : " (disabled)"),
                     UI.Button btn => btn.interactable ? "" : "(disabled)",
+                    UI.Image img => System.FormattableString.Invariant($"alpha={img.color.a:0.00}"),
                     _ => null,
                 };
                 if (line != null)
@@ -97,7 +103,8 @@ namespace UnityEngine.UIElements
             {
                 string classes = string.Join(" ", e.GetClasses().Select(c => "." + c));
                 sb.AppendLine($"{indent}{(string.IsNullOrEmpty(e.name) ? "-" : e.name)} ({e.GetType().Name}){text}"
-                    + (classes.Length > 0 ? " " + classes : "") + (e.enabledSelf ? "" : " (disabled)"));
+                    + (classes.Length > 0 ? " " + classes : "") + (e.enabledSelf ? "" : " (disabled)")
+                    + (e.style.backgroundImage.texture == null ? "" : $" bg={e.style.backgroundImage.texture.name}"));
             }
             foreach (VisualElement child in e.Children())
             {

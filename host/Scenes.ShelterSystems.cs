@@ -1,0 +1,100 @@
+// The host's shelter systems in the Shelter scene: catalog, placement panel, raid zones, screens (not a Unity scene).
+using System;
+using System.Collections.Generic;
+using SceneBootLoaders;
+using Shelter;
+using UnityEngine;
+using UnityEngine.UI;
+using UIDocument = UnityEngine.UIElements.UIDocument;
+
+namespace Host
+{
+    public static partial class Scenes
+    {
+        static partial void ShelterSystems(GameObject bootLoader)
+        {
+            var catalog = new GameObject("ShelterCatalog").AddComponent<ShelterCatalog>();
+            Set(catalog, "items", new List<ShelterCatalogItem>
+            {
+                CatalogItem("bed", "Кровать", "building", 50),
+                CatalogItem("garden_bed", "Грядка", "crop", 20),
+                CatalogItem("lamp", "Фонарь", "decoration", 10),
+                CatalogItem("generator", "Генератор", "machine", 200)
+            });
+            var placement = new GameObject("ShelterObjectPlacement").AddComponent<ShelterObjectPlacement>();
+            var loader = bootLoader.GetComponent<ShelterBootLoader>();
+            Set(loader, "shelterObjectPlacement", placement);
+            Set(loader, "shelterCatalog", catalog);
+            Set(loader, "shelterObjectsContainer", new GameObject("ShelterObjects").transform);
+            PlacementPanel(catalog, placement);
+
+            // Full-height strips a few steps right of the map's spawn markers (x 4.5 and 35.5).
+            RaidZone(9f, 2f, "dark_forest", "Тёмный бор", "medium");
+            RaidZone(37.5f, 1.5f, "abandoned_mine", "Заброшенная шахта", "hard");
+
+            ShelterScreen<Ui.Inventory.InventoryScreenController>("InventoryScreen");
+            ShelterScreen<Ui.Raid.RaidModalController>("RaidModal");
+            ShelterScreen<Ui.Quest.QuestModalController>("QuestModal");
+        }
+
+        private static ShelterCatalogItem CatalogItem(string id, string name, string type, int cost)
+        {
+            var prefab = EngineHost.Prefab("Shelter_" + id, go => go.AddComponent<SpriteRenderer>());
+            return new ShelterCatalogItem { catalogId = id, name = name, objectType = type, cost = cost, prefab = prefab };
+        }
+
+        /// <summary>The uGUI placement panel: item list, cancel and rotate buttons, mode text.</summary>
+        private static void PlacementPanel(ShelterCatalog catalog, ShelterObjectPlacement placement)
+        {
+            var canvas = new GameObject("PlacementCanvas", typeof(RectTransform), typeof(Canvas));
+            var panel = UiObject("PlacementPanel", canvas.transform, typeof(Image));
+            var ui = canvas.AddComponent<ShelterPlacementUIController>();
+            Set(ui, "shelterCatalog", catalog);
+            Set(ui, "shelterObjectPlacement", placement);
+            Set(ui, "placementUI", panel);
+            Set(ui, "objectsContainer", UiObject("ObjectsList", panel.transform).transform);
+            Set(ui, "objectButtonPrefab", EngineHost.BuildAsset(() => UiButton("ObjectButton", null, "")));
+            Set(ui, "cancelButton", UiButton("CancelButton", panel.transform, "Отмена").GetComponent<Button>());
+            Set(ui, "rotateLeftButton", UiButton("RotateLeftButton", panel.transform, "↺ 45°").GetComponent<Button>());
+            Set(ui, "rotateRightButton", UiButton("RotateRightButton", panel.transform, "↻ 45°").GetComponent<Button>());
+            var mode = UiObject("ModeText", panel.transform, typeof(Text)).GetComponent<Text>();
+            mode.text = "Готов к размещению";
+            Set(ui, "currentModeText", mode);
+        }
+
+        private static GameObject UiObject(string name, Transform parent, params Type[] components)
+        {
+            var types = new List<Type> { typeof(RectTransform) };
+            types.AddRange(components);
+            var go = new GameObject(name, types.ToArray());
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        /// <summary>Button and Image on the root, the label a child Text.</summary>
+        private static GameObject UiButton(string name, Transform parent, string label)
+        {
+            var go = UiObject(name, parent, typeof(Image), typeof(Button));
+            UiObject("Text", go.transform, typeof(Text)).GetComponent<Text>().text = label;
+            return go;
+        }
+
+        private static void RaidZone(float x, float width, string slug, string raidName, string difficulty)
+        {
+            var go = new GameObject("RaidEntryZone_" + slug);
+            go.transform.position = new Vector3(x, 15f, 0f);
+            var box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(width, 30f);
+            box.isTrigger = true;
+            go.AddComponent<RaidEntryZone>().Configure(slug, raidName, difficulty);
+        }
+
+        /// <summary>An inactive UI Toolkit screen over the shelter HUD; its controller loads its view on enable.</summary>
+        private static void ShelterScreen<T>(string name) where T : Component
+        {
+            var go = Inactive(name);
+            go.AddComponent<UIDocument>().sortingOrder = 10;
+            go.AddComponent<T>();
+        }
+    }
+}

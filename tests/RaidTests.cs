@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Characters.Player;
+using Interfaces;
+using Nakama;
+using Network;
+using Network.Binary;
+using Network.Data;
+using Network.MatchEvents;
+using Newtonsoft.Json.Linq;
+using Services;
+using Ui.Raid;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    public class RaidTests
+    {
+        // ==================== jobs ====================
+
+        [Fact]
+        public void RaidBootLoaderLoadsTheMapThenOpensTheGateAndJoinsAMatch()
+        {
+            TestGame.StartServer();
+            SignIn();
+            RaidSessionContext.Reset();
+            RaidSessionContext.LocationSlug = "dark_forest";
+            SceneManager.LoadScene("Raid");
+
+            Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
+            Assert.True(TestGame.WaitForLog("Успешно присоединились к матчу"));
+            Assert.NotNull(GameObject.Find("Map_dark_forest"));
+            Assert.True(Resolve<IMatchmakingService>().IsInMatch());
+            Assert.True(TestGame.Log.IndexOf("Map 'dark_forest' loaded") < TestGame.Log.IndexOf("=== Инициализация мультиплеера ==="));
+        }
+
+        [Fact]
+        public void AnotherPlayerSpawnsMovesAndLeaves()
+        {
+            TestGame.StartServer();
+            TestGame.Start("Raid");
+            Assert.True(TestGame.WaitUntil(() => Local() != null));
+            using var peer = new Peer(Resolve<IMatchmakingService>().CurrentMatch.MatchId);
+            string remoteName = "RemotePlayer_" + peer.Session.UserId;
+
+            Assert.True(TestGame.WaitUntil(() => GameObject.Find(remoteName) != null));
+            var remote = GameObject.Find(remoteName);
+            Assert.True(remote.GetComponent<RemotePlayerController>().enabled);
+            Assert.False(remote.GetComponent<PlayerController>().enabled);
+            string localId = Resolve<INakamaService>().Session.UserId;
+            Assert.NotNull(peer.Receive(10, data => Encoding.UTF8.GetString(data).Contains(localId)));
+
+            Vector3 start = remote.transform.position;
+            peer.Send(100, Encoding.UTF8.GetBytes(new ClientInputData { sequence = 1, move_x = 1, position_x = start.x + 0.25f, position_y = start.y }.ToJson()));
+            Assert.True(TestGame.WaitUntil(() => Mathf.Abs(remote.transform.position.x - (start.x + 0.25f)) < 0.01f));
+
+            peer.Leave();
+            Assert.True(TestGame.WaitUntil(() => GameObject.Find(remoteName) == null));
+            Assert.NotNull(Local());
+        }
+
+        [Fact]
+        public void WalkingSendsBinaryInputAndTheServersBinaryDeltasComeBack()
+        {
+            TestGame.StartServer("--binary-protocol", "true");
+            SignIn();
+            RaidSessionContext.Reset();
+            SceneManager.LoadScene("Raid");
+            Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
+            using var peer = new Peer(Resolve<IMatchmakingService>().CurrentMatch.MatchId);
+            string localId = Resolve<INakamaService>().Session.UserId;
+            float x = Local().transform.position.x;
+
+            TestGame.Run("hold d 1", "wait 0.1");
+
+            Assert.InRange(Local().transform.position.x, x + 2.5f, x + 3.5f);
+            Assert.NotNull(peer.Receive(12, data => BinaryProtocol.ParseDeltaUpdate(data).players.Any(p => p.user_id == localId && p.position.x > x + 2f)));
+            Assert.DoesNotContain("Ошибка обработки события", TestGame.Log);
+            Assert.DoesNotContain("[BinaryProtocol]", TestGame.Log);
+        }
+
+        [Fact]
+        public void GameMenuTogglesAndLogoutLeavesTheMatchForTheSignInScreen()
+        {
+            TestGame.StartServer();
+            TestGame.Start("Raid");
+            Assert.True(TestGame.WaitUntil(() => Local() != null && TestGame.Log.Contains("GameMenu initialized")));
+
+            TestGame.Run("key escape");
+            Assert.Contains("btn-logout", TestGame.Show());
+            TestGame.Run("click MenuButton");
+            Assert.DoesNotContain("btn-logout", TestGame.Show());
+            TestGame.Run("click MenuButton", "click btn-logout");
+
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-guest")));
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Contains("Успешно покинули матч", TestGame.Log);
+            Assert.False(Resolve<IMatchmakingService>().IsInMatch());
+        }
+
+        [Fact]
+        public void LootContainerOpensAndATakenItemIsMarked()
+        {
+            TestGame.StartServer();
+            TestGame.Start("Raid");
+            Assert.True(TestGame.WaitUntil(() => Local() != null));
+
+            // The view subscribed before the socket existed: it must have picked it up on OnSocketReady.
+            Object.FindFirstObjectByType<ContainerViewController>().OpenContainer("crate_1");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("take-crate_1_item_1")));
+            Assert.Contains("предметов", TestGame.Show());
+
+            TestGame.Run("click take-crate_1_item_1");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("take-crate_1_item_1 (Button) \"Забрано\" .btn-take .taken (disabled)")));
+            TestGame.Run("click btn-close-container");
+            Assert.DoesNotContain("container-title", TestGame.Show());
+            Assert.Contains("Неизвестный OpCode: 24", TestGame.Log);
+        }
+
+        [Fact]
+        public void RaidResultsShowTheServersOutcomeAndTheMenuButtonLoadsMainMenu()
+        {
+            TestGame.StartServer();
+            SignIn();
+            var meta = Resolve<IMetaserverService>();
+            var matchmaking = Resolve<IMatchmakingService>();
+            async Task<string> PlayASession()
+            {
+                await meta.PostAsync("/matchmaking/queue", new { location_slug = "dark_forest" });
+                await meta.GetAsync("/matchmaking/status");
+                await meta.GetAsync("/matchmaking/status");
+                var data = JObject.Parse((await meta.PostAsync("/matchmaking/accept")).RawJson)["data"];
+                await matchmaking.JoinMatchAsync((string)data["nakama_match_id"], new Dictionary<string, string>
+                {
+                    ["session_token"] = (string)data["session_token"], ["session_id"] = (string)data["session_id"]
+                });
+                await matchmaking.LeaveMatchAsync();
+                return (string)data["session_id"];
+            }
+            var session = PlayASession();
+            Assert.True(TestGame.WaitUntil(() => session.IsCompleted));
+            RaidSessionContext.Reset();
+            SceneManager.LoadScene("Raid");
+            TestGame.Run("wait 0.1");
+
+            var results = Object.FindObjectOfType<RaidResultsController>(true);
+            results.SetSessionId(session.Result);
+            results.gameObject.SetActive(true);
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ЭВАКУАЦИЯ\"")));
+            Assert.Contains("stat-coins-value (Label) \"+25\"", TestGame.Show());
+
+            TestGame.Run("click btn-menu");
+            Assert.True(TestGame.WaitUntil(() => SceneManager.GetActiveScene().name == "MainMenu"));
+        }
+
+        [Fact]
+        public void LocationSelectQueuesAcceptsJoinsAndLoadsTheMapIntoField()
+        {
+            TestGame.StartServer();
+            SignIn();
+            SceneManager.LoadScene("LocationSelect");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"Поле\"") && TestGame.Show().Contains("Налегке")));
+
+            TestGame.Run("click btn-raid");
+            Assert.Contains("Выберите локацию", TestGame.Show());
+            TestGame.Run("click Поле", "click btn-raid");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"Отмена\"")));
+            // Leaving the queue by "back" gives the button its label back (not only its own cancel click).
+            TestGame.Run("click btn-back");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"В рейд!\"")));
+            TestGame.Run("wait 2.1", "click btn-raid");
+
+            Assert.True(TestGame.WaitUntil(() => Local() != null && GameObject.Find("Map_raid_field") != null, 20));
+            Assert.Equal("Field", SceneManager.GetActiveScene().name);
+            Assert.Null(GameObject.Find("Field"));
+            Assert.True(TestGame.WaitUntil(() => Local().GetComponent<PlayerController>().enabled));
+            Assert.True(Resolve<IMatchmakingService>().IsInMatch());
+        }
+
+        [Fact]
+        public void OfflineRaidSpawnsTheLocalPlayerAtAMapMarker()
+        {
+            TestGame.StartServer();
+            SignIn();
+            var launch = Resolve<IRaidLauncher>().LaunchRaidAsync("birch_grove");
+
+            Assert.True(TestGame.WaitUntil(() => launch.IsCompleted && Local() != null && Local().GetComponent<PlayerController>().enabled));
+            Assert.True(launch.Result);
+            Assert.Equal("RaidOffline", SceneManager.GetActiveScene().name);
+            var markers = GameObject.Find("Map_birch_grove").GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("spawn_player"));
+            Assert.Contains(markers, m => Vector2.Distance(m.position, Local().transform.position) < 0.1f);
+            Assert.False(Resolve<IMatchmakingService>().IsInMatch());
+        }
+
+        // ==================== rules the jobs rest on ====================
+
+        [Fact]
+        public void FactoryDispatchesEachMatchOpCodeToItsProcessor()
+        {
+            var factory = new MatchEventProcessorFactory(null, new PlayerSpawnManagerProvider(), null);
+
+            Assert.IsType<PlayerJoinedEventProcessor>(factory.GetProcessor(10));
+            Assert.IsType<PlayerLeftEventProcessor>(factory.GetProcessor(11));
+            Assert.IsType<DeltaUpdateEventProcessor>(factory.GetProcessor(12));
+            Assert.IsType<PlayerAttackedEventProcessor>(factory.GetProcessor(13));
+            Assert.IsType<PlayerDiedEventProcessor>(factory.GetProcessor(14));
+            Assert.IsType<WorldSnapshotEventProcessor>(factory.GetProcessor(23));
+            Assert.IsType<MatchStartedEventProcessor>(factory.GetProcessor(30));
+            Assert.IsType<MatchEndedEventProcessor>(factory.GetProcessor(31));
+            Assert.Null(factory.GetProcessor(24));
+            Assert.Null(factory.GetProcessor(100));
+        }
+
+        [Fact]
+        public void DeltaCorrectsTheLocalPlayerSpawnsUnknownRemotesAndDropsNaNPositions()
+        {
+            TestGame.StartServer();
+            TestGame.Start("Raid");
+            Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
+            string localId = Resolve<INakamaService>().Session.UserId;
+            var processor = new MatchEventProcessorFactory(Resolve<INakamaService>(), Resolve<IPlayerSpawnManagerProvider>(), Resolve<IConfigService>()).GetProcessor(12);
+            Vector3 at = Local().transform.position;
+
+            processor.Process(Encoding.UTF8.GetBytes("{\"players\":[" +
+                FormattableString.Invariant($"{{\"user_id\":\"{localId}\",\"position\":{{\"x\":{at.x + 10},\"y\":{at.y}}}}},") +
+                "{\"user_id\":\"ghost\",\"position\":{\"x\":3,\"y\":4}}," +
+                "{\"user_id\":\"nan\",\"position\":{\"x\":NaN,\"y\":1}}]}"));
+
+            Assert.Equal(at.x + 10, Local().transform.position.x, 3);
+            Assert.Null(GameObject.Find("RemotePlayer_" + localId));
+            Assert.True(GameObject.Find("RemotePlayer_ghost").GetComponent<RemotePlayerController>().enabled);
+            Assert.Null(GameObject.Find("RemotePlayer_nan"));
+            Assert.Contains("Невалидная позиция для nan", TestGame.Log);
+        }
+
+        [Fact]
+        public void BinaryProtocolRoundTripsThroughTheServersDecoderAndEncoder()
+        {
+            TestGame.StartServer("--binary-protocol", "true");
+            using var peer = new Peer(null);
+            var joined = JObject.Parse(Encoding.UTF8.GetString(peer.Receive(10, d => Encoding.UTF8.GetString(d).Contains(peer.Session.UserId))));
+            float x = (float)joined["position"]["x"], y = (float)joined["position"]["y"];
+
+            peer.Send(100, BinaryProtocol.SerializeClientInput(new ClientInputData
+            {
+                sequence = 7, move_x = 1, is_running = true, position_x = x + 0.25f, position_y = y
+            }));
+            var delta = BinaryProtocol.ParseDeltaUpdate(peer.Receive(12, d => true));
+
+            var self = delta.players.Single(p => p.user_id == peer.Session.UserId);
+            Assert.Equal(7, self.sequence);
+            Assert.True(self.is_running);
+            Assert.Equal(x + 0.25f, self.position.x, 3);
+            Assert.Equal(y, self.position.y, 3);
+            Assert.Equal(100f, self.health);
+            Assert.Null(BinaryProtocol.ParseDeltaUpdate(new byte[] { 2, 0, 0 }));
+        }
+
+        [Fact]
+        public void SpawnManagerKeepsControllersOffUntilTheMapGateOpens()
+        {
+            RaidSessionContext.Reset();
+            TestGame.Start("RaidOffline");
+            var spawner = Object.FindFirstObjectByType<PlayerSpawnManager>();
+            spawner.SpawnLocalPlayerAt(new Vector2(1, 1));
+            spawner.SpawnRemotePlayer("early", new Vector2(2, 2));
+            var local = spawner.GetPlayerById("local_player");
+            var early = spawner.GetPlayerById("early");
+            Assert.False(Resolve<IMapReadyGate>().IsReady);
+            Assert.All(new[] { local, early }, p => Assert.False(p.GetComponent<PlayerController>().enabled || p.GetComponent<RemotePlayerController>().enabled));
+
+            TestGame.Run("wait 0.1");
+
+            Assert.True(Resolve<IMapReadyGate>().IsReady);
+            Assert.True(local.GetComponent<PlayerController>().enabled);
+            Assert.False(local.GetComponent<RemotePlayerController>().enabled);
+            Assert.False(early.GetComponent<PlayerController>().enabled);
+            Assert.True(early.GetComponent<RemotePlayerController>().enabled);
+            spawner.SpawnRemotePlayer("late", Vector2.zero);
+            Assert.True(spawner.GetPlayerById("late").GetComponent<RemotePlayerController>().enabled);
+        }
+
+        // ==================== helpers ====================
+
+        private static T Resolve<T>() => Reflex.Core.ProjectScope.Container.Resolve<T>();
+
+        private static GameObject Local() => EngineHost.AllObjects(false).FirstOrDefault(g => g.name.StartsWith("LocalPlayer_"));
+
+        /// <summary>Boots to the sign-in screen and signs in as a guest (Nakama, configs and the map catalog follow).</summary>
+        private static void SignIn()
+        {
+            TestGame.Start("Boot");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-guest")));
+            TestGame.Run("click btn-guest");
+            Assert.True(TestGame.WaitForLog("Показываем главное меню"));
+        }
+
+        /// <summary>A second player: the NakamaClient package as another device, in a match (the given one, or any open one).</summary>
+        private sealed class Peer : IDisposable
+        {
+            private readonly IClient client = new Client("http", "127.0.0.1", 7350, "YOUR_SERVER_KEY");
+            private readonly ConcurrentQueue<IMatchState> states = new ConcurrentQueue<IMatchState>();
+            private ISocket socket;
+            private string matchId;
+            public ISession Session;
+
+            public Peer(string match)
+            {
+                Run(async () =>
+                {
+                    Session = await client.AuthenticateDeviceAsync(Guid.NewGuid().ToString());
+                    matchId = match ?? (string)JObject.Parse((await client.RpcAsync(Session, "join_match", "{}")).Payload)["match_data"]["match_id"];
+                    socket = Socket.From(client);
+                    socket.ReceivedMatchState += states.Enqueue;
+                    await socket.ConnectAsync(Session);
+                    await socket.JoinMatchAsync(matchId);
+                });
+            }
+
+            public void Send(long opCode, byte[] data) => Run(() => socket.SendMatchStateAsync(matchId, opCode, data));
+
+            public void Leave() => Run(() => socket.LeaveMatchAsync(matchId));
+
+            /// <summary>The first received data of that op code that <paramref name="accept"/> takes, waiting (with frames) up to 10 s.</summary>
+            public byte[] Receive(long opCode, Func<byte[], bool> accept)
+            {
+                byte[] found = null;
+                TestGame.WaitUntil(() => (found = states.Where(s => s.OpCode == opCode).Select(s => s.State).FirstOrDefault(accept)) != null, 10);
+                return found;
+            }
+
+            public void Dispose() => Run(() => socket.CloseAsync());
+
+            private static void Run(Func<Task> work) => Assert.True(Task.Run(work).Wait(10000));
+        }
+    }
+}
