@@ -13,7 +13,8 @@ while [ $# -gt 0 ]; do
 done
 dotnet build host/Host.csproj -v q -nologo >&2
 dotnet build stubs/GameServer/GameServer.csproj -v q -nologo >&2
-dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll "${server_args[@]}" >/tmp/gameserver.$$.log 2>&1 &
+mkdir -p "$HOME/.game-server"
+dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll --storage "$HOME/.game-server/storage.json" "${server_args[@]}" >/tmp/gameserver.$$.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for port in 8000 7350; do

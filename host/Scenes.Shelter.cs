@@ -1,5 +1,4 @@
 // The host's Shelter scene and the player prefab and camera rig the gameplay scenes share (not a Unity scene).
-using System.Reflection;
 using Characters.Player;
 using SceneBootLoaders;
 using Shelter;
@@ -18,11 +17,9 @@ namespace Host
             var loader = new GameObject("ShelterBootLoader");
             Set(loader.AddComponent<ShelterBootLoader>(), "playerPrefab", PlayerPrefab());
             ShelterSystems(loader);
-            var bootLoader = loader.GetComponent<ShelterBootLoader>();
-            var container = typeof(ShelterBootLoader).GetField("shelterObjectsContainer", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (container.GetValue(bootLoader) == null) container.SetValue(bootLoader, new GameObject("ShelterObjects").transform);
             new GameObject("RaidZoneManager").AddComponent<RaidZoneManager>();
-            new GameObject("ShelterSceneController").AddComponent<ShelterSceneController>();
+            // Its debug info on: the status of the shelter systems and raid zones is logged every 300 frames.
+            Set(new GameObject("ShelterSceneController").AddComponent<ShelterSceneController>(), "showDebugInfo", true);
             // The streamer logs each chunk it loads and unloads, so they are seen in the log.
             Reflex.Core.ProjectScope.Container.Resolve<Interfaces.IMapStreamingHandler>().Verbose = true;
         }

@@ -28,9 +28,10 @@ namespace Host
             Set(loader, "shelterObjectsContainer", new GameObject("ShelterObjects").transform);
             PlacementPanel(catalog, placement);
 
-            // Full-height strips a few steps right of the map's spawn markers (x 4.5 and 35.5).
-            RaidZone(9f, 2f, "dark_forest", "Тёмный бор", "medium");
-            RaidZone(37.5f, 1.5f, "abandoned_mine", "Заброшенная шахта", "hard");
+            // Full-width strips between the spawn markers' rows (y 4.5 and 25.5): two seconds' walk up
+            // from the bottom ones, down from the top ones; walking sideways never enters one.
+            RaidZone(10f, "dark_forest", "Тёмный бор", "medium");
+            RaidZone(20f, "abandoned_mine", "Заброшенная шахта", "hard");
 
             ShelterScreen<Ui.Inventory.InventoryScreenController>("InventoryScreen");
             ShelterScreen<Ui.Raid.RaidModalController>("RaidModal");
@@ -79,12 +80,12 @@ namespace Host
             return go;
         }
 
-        private static void RaidZone(float x, float width, string slug, string raidName, string difficulty)
+        private static void RaidZone(float y, string slug, string raidName, string difficulty)
         {
             var go = new GameObject("RaidEntryZone_" + slug);
-            go.transform.position = new Vector3(x, 15f, 0f);
+            go.transform.position = new Vector3(20f, y, 0f);
             var box = go.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(width, 30f);
+            box.size = new Vector2(40f, 1.5f);
             box.isTrigger = true;
             go.AddComponent<RaidEntryZone>().Configure(slug, raidName, difficulty);
         }

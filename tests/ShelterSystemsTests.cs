@@ -128,6 +128,9 @@ namespace Tests
             EnterShelter();
             GameObject.Find("LocalPlayer").transform.position = new Vector3(4.5f, 4.5f, 0f);
             TestGame.Run("hold d 2");
+            Assert.DoesNotContain("Игрок вошел в зону рейда", TestGame.Log);
+            GameObject.Find("LocalPlayer").transform.position = new Vector3(4.5f, 4.5f, 0f);
+            TestGame.Run("hold w 2");
             Assert.True(TestGame.WaitUntil(() => SceneManager.GetActiveScene().name == "Raid", 30f));
             var log = TestGame.Log;
             string[] steps = { "Игрок вошел в зону рейда: Тёмный бор", "Вход в рейд: dark_forest", "Убежище сохранено", "Встали в очередь", "Матч найден", "Подключаемся к матчу" };
@@ -229,7 +232,9 @@ namespace Tests
         {
             StartShelter();
             var controller = Object.FindFirstObjectByType<ShelterSceneController>();
-            string status = controller.GetShelterStatus();
+            // Its debug info is on in the scene: the status shows in the log every 300 frames.
+            Assert.True(TestGame.WaitForLog("RaidZoneManager: 2 доступных зон"));
+            string status = TestGame.Log;
             Assert.Contains("ShelterBootLoader: Активен", status);
             Assert.Contains("ShelterCatalog: 4 объектов", status);
             Assert.Contains("ShelterObjectPlacement: Ожидание", status);

@@ -9,6 +9,7 @@ using Models;
 using Services;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.Tilemaps;
 using Xunit;
@@ -39,7 +40,11 @@ namespace Tests
         [Fact]
         public void StartLoadsTheShelterMapFromItsBundlesAndStreamsItInChunks()
         {
+            // Back from a raid, the session still names the raid's map: the shelter loads its own.
+            RaidSessionContext.LocationSlug = "dark_forest";
+            RaidSessionContext.LocationType = "raid";
             EnterShelter();
+            RaidSessionContext.Reset();
             var map = Map();
             var layers = map.GetComponentsInChildren<Tilemap>().ToDictionary(t => t.name);
             Assert.Equal(new Vector3Int(40, 30, 1), layers["ground"].cellBounds.size);
@@ -70,6 +75,8 @@ namespace Tests
             Assert.Equal(RigidbodyType2D.Dynamic, player.GetComponent<Rigidbody2D>().bodyType);
             Assert.Same(player.transform, Object.FindFirstObjectByType<CinemachineCamera>().Follow);
             Assert.Same(Camera.main.gameObject, Object.FindFirstObjectByType<CinemachineCamera>().transform.parent.gameObject);
+            // Zoom starts mid-range on app_config's step: min 10, max 60, speed 10.
+            Assert.True(TestGame.WaitUntil(() => Camera.main.GetComponent<PixelPerfectCamera>().assetsPPU == 30));
         }
 
         [Fact]

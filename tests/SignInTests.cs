@@ -126,8 +126,7 @@ namespace Tests
             AtSignIn();
             Assert.Equal("theme_auth", El<VisualElement>("auth-bg").style.backgroundImage.texture?.name);
 
-            var stop = System.Threading.Tasks.Task.Run(TestGame.StopServer);
-            Assert.True(TestGame.WaitUntil(() => stop.IsCompleted, 60f));
+            TestGame.StopServer();
             TestGame.Start("Boot", data);
             AtSignIn();
             Assert.Contains("используем кэш", TestGame.Log);

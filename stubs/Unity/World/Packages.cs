@@ -7,7 +7,11 @@ using UnityEngine.Tilemaps;
 
 namespace Unity.Cinemachine
 {
-    /// <summary>With a Follow target it moves its own transform to the target's x/y each LateUpdate.</summary>
+    /// <summary>
+    /// With a Follow target it moves its own transform to the target's x/y each LateUpdate; then, as
+    /// the main camera's CinemachineBrain does, the main camera takes its x/y (keeping its own z and,
+    /// when this camera is its child, this camera's world position).
+    /// </summary>
     public abstract class CinemachineVirtualCameraBase : MonoBehaviour
     {
         public Transform Follow { get; set; }
@@ -15,9 +19,16 @@ namespace Unity.Cinemachine
 
         private void LateUpdate()
         {
-            if (Follow == null) return;
-            var p = Follow.position;
-            transform.position = new Vector3(p.x, p.y, transform.position.z);
+            if (Follow != null)
+            {
+                var f = Follow.position;
+                transform.position = new Vector3(f.x, f.y, transform.position.z);
+            }
+            var main = Camera.main;
+            if (main == null) return;
+            var p = transform.position;
+            main.transform.position = new Vector3(p.x, p.y, main.transform.position.z);
+            transform.position = p;
         }
     }
 
