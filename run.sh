@@ -11,8 +11,8 @@ while [ $# -gt 0 ]; do
         *) host_args+=("$1"); shift ;;
     esac
 done
-dotnet build host/Host.csproj -v q -nologo >&2
-dotnet build stubs/GameServer/GameServer.csproj -v q -nologo >&2
+dotnet build host/Host.csproj -v q -nologo -clp:ErrorsOnly >&2
+dotnet build stubs/GameServer/GameServer.csproj -v q -nologo -clp:ErrorsOnly >&2
 mkdir -p "$HOME/.game-server"
 dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll --storage "$HOME/.game-server/storage.json" "${server_args[@]}" >/tmp/gameserver.$$.log 2>&1 &
 server=$!
