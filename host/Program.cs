@@ -116,6 +116,10 @@ namespace Host
                 case "wait":
                     Wait(Number(1));
                     break;
+                case "load":
+                    SceneManager.LoadScene(Arg(1));
+                    Frames(2);
+                    break;
                 case "show":
                     Console.WriteLine(UIHost.Show());
                     break;
