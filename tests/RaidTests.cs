@@ -29,7 +29,7 @@ namespace Tests
         public void RaidBootLoaderLoadsTheMapThenOpensTheGateAndJoinsAMatch()
         {
             TestGame.StartServer();
-            SignIn();
+            TestGame.ToHub();
             RaidSessionContext.Reset();
             RaidSessionContext.LocationSlug = "dark_forest";
             SceneManager.LoadScene("Raid");
@@ -70,7 +70,7 @@ namespace Tests
         public void WalkingSendsBinaryInputAndTheServersBinaryDeltasComeBack()
         {
             TestGame.StartServer("--binary-protocol", "true");
-            SignIn();
+            TestGame.ToHub();
             RaidSessionContext.Reset();
             SceneManager.LoadScene("Raid");
             Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
@@ -128,7 +128,7 @@ namespace Tests
         public void RaidResultsShowTheServersOutcomeAndTheMenuButtonLoadsMainMenu()
         {
             TestGame.StartServer();
-            SignIn();
+            TestGame.ToHub();
             var meta = Resolve<IMetaserverService>();
             var matchmaking = Resolve<IMatchmakingService>();
             async Task<string> PlayASession()
@@ -164,7 +164,7 @@ namespace Tests
         public void LocationSelectQueuesAcceptsJoinsAndLoadsTheMapIntoField()
         {
             TestGame.StartServer();
-            SignIn();
+            TestGame.ToHub();
             SceneManager.LoadScene("LocationSelect");
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"Поле\"") && TestGame.Show().Contains("Налегке")));
 
@@ -188,7 +188,7 @@ namespace Tests
         public void OfflineRaidSpawnsTheLocalPlayerAtAMapMarker()
         {
             TestGame.StartServer();
-            SignIn();
+            TestGame.ToHub();
             var launch = Resolve<IRaidLauncher>().LaunchRaidAsync("birch_grove");
 
             Assert.True(TestGame.WaitUntil(() => launch.IsCompleted && Local() != null && Local().GetComponent<PlayerController>().enabled));
@@ -292,15 +292,6 @@ namespace Tests
         private static T Resolve<T>() => Reflex.Core.ProjectScope.Container.Resolve<T>();
 
         private static GameObject Local() => EngineHost.AllObjects(false).FirstOrDefault(g => g.name.StartsWith("LocalPlayer_"));
-
-        /// <summary>Boots to the sign-in screen and signs in as a guest (Nakama, configs and the map catalog follow).</summary>
-        private static void SignIn()
-        {
-            TestGame.Start("Boot");
-            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-guest")));
-            TestGame.Run("click btn-guest");
-            Assert.True(TestGame.WaitForLog("Показываем главное меню"));
-        }
 
         /// <summary>A second player: the NakamaClient package as another device, in a match (the given one, or any open one).</summary>
         private sealed class Peer : IDisposable

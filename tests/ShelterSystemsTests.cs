@@ -15,21 +15,6 @@ namespace Tests
 {
     public class ShelterSystemsTests
     {
-        /// <summary>Boot, guest sign-in (skipped when the data folder already holds a token), start, shelter ready.</summary>
-        private static void EnterShelter(string data = null, bool signIn = true)
-        {
-            TestGame.StartServer();
-            TestGame.Start("Boot", data);
-            if (signIn)
-            {
-                Assert.True(TestGame.WaitForLog("показываем экран авторизации"));
-                TestGame.Run("click btn-guest");
-            }
-            Assert.True(TestGame.WaitForLog("Показываем главное меню"));
-            TestGame.Run("click btn-start-game");
-            Assert.True(TestGame.WaitForLog("Убежище готово"));
-        }
-
         /// <summary>The shelter alone, not signed in: enough for its screens.</summary>
         private static ShelterBootLoader StartShelter()
         {
@@ -47,7 +32,7 @@ namespace Tests
         public void PlacementPanelPlacesATurnedObjectThatIsSavedAndThereAfterRestart()
         {
             string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-test-" + System.Guid.NewGuid().ToString("N"));
-            EnterShelter(data);
+            TestGame.EnterShelter(data);
             TestGame.Run("key b");
             string panel = TestGame.Show();
             Assert.Contains("\"Кровать ($50)\"", panel);
@@ -77,7 +62,7 @@ namespace Tests
             Assert.Equal("bed", bed.GetComponent<ShelterObject>().GetData().CatalogId);
             Assert.Contains("\"Готов к размещению\"", TestGame.Show());
 
-            EnterShelter(data, signIn: false);
+            TestGame.EnterShelter(data, signIn: false);
             Assert.Contains("Загружено 1 объектов убежища", TestGame.Log);
             var restored = Placed().Cast<Transform>().Single();
             Assert.Equal((Vector2)bed.position, (Vector2)restored.position);
@@ -125,7 +110,7 @@ namespace Tests
         [Fact]
         public void WalkingIntoARaidZoneSavesQueuesJoinsTheMatchAndLoadsRaid()
         {
-            EnterShelter();
+            TestGame.EnterShelter();
             GameObject.Find("LocalPlayer").transform.position = new Vector3(4.5f, 4.5f, 0f);
             TestGame.Run("hold d 2");
             Assert.DoesNotContain("Игрок вошел в зону рейда", TestGame.Log);
@@ -144,7 +129,7 @@ namespace Tests
         [Fact]
         public void WithoutMatchmakingAMapZoneOpensTheRaidModalWhoseStartLaunchesThePickedMap()
         {
-            EnterShelter();
+            TestGame.EnterShelter();
             var loader = Object.FindFirstObjectByType<ShelterBootLoader>();
             typeof(ShelterBootLoader).GetField("useMatchmaking", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loader, false);
             // A zone that came with a map is not injected: it reaches the manager without the bus.

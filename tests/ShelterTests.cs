@@ -18,23 +18,6 @@ namespace Tests
 {
     public class ShelterTests
     {
-        /// <summary>Starts the game as ./run.sh does, signs in as guest if asked, presses start and waits for the shelter.</summary>
-        private static GameObject EnterShelter(string data = null, bool signIn = true)
-        {
-            TestGame.StartServer();
-            TestGame.Start("Boot", data);
-            if (signIn)
-            {
-                Assert.True(TestGame.WaitForLog("показываем экран авторизации"));
-                TestGame.Run("click btn-guest");
-            }
-            Assert.True(TestGame.WaitForLog("Показываем главное меню"));
-            TestGame.Run("click btn-start-game");
-            Assert.True(TestGame.WaitForLog("Убежище готово"));
-            Assert.Equal("Shelter", SceneManager.GetActiveScene().name);
-            return GameObject.Find("LocalPlayer");
-        }
-
         private static GameObject Map() => SceneManager.GetActiveScene().GetRootGameObjects().Single(g => g.name == "Map_shelter");
 
         [Fact]
@@ -43,7 +26,7 @@ namespace Tests
             // Back from a raid, the session still names the raid's map: the shelter loads its own.
             RaidSessionContext.LocationSlug = "dark_forest";
             RaidSessionContext.LocationType = "raid";
-            EnterShelter();
+            TestGame.EnterShelter();
             RaidSessionContext.Reset();
             var map = Map();
             var layers = map.GetComponentsInChildren<Tilemap>().ToDictionary(t => t.name);
@@ -65,7 +48,7 @@ namespace Tests
         [Fact]
         public void PlayerSpawnsAtAMapMarkerWithTheCameraFollowingIt()
         {
-            var player = EnterShelter();
+            var player = TestGame.EnterShelter();
             var markers = MapObjectFinder.FindAllByPrefix(Map(), "spawn_player_").Select(t => (Vector2)t.position).ToList();
             Assert.Equal(4, markers.Count);
             Assert.Contains((Vector2)player.transform.position, markers);
@@ -82,7 +65,7 @@ namespace Tests
         [Fact]
         public void HoldingAMovementKeyWalksThePlayerAndTheCameraFollows()
         {
-            var player = EnterShelter();
+            var player = TestGame.EnterShelter();
             var start = player.transform.position;
             TestGame.Run("hold w 1", "wait 0.2");
             var moved = player.transform.position - start;
@@ -95,13 +78,13 @@ namespace Tests
         [Fact]
         public void QuitSavesThePlayerPositionAndTheNextStartRestoresIt()
         {
-            var player = EnterShelter();
+            var player = TestGame.EnterShelter();
             var data = Application.persistentDataPath;
             TestGame.Run("hold w 1", "wait 0.2");
             Vector2 stood = player.transform.position;
 
             // The next start quits this game first, which saves the shelter.
-            player = EnterShelter(data, signIn: false);
+            player = TestGame.EnterShelter(data, signIn: false);
             Assert.Contains("Игрок восстановлен на позиции", TestGame.Log);
             Assert.Equal(stood, (Vector2)player.transform.position);
         }

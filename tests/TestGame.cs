@@ -82,5 +82,28 @@ namespace Tests
         public static bool WaitForLog(string text, float seconds = 15f) => WaitUntil(() => Log.Contains(text), seconds);
 
         public static string Show() => UnityEngine.UIElements.UIHost.Show();
+
+        /// <summary>Boots (in a new or the given data folder) against the running server, signs in as a guest if asked, waits for the hub.</summary>
+        public static void ToHub(string data = null, bool signIn = true)
+        {
+            Start("Boot", data);
+            if (signIn)
+            {
+                Assert.True(WaitForLog("показываем экран авторизации"));
+                Run("click btn-guest");
+            }
+            Assert.True(WaitForLog("Показываем главное меню"));
+        }
+
+        /// <summary>The server, ToHub, then the start button; returns the player once the shelter is ready.</summary>
+        public static GameObject EnterShelter(string data = null, bool signIn = true)
+        {
+            StartServer();
+            ToHub(data, signIn);
+            Run("click btn-start-game");
+            Assert.True(WaitForLog("Убежище готово"));
+            Assert.Equal("Shelter", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            return GameObject.Find("LocalPlayer");
+        }
     }
 }
