@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using Reflex;
@@ -37,7 +36,7 @@ namespace Host
                 lines.CompleteAdding();
             }) { IsBackground = true }.Start();
 
-            while (!EngineHost.QuitRequested)
+            while (true)
             {
                 if (lines.TryTake(out var line))
                 {
@@ -136,17 +135,16 @@ namespace Host
         }
 
         /// <summary>The active scene and its root objects with active flag and position.</summary>
-        public static string DescribeScene()
+        private static string DescribeScene()
         {
             var scene = SceneManager.GetActiveScene();
-            var text = new StringBuilder($"scene {scene.name}\n");
+            var text = new StringBuilder($"scene {scene.name}");
             foreach (var root in scene.GetRootGameObjects())
             {
                 var p = root.transform.position;
-                var components = string.Join(", ", root.GetComponents<Component>().Where(c => c is not Transform).Select(c => c.GetType().Name));
-                text.Append(FormattableString.Invariant($"  {root.name} [{(root.activeSelf ? "active" : "inactive")}] ({p.x:0.##}, {p.y:0.##}) {components}\n"));
+                text.Append(FormattableString.Invariant($"\n  {root.name} [{(root.activeSelf ? "active" : "inactive")}] ({p.x:0.##}, {p.y:0.##})"));
             }
-            return text.ToString().TrimEnd();
+            return text.ToString();
         }
     }
 }

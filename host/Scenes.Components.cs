@@ -24,6 +24,11 @@ namespace Host
                     DebugDisplays();
                     break;
                 case "Shelter":
+                    // The user id display reads the Nakama session in Awake, so it lives past sign-in.
+                    var user = new GameObject("UserCanvas", typeof(RectTransform), typeof(Canvas));
+                    Set(UiChild<DisplayUser>(user, "User"), "text", TmpLabel(user, "UserText"));
+                    TouchControls();
+                    break;
                 case "Raid":
                 case "RaidOffline":
                 case "Field":
@@ -46,7 +51,7 @@ namespace Host
             UiChild<RefreshCurrentLocale>(canvas, "CurrentLocale");
         }
 
-        /// <summary>Config values and items, backend URL, version and user id.</summary>
+        /// <summary>Config values and items, backend URL and version.</summary>
         private static void DebugDisplays()
         {
             var canvas = new GameObject("DebugCanvas", typeof(RectTransform), typeof(Canvas));
@@ -68,7 +73,6 @@ namespace Host
             Set(data.gameObject.AddComponent<ConfigDisplayManager>(), "displayConfigData", data);
             Set(UiChild<DisplayBackendUrl>(canvas, "BackendUrl"), "text", TmpLabel(canvas, "BackendUrlText"));
             Set(UiChild<DisplayVersion>(canvas, "Version"), "text", TmpLabel(canvas, "BuildVersionText"));
-            Set(UiChild<DisplayUser>(canvas, "User"), "text", TmpLabel(canvas, "UserText"));
         }
 
         /// <summary>The uGUI touch controls: joystick and action buttons, shown on handhelds only.</summary>

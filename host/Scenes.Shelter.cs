@@ -20,8 +20,6 @@ namespace Host
             new GameObject("RaidZoneManager").AddComponent<RaidZoneManager>();
             // Its debug info on: the status of the shelter systems and raid zones is logged every 300 frames.
             Set(new GameObject("ShelterSceneController").AddComponent<ShelterSceneController>(), "showDebugInfo", true);
-            // The streamer logs each chunk it loads and unloads, so they are seen in the log.
-            Reflex.Core.ProjectScope.Container.Resolve<Interfaces.IMapStreamingHandler>().Verbose = true;
         }
 
         /// <summary>Shelter systems: catalog, placement, modals, raid zones (filled by the shelter-systems part).</summary>

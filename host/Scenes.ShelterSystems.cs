@@ -1,5 +1,4 @@
 // The host's shelter systems in the Shelter scene: catalog, placement panel, raid zones, screens (not a Unity scene).
-using System;
 using System.Collections.Generic;
 using SceneBootLoaders;
 using Shelter;
@@ -48,36 +47,21 @@ namespace Host
         private static void PlacementPanel(ShelterCatalog catalog, ShelterObjectPlacement placement)
         {
             var canvas = new GameObject("PlacementCanvas", typeof(RectTransform), typeof(Canvas));
-            var panel = UiObject("PlacementPanel", canvas.transform, typeof(Image));
+            var panel = UiChild<Image>(canvas, "PlacementPanel").gameObject;
+            var list = new GameObject("ObjectsList", typeof(RectTransform));
+            list.transform.SetParent(panel.transform, false);
             var ui = canvas.AddComponent<ShelterPlacementUIController>();
             Set(ui, "shelterCatalog", catalog);
             Set(ui, "shelterObjectPlacement", placement);
             Set(ui, "placementUI", panel);
-            Set(ui, "objectsContainer", UiObject("ObjectsList", panel.transform).transform);
-            Set(ui, "objectButtonPrefab", EngineHost.BuildAsset(() => UiButton("ObjectButton", null, "")));
-            Set(ui, "cancelButton", UiButton("CancelButton", panel.transform, "Отмена").GetComponent<Button>());
-            Set(ui, "rotateLeftButton", UiButton("RotateLeftButton", panel.transform, "↺ 45°").GetComponent<Button>());
-            Set(ui, "rotateRightButton", UiButton("RotateRightButton", panel.transform, "↻ 45°").GetComponent<Button>());
-            var mode = UiObject("ModeText", panel.transform, typeof(Text)).GetComponent<Text>();
+            Set(ui, "objectsContainer", list.transform);
+            Set(ui, "objectButtonPrefab", EngineHost.BuildAsset(() => UiButton(null, "ObjectButton", "").gameObject));
+            Set(ui, "cancelButton", UiButton(panel, "CancelButton", "Отмена"));
+            Set(ui, "rotateLeftButton", UiButton(panel, "RotateLeftButton", "↺ 45°"));
+            Set(ui, "rotateRightButton", UiButton(panel, "RotateRightButton", "↻ 45°"));
+            var mode = UiChild<Text>(panel, "ModeText");
             mode.text = "Готов к размещению";
             Set(ui, "currentModeText", mode);
-        }
-
-        private static GameObject UiObject(string name, Transform parent, params Type[] components)
-        {
-            var types = new List<Type> { typeof(RectTransform) };
-            types.AddRange(components);
-            var go = new GameObject(name, types.ToArray());
-            go.transform.SetParent(parent, false);
-            return go;
-        }
-
-        /// <summary>Button and Image on the root, the label a child Text.</summary>
-        private static GameObject UiButton(string name, Transform parent, string label)
-        {
-            var go = UiObject(name, parent, typeof(Image), typeof(Button));
-            UiObject("Text", go.transform, typeof(Text)).GetComponent<Text>().text = label;
-            return go;
         }
 
         private static void RaidZone(float y, string slug, string raidName, string difficulty)

@@ -15,16 +15,5 @@ namespace Host
             Set(test, "submitButton", UiChild<UnityEngine.UI.Button>(canvas, "SubmitButton"));
             Set(test, "displayText", TmpLabel(canvas, "DisplayText"));
         }
-
-        /// <summary>A new child object under <paramref name="parent"/> holding a T.</summary>
-        internal static T UiChild<T>(GameObject parent, string name) where T : Component
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent.transform, false);
-            return go.AddComponent<T>();
-        }
-
-        /// <summary>A TMP label under <paramref name="parent"/>.</summary>
-        internal static TextMeshProUGUI TmpLabel(GameObject parent, string name) => UiChild<TextMeshProUGUI>(parent, name);
     }
 }

@@ -2,7 +2,9 @@
 using System;
 using System.Reflection;
 using SceneBootLoaders;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -55,6 +57,25 @@ namespace Host
             var go = new GameObject(name);
             go.SetActive(false);
             return go;
+        }
+
+        /// <summary>A new UI object under <paramref name="parent"/> (or a root when null) holding a RectTransform and a T.</summary>
+        internal static T UiChild<T>(GameObject parent, string name) where T : Component
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent.transform, false);
+            return go.AddComponent<T>();
+        }
+
+        internal static TextMeshProUGUI TmpLabel(GameObject parent, string name) => UiChild<TextMeshProUGUI>(parent, name);
+
+        /// <summary>A uGUI button with an Image, its label a child Text.</summary>
+        internal static Button UiButton(GameObject parent, string name, string label)
+        {
+            var button = UiChild<Button>(parent, name);
+            button.gameObject.AddComponent<Image>();
+            UiChild<Text>(button.gameObject, "Text").text = label;
+            return button;
         }
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>

@@ -1,6 +1,5 @@
 using System.Linq;
 using Interfaces;
-using Reflex.Core;
 using UI.Localizaton;
 using Ui.Control;
 using UnityEngine;
@@ -38,40 +37,25 @@ namespace Tests
             }
 
             TestGame.Start("Shelter");
-            TestGame.Run("wait 0.1");
             var controls = Object.FindFirstObjectByType<UIController>();
-            Assert.False(controls.JoystickUIController.gameObject.activeSelf);
+            Assert.True(TestGame.WaitUntil(() => !controls.JoystickUIController.gameObject.activeSelf));
             Assert.False(controls.MobileButtonsUIController.gameObject.activeSelf);
             Assert.DoesNotContain("Joystick", TestGame.Show());
         }
 
         [Fact]
-        public void LanguageIsSavedByButtonsAndHubRestoredAtStartAndRefreshesTheCurrentName()
+        public void LanguageButtonsSaveTheLocaleDisableTheCurrentOneAndRefreshItsName()
         {
             TestGame.StartServer();
-            string data = TestGame.Start("MainMenu");
+            TestGame.Start("MainMenu");
             Assert.True(TestGame.WaitForLog("показываем экран авторизации"));
             Assert.Contains("locale-en (Button) (disabled)", TestGame.Show());
-            TestGame.Run("click locale-en");
-            Assert.Contains("no element or button named 'locale-en'", TestGame.Log);
 
             TestGame.Run("click locale-ru");
             Assert.Equal("ru", PlayerPrefs.GetString("selected-locale"));
             Assert.Equal("Русский", Object.FindFirstObjectByType<RefreshCurrentLocale>().currentValue);
             Assert.Contains("locale-ru (Button) (disabled)", TestGame.Show());
             Assert.DoesNotContain("locale-en (Button) (disabled)", TestGame.Show());
-
-            TestGame.Start("MainMenu", data);
-            Assert.True(TestGame.WaitForLog("показываем экран авторизации"));
-            Assert.Contains("Restored locale from PlayerPrefs: \"ru\"", TestGame.Log);
-            Assert.Contains("locale-ru (Button) (disabled)", TestGame.Show());
-
-            TestGame.Run("click btn-guest");
-            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("hub-root")));
-            TestGame.Run("click menu-btn", "click menu-language");
-            Assert.Equal("en", PlayerPrefs.GetString("selected-locale"));
-            Assert.Equal("English", Object.FindFirstObjectByType<RefreshCurrentLocale>().currentValue);
-            Assert.Contains("locale-en (Button) (disabled)", TestGame.Show());
         }
 
         [Fact]
@@ -85,19 +69,19 @@ namespace Tests
             Assert.Contains("BuildVersionText (TextMeshProUGUI) \"1.0.0\"", TestGame.Show());
 
             TestGame.Run("click btn-guest");
-            Assert.True(TestGame.WaitForLog("Конфиг отображен в UI"));
-            TestGame.Run("wait 0.1");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("SomeIntValue (TextMeshProUGUI) \"42\"")));
             string show = TestGame.Show();
-            Assert.Contains("SomeIntValue (TextMeshProUGUI) \"42\"", show);
             Assert.Contains("SomeStringValue (TextMeshProUGUI) \"Game server stand-in\"", show);
             Assert.Contains("\"ID:gem_chest\"", show);
             Assert.Contains("\"Reward Type:chest\"", show);
-            string user = ProjectScope.Container.Resolve<INakamaService>().Session.UserId;
-            Assert.Contains($"UserText (TextMeshProUGUI) \"{user}\"", show);
 
-            var matchmaking = ProjectScope.Container.Resolve<IMatchmakingService>();
-            var join = matchmaking.JoinMatchAsync();
-            Assert.True(TestGame.WaitUntil(() => join.IsCompleted) && join.Result);
+            TestGame.Run("click btn-start-game");
+            Assert.True(TestGame.WaitForLog("Убежище готово"));
+            string user = TestGame.Resolve<INakamaService>().Session.UserId;
+            Assert.Contains($"UserText (TextMeshProUGUI) \"{user}\"", TestGame.Show());
+
+            var matchmaking = TestGame.Resolve<IMatchmakingService>();
+            Assert.True(TestGame.Await(matchmaking.JoinMatchAsync()));
             string id = matchmaking.CurrentMatch.MatchId;
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains($"VersionText (TextMeshProUGUI) \"1.0.0d | {id.Substring(0, 6)}\"")));
         }

@@ -14,16 +14,11 @@ namespace Tests
     /// <summary>The hub (issue 5): start button, overlays, language, logout and the app update prompt.</summary>
     public class HubTests
     {
-        /// <summary>Starts the game (in a new or the given data folder) and signs in as a guest when asked.</summary>
+        /// <summary>The server, then the hub: signed in as a guest in a new data folder, by the stored token in a given one.</summary>
         private static string ToHub(string data = null, params string[] serverArgs)
         {
             TestGame.StartServer(serverArgs);
-            data = TestGame.Start("Boot", data);
-            Assert.True(TestGame.WaitUntil(() => TestGame.Log.Contains("Показываем главное меню") || TestGame.Show().Contains("btn-guest")));
-            if (!TestGame.Log.Contains("Показываем главное меню")) TestGame.Run("click btn-guest");
-            Assert.True(TestGame.WaitForLog("[PlayerProgressService]"));
-            TestGame.Run("wait 0.2");
-            return data;
+            return TestGame.ToHub(data, signIn: data == null);
         }
 
         private static bool Active<T>() where T : Component => Object.FindObjectOfType<T>(true).gameObject.activeSelf;
@@ -35,15 +30,14 @@ namespace Tests
         {
             string data = ToHub();
             Assert.Contains("Создан новый прогресс", TestGame.Log);
-            Assert.Contains("\"НАЧАТЬ ИГРУ\"", TestGame.Show());
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"НАЧАТЬ ИГРУ\"")));
             Assert.Contains("\"Перейти в убежище\"", TestGame.Show());
 
             // Progress as a played game would leave it in Nakama storage.
-            var service = Reflex.Core.ProjectScope.Container.Resolve<IPlayerProgressService>();
+            var service = TestGame.Resolve<IPlayerProgressService>();
             service.PlayerProgress.Level = 3;
             service.AddCoins(120);
-            var save = service.SaveProgressAsync();
-            Assert.True(TestGame.WaitUntil(() => save.IsCompleted) && save.Result);
+            Assert.True(TestGame.Await(service.SaveProgressAsync()));
 
             ToHub(data);
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ПРОДОЛЖИТЬ\"")));
@@ -143,8 +137,8 @@ namespace Tests
             Assert.DoesNotContain("Новая версия", TestGame.Show());
             Assert.Contains("\"⬆\"", TestGame.Show());
 
-            TestGame.Run("click btn-start-game", "wait 0.5");
-            Assert.Contains("Старт заблокирован: доступно обновление", TestGame.Log);
+            TestGame.Run("click btn-start-game");
+            Assert.True(TestGame.WaitForLog("Старт заблокирован: доступно обновление"));
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
             Assert.Contains("Новая версия: 9.9.9", TestGame.Show());
 

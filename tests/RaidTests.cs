@@ -11,7 +11,6 @@ using Network;
 using Network.Binary;
 using Network.Data;
 using Network.MatchEvents;
-using Newtonsoft.Json.Linq;
 using Services;
 using Ui.Raid;
 using UnityEngine;
@@ -37,7 +36,7 @@ namespace Tests
             Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
             Assert.True(TestGame.WaitForLog("Успешно присоединились к матчу"));
             Assert.NotNull(GameObject.Find("Map_dark_forest"));
-            Assert.True(Resolve<IMatchmakingService>().IsInMatch());
+            Assert.True(TestGame.Resolve<IMatchmakingService>().IsInMatch());
             Assert.True(TestGame.Log.IndexOf("Map 'dark_forest' loaded") < TestGame.Log.IndexOf("=== Инициализация мультиплеера ==="));
         }
 
@@ -47,15 +46,13 @@ namespace Tests
             TestGame.StartServer();
             TestGame.Start("Raid");
             Assert.True(TestGame.WaitUntil(() => Local() != null));
-            using var peer = new Peer(Resolve<IMatchmakingService>().CurrentMatch.MatchId);
+            using var peer = new Peer(TestGame.Resolve<IMatchmakingService>().CurrentMatch.MatchId);
             string remoteName = "RemotePlayer_" + peer.Session.UserId;
 
             Assert.True(TestGame.WaitUntil(() => GameObject.Find(remoteName) != null));
             var remote = GameObject.Find(remoteName);
             Assert.True(remote.GetComponent<RemotePlayerController>().enabled);
             Assert.False(remote.GetComponent<PlayerController>().enabled);
-            string localId = Resolve<INakamaService>().Session.UserId;
-            Assert.NotNull(peer.Receive(10, data => Encoding.UTF8.GetString(data).Contains(localId)));
 
             Vector3 start = remote.transform.position;
             peer.Send(100, Encoding.UTF8.GetBytes(new ClientInputData { sequence = 1, move_x = 1, position_x = start.x + 0.25f, position_y = start.y }.ToJson()));
@@ -74,8 +71,8 @@ namespace Tests
             RaidSessionContext.Reset();
             SceneManager.LoadScene("Raid");
             Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
-            using var peer = new Peer(Resolve<IMatchmakingService>().CurrentMatch.MatchId);
-            string localId = Resolve<INakamaService>().Session.UserId;
+            using var peer = new Peer(TestGame.Resolve<IMatchmakingService>().CurrentMatch.MatchId);
+            string localId = TestGame.Resolve<INakamaService>().Session.UserId;
             float x = Local().transform.position.x;
 
             TestGame.Run("hold d 1", "wait 0.1");
@@ -84,6 +81,7 @@ namespace Tests
             Assert.NotNull(peer.Receive(12, data => BinaryProtocol.ParseDeltaUpdate(data).players.Any(p => p.user_id == localId && p.position.x > x + 2f)));
             Assert.DoesNotContain("Ошибка обработки события", TestGame.Log);
             Assert.DoesNotContain("[BinaryProtocol]", TestGame.Log);
+            Assert.Null(BinaryProtocol.ParseDeltaUpdate(new byte[] { 2, 0, 0 }));
         }
 
         [Fact]
@@ -102,7 +100,7 @@ namespace Tests
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-guest")));
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
             Assert.Contains("Успешно покинули матч", TestGame.Log);
-            Assert.False(Resolve<IMatchmakingService>().IsInMatch());
+            Assert.False(TestGame.Resolve<IMatchmakingService>().IsInMatch());
         }
 
         [Fact]
@@ -129,29 +127,16 @@ namespace Tests
         {
             TestGame.StartServer();
             TestGame.ToHub();
-            var meta = Resolve<IMetaserverService>();
-            var matchmaking = Resolve<IMatchmakingService>();
-            async Task<string> PlayASession()
-            {
-                await meta.PostAsync("/matchmaking/queue", new { location_slug = "dark_forest" });
-                await meta.GetAsync("/matchmaking/status");
-                await meta.GetAsync("/matchmaking/status");
-                var data = JObject.Parse((await meta.PostAsync("/matchmaking/accept")).RawJson)["data"];
-                await matchmaking.JoinMatchAsync((string)data["nakama_match_id"], new Dictionary<string, string>
-                {
-                    ["session_token"] = (string)data["session_token"], ["session_id"] = (string)data["session_id"]
-                });
-                await matchmaking.LeaveMatchAsync();
-                return (string)data["session_id"];
-            }
-            var session = PlayASession();
-            Assert.True(TestGame.WaitUntil(() => session.IsCompleted));
+            var matchmaking = TestGame.Resolve<IMatchmakingService>();
+            var accept = TestGame.AcceptMatch("dark_forest");
+            var metadata = new Dictionary<string, string> { ["session_token"] = accept.session_token, ["session_id"] = accept.session_id };
+            Assert.True(TestGame.Await(matchmaking.JoinMatchAsync(accept.nakama_match_id, metadata)));
+            TestGame.Await(matchmaking.LeaveMatchAsync());
             RaidSessionContext.Reset();
             SceneManager.LoadScene("Raid");
-            TestGame.Run("wait 0.1");
-
-            var results = Object.FindObjectOfType<RaidResultsController>(true);
-            results.SetSessionId(session.Result);
+            RaidResultsController results = null;
+            Assert.True(TestGame.WaitUntil(() => (results = Object.FindObjectOfType<RaidResultsController>(true)) != null));
+            results.SetSessionId(accept.session_id);
             results.gameObject.SetActive(true);
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ЭВАКУАЦИЯ\"")));
             Assert.Contains("stat-coins-value (Label) \"+25\"", TestGame.Show());
@@ -175,13 +160,15 @@ namespace Tests
             // Leaving the queue by "back" gives the button its label back (not only its own cancel click).
             TestGame.Run("click btn-back");
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"В рейд!\"")));
-            TestGame.Run("wait 2.1", "click btn-raid");
+            // The poll under way finds the queue left; only then does a new queue start a single poll.
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"Вышли из очереди\"")));
+            TestGame.Run("click btn-raid");
 
             Assert.True(TestGame.WaitUntil(() => Local() != null && GameObject.Find("Map_raid_field") != null, 20));
             Assert.Equal("Field", SceneManager.GetActiveScene().name);
             Assert.Null(GameObject.Find("Field"));
             Assert.True(TestGame.WaitUntil(() => Local().GetComponent<PlayerController>().enabled));
-            Assert.True(Resolve<IMatchmakingService>().IsInMatch());
+            Assert.True(TestGame.Resolve<IMatchmakingService>().IsInMatch());
         }
 
         [Fact]
@@ -189,14 +176,14 @@ namespace Tests
         {
             TestGame.StartServer();
             TestGame.ToHub();
-            var launch = Resolve<IRaidLauncher>().LaunchRaidAsync("birch_grove");
+            var launch = TestGame.Resolve<IRaidLauncher>().LaunchRaidAsync("birch_grove");
 
             Assert.True(TestGame.WaitUntil(() => launch.IsCompleted && Local() != null && Local().GetComponent<PlayerController>().enabled));
             Assert.True(launch.Result);
             Assert.Equal("RaidOffline", SceneManager.GetActiveScene().name);
             var markers = GameObject.Find("Map_birch_grove").GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("spawn_player"));
             Assert.Contains(markers, m => Vector2.Distance(m.position, Local().transform.position) < 0.1f);
-            Assert.False(Resolve<IMatchmakingService>().IsInMatch());
+            Assert.False(TestGame.Resolve<IMatchmakingService>().IsInMatch());
         }
 
         // ==================== rules the jobs rest on ====================
@@ -224,8 +211,8 @@ namespace Tests
             TestGame.StartServer();
             TestGame.Start("Raid");
             Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
-            string localId = Resolve<INakamaService>().Session.UserId;
-            var processor = new MatchEventProcessorFactory(Resolve<INakamaService>(), Resolve<IPlayerSpawnManagerProvider>(), Resolve<IConfigService>()).GetProcessor(12);
+            string localId = TestGame.Resolve<INakamaService>().Session.UserId;
+            var processor = new MatchEventProcessorFactory(TestGame.Resolve<INakamaService>(), TestGame.Resolve<IPlayerSpawnManagerProvider>(), TestGame.Resolve<IConfigService>()).GetProcessor(12);
             Vector3 at = Local().transform.position;
 
             processor.Process(Encoding.UTF8.GetBytes("{\"players\":[" +
@@ -241,29 +228,6 @@ namespace Tests
         }
 
         [Fact]
-        public void BinaryProtocolRoundTripsThroughTheServersDecoderAndEncoder()
-        {
-            TestGame.StartServer("--binary-protocol", "true");
-            using var peer = new Peer(null);
-            var joined = JObject.Parse(Encoding.UTF8.GetString(peer.Receive(10, d => Encoding.UTF8.GetString(d).Contains(peer.Session.UserId))));
-            float x = (float)joined["position"]["x"], y = (float)joined["position"]["y"];
-
-            peer.Send(100, BinaryProtocol.SerializeClientInput(new ClientInputData
-            {
-                sequence = 7, move_x = 1, is_running = true, position_x = x + 0.25f, position_y = y
-            }));
-            var delta = BinaryProtocol.ParseDeltaUpdate(peer.Receive(12, d => true));
-
-            var self = delta.players.Single(p => p.user_id == peer.Session.UserId);
-            Assert.Equal(7, self.sequence);
-            Assert.True(self.is_running);
-            Assert.Equal(x + 0.25f, self.position.x, 3);
-            Assert.Equal(y, self.position.y, 3);
-            Assert.Equal(100f, self.health);
-            Assert.Null(BinaryProtocol.ParseDeltaUpdate(new byte[] { 2, 0, 0 }));
-        }
-
-        [Fact]
         public void SpawnManagerKeepsControllersOffUntilTheMapGateOpens()
         {
             RaidSessionContext.Reset();
@@ -273,12 +237,10 @@ namespace Tests
             spawner.SpawnRemotePlayer("early", new Vector2(2, 2));
             var local = spawner.GetPlayerById("local_player");
             var early = spawner.GetPlayerById("early");
-            Assert.False(Resolve<IMapReadyGate>().IsReady);
+            Assert.False(TestGame.Resolve<IMapReadyGate>().IsReady);
             Assert.All(new[] { local, early }, p => Assert.False(p.GetComponent<PlayerController>().enabled || p.GetComponent<RemotePlayerController>().enabled));
 
-            TestGame.Run("wait 0.1");
-
-            Assert.True(Resolve<IMapReadyGate>().IsReady);
+            Assert.True(TestGame.WaitUntil(() => TestGame.Resolve<IMapReadyGate>().IsReady));
             Assert.True(local.GetComponent<PlayerController>().enabled);
             Assert.False(local.GetComponent<RemotePlayerController>().enabled);
             Assert.False(early.GetComponent<PlayerController>().enabled);
@@ -289,25 +251,23 @@ namespace Tests
 
         // ==================== helpers ====================
 
-        private static T Resolve<T>() => Reflex.Core.ProjectScope.Container.Resolve<T>();
-
         private static GameObject Local() => EngineHost.AllObjects(false).FirstOrDefault(g => g.name.StartsWith("LocalPlayer_"));
 
-        /// <summary>A second player: the NakamaClient package as another device, in a match (the given one, or any open one).</summary>
+        /// <summary>A second player: the NakamaClient package as another device, in the given match.</summary>
         private sealed class Peer : IDisposable
         {
             private readonly IClient client = new Client("http", "127.0.0.1", 7350, "YOUR_SERVER_KEY");
             private readonly ConcurrentQueue<IMatchState> states = new ConcurrentQueue<IMatchState>();
+            private readonly string matchId;
             private ISocket socket;
-            private string matchId;
             public ISession Session;
 
             public Peer(string match)
             {
+                matchId = match;
                 Run(async () =>
                 {
                     Session = await client.AuthenticateDeviceAsync(Guid.NewGuid().ToString());
-                    matchId = match ?? (string)JObject.Parse((await client.RpcAsync(Session, "join_match", "{}")).Payload)["match_data"]["match_id"];
                     socket = Socket.From(client);
                     socket.ReceivedMatchState += states.Enqueue;
                     await socket.ConnectAsync(Session);

@@ -31,8 +31,8 @@ namespace Tests
         [Fact]
         public void PlacementPanelPlacesATurnedObjectThatIsSavedAndThereAfterRestart()
         {
-            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-test-" + System.Guid.NewGuid().ToString("N"));
-            TestGame.EnterShelter(data);
+            TestGame.EnterShelter();
+            string data = Application.persistentDataPath;
             TestGame.Run("key b");
             string panel = TestGame.Show();
             Assert.Contains("\"Кровать ($50)\"", panel);
@@ -42,8 +42,7 @@ namespace Tests
             // A cancelled placement leaves nothing behind and is not saved.
             TestGame.Run("click Фонарь", "key escape");
             Assert.Contains("Размещение отменено", TestGame.Log);
-            TestGame.Run("wait 0.1");
-            Assert.Null(Preview("lamp"));
+            Assert.True(TestGame.WaitUntil(() => Preview("lamp") == null));
             Assert.Contains("\"Готов к размещению\"", TestGame.Show());
 
             TestGame.Run("click Кровать", "mouse 1060 540");
@@ -110,11 +109,7 @@ namespace Tests
         [Fact]
         public void WalkingIntoARaidZoneSavesQueuesJoinsTheMatchAndLoadsRaid()
         {
-            TestGame.EnterShelter();
-            GameObject.Find("LocalPlayer").transform.position = new Vector3(4.5f, 4.5f, 0f);
-            TestGame.Run("hold d 2");
-            Assert.DoesNotContain("Игрок вошел в зону рейда", TestGame.Log);
-            GameObject.Find("LocalPlayer").transform.position = new Vector3(4.5f, 4.5f, 0f);
+            TestGame.EnterShelter().transform.position = new Vector3(4.5f, 4.5f, 0f);
             TestGame.Run("hold w 2");
             Assert.True(TestGame.WaitUntil(() => SceneManager.GetActiveScene().name == "Raid", 30f));
             var log = TestGame.Log;

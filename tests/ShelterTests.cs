@@ -105,12 +105,7 @@ namespace Tests
                 bundles = new[] { Entry("map_birch_grove", "shared_tiles"), Entry("map_dark_forest", "shared_tiles"), Entry("shared_tiles") }
             });
 
-            AssetBundle Load(string name)
-            {
-                var task = manager.LoadBundleAsync(name);
-                Assert.True(TestGame.WaitUntil(() => task.IsCompleted));
-                return task.Result;
-            }
+            AssetBundle Load(string name) => TestGame.Await(manager.LoadBundleAsync(name));
 
             Assert.NotNull(Load("map_birch_grove"));
             Assert.True(manager.IsBundleLoaded("shared_tiles"));

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using Ui.Auth;
 using Ui.Boot;
@@ -73,11 +71,8 @@ namespace Tests
         {
             TestGame.StartServer();
             string email = NewEmail();
-            using (var http = new HttpClient())
-            {
-                var body = new StringContent($"{{\"email\":\"{email}\",\"password\":\"secret1\"}}", Encoding.UTF8, "application/json");
-                Assert.True(http.PostAsync("http://127.0.0.1:8000/auth/register", body).Result.IsSuccessStatusCode);
-            }
+            TestGame.Start("TestStartup");
+            Assert.True(TestGame.Await(TestGame.Resolve<Interfaces.IMetaserverService>().RegisterAsync(email, "secret1")).Success);
             TestGame.Start("Boot");
             AtSignIn();
             TestGame.Run("type login-email " + email, "type login-password wrong12", "click btn-login-submit");
@@ -113,7 +108,6 @@ namespace Tests
             Assert.Equal("Введите email и пароль", El<Label>("register-status").text);
             TestGame.Run("type register-email a@b.c", "type register-password 12345", "click btn-register-submit");
             Assert.Equal("Пароль должен быть не короче 6 символов", El<Label>("register-status").text);
-            TestGame.Run("wait 0.5");
             Assert.DoesNotContain("POST /auth", TestGame.Log);
             Assert.True(El<Button>("btn-register-submit").enabledSelf);
         }

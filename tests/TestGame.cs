@@ -1,7 +1,10 @@
 using System;
 using System.IO;
-using System.Threading;
+using System.Threading.Tasks;
+using Interfaces;
 using Microsoft.AspNetCore.Builder;
+using Models;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -41,7 +44,7 @@ namespace Tests
             // The engine's main-thread context runs posted work only during frames, so the stop
             // runs off it.
             var app = server;
-            System.Threading.Tasks.Task.Run(async () =>
+            Task.Run(async () =>
             {
                 await app.StopAsync();
                 await app.DisposeAsync();
@@ -81,18 +84,46 @@ namespace Tests
 
         public static bool WaitForLog(string text, float seconds = 15f) => WaitUntil(() => Log.Contains(text), seconds);
 
+        /// <summary>Runs frames until the task has finished; its result.</summary>
+        public static T Await<T>(Task<T> task)
+        {
+            Await((Task)task);
+            return task.Result;
+        }
+
+        public static void Await(Task task) => Assert.True(WaitUntil(() => task.IsCompleted), "task did not finish");
+
         public static string Show() => UnityEngine.UIElements.UIHost.Show();
 
-        /// <summary>Boots (in a new or the given data folder) against the running server, signs in as a guest if asked, waits for the hub.</summary>
-        public static void ToHub(string data = null, bool signIn = true)
+        /// <summary>A service of the project container.</summary>
+        public static T Resolve<T>() => Reflex.Core.ProjectScope.Container.Resolve<T>();
+
+        /// <summary>
+        /// Boots (in a new or the given data folder) against the running server, signs in as a guest
+        /// if asked, waits for the hub and its progress load; returns the data folder.
+        /// </summary>
+        public static string ToHub(string data = null, bool signIn = true)
         {
-            Start("Boot", data);
+            data = Start("Boot", data);
             if (signIn)
             {
                 Assert.True(WaitForLog("показываем экран авторизации"));
                 Run("click btn-guest");
             }
             Assert.True(WaitForLog("Показываем главное меню"));
+            Assert.True(WaitForLog("[PlayerProgressService]"));
+            return data;
+        }
+
+        /// <summary>Queues for <paramref name="slug"/> through the project's metaserver service, polls until ready and accepts.</summary>
+        public static AcceptMatchResponse AcceptMatch(string slug)
+        {
+            var meta = Resolve<IMetaserverService>();
+            Assert.True(Await(meta.PostAsync("/matchmaking/queue", new { location_slug = slug })).Success);
+            string status = null;
+            for (int i = 0; i < 5 && status != "ready"; i++)
+                status = (string)JObject.Parse(Await(meta.GetAsync("/matchmaking/status")).RawJson)["data"]["status"];
+            return JObject.Parse(Await(meta.PostAsync("/matchmaking/accept")).RawJson)["data"].ToObject<AcceptMatchResponse>();
         }
 
         /// <summary>The server, ToHub, then the start button; returns the player once the shelter is ready.</summary>

@@ -5,9 +5,9 @@ namespace Configs
     /// </summary>
     public class AppConfig
     {
-        public float CameraZoomSpeed = 10f;
-        public float CameraZoomMin = 10f;
-        public float CameraZoomMax = 60f;
+        public float CameraZoomSpeed;
+        public float CameraZoomMin;
+        public float CameraZoomMax;
         /// <summary>Match data (client input, delta updates) as BinaryProtocol bytes instead of JSON.</summary>
         public bool UseBinaryProtocol;
         public bool EnableNetworkDebugLogs;

@@ -13,6 +13,5 @@ namespace Configs
     public class MapConfigEntry
     {
         public string Slug;
-        public string Name;
     }
 }

@@ -30,7 +30,6 @@ namespace Events
 
         public void Subscribe<T>(Action<T> handler)
         {
-            if (handler == null) return;
             if (!handlers.TryGetValue(typeof(T), out var list))
                 handlers[typeof(T)] = list = new List<Delegate>();
             list.Add(handler);
@@ -38,7 +37,7 @@ namespace Events
 
         public void Unsubscribe<T>(Action<T> handler)
         {
-            if (handler != null && handlers.TryGetValue(typeof(T), out var list))
+            if (handlers.TryGetValue(typeof(T), out var list))
                 list.Remove(handler);
         }
     }

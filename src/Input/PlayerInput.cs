@@ -9,6 +9,7 @@ using UnityEngine.InputSystem;
 /// </summary>
 public class PlayerInput : IDisposable
 {
+    private readonly InputActionAsset asset;
     private readonly InputActionMap m_UI;
     private readonly InputAction m_UI_Menu;
     private readonly InputAction m_UI_ZoomIn;
@@ -22,8 +23,6 @@ public class PlayerInput : IDisposable
         m_UI_ZoomIn = m_UI.AddAction("ZoomIn", InputActionType.Button, "<Keyboard>/z");
         m_UI_ZoomOut = m_UI.AddAction("ZoomOut", InputActionType.Button, "<Keyboard>/x");
     }
-
-    public InputActionAsset asset { get; }
 
     public UIActions UI => new UIActions(this);
 

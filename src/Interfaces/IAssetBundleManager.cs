@@ -11,8 +11,6 @@ namespace Interfaces
     public interface IAssetBundleManager
     {
         void SetCatalog(ContentCatalog newCatalog);
-        bool IsBundleLoaded(string bundleName);
-        AssetBundle GetLoadedBundle(string bundleName);
         Task<AssetBundle> LoadBundleAsync(string bundleName, Action<float> onProgress = null);
         void ReleaseBundle(string bundleName, bool unloadAllLoadedObjects = false);
     }

@@ -8,7 +8,6 @@ namespace Interfaces
     public interface IConfigService
     {
         GameConfig GameConfig { get; }
-        EnemyConfig EnemyConfig { get; }
         AppConfig AppConfig { get; }
         PlayerConfig PlayerConfig { get; }
         MapsConfig MapsConfig { get; }

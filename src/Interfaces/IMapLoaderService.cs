@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Models;
 using UnityEngine;
 
 namespace Interfaces
@@ -20,7 +19,5 @@ namespace Interfaces
         Task<GameObject> LoadMapAsync(string locationSlug, Action<float> onProgress = null);
 
         bool IsMapAvailable(string locationSlug);
-        void UnloadMap(string locationSlug);
-        ContentMapInfo GetMapInfo(string locationSlug);
     }
 }

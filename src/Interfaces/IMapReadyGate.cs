@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 
 namespace Interfaces
 {
@@ -12,6 +11,5 @@ namespace Interfaces
         event Action OnReady;
         void Reset();
         void MarkReady();
-        Task WaitUntilReadyAsync();
     }
 }

@@ -6,9 +6,5 @@ namespace Interfaces
     public interface IMapStreamingHandler
     {
         bool Verbose { get; set; }
-        int ChunkSize { get; set; }
-        int Radius { get; set; }
-        string CollisionLayerName { get; set; }
-        bool Enabled { get; set; }
     }
 }

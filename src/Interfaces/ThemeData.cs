@@ -12,14 +12,10 @@ namespace Interfaces
     }
 
     /// <summary>
-    /// Hex colours ("#RRGGBB"); a field name is a GetColor key.
+    /// Hex colours ("#RRGGBB"), one string field per GetColor key; no caller asks for one yet.
     /// </summary>
     public class ThemeColors
     {
-        public string primary;
-        public string accent;
-        public string background;
-        public string text;
     }
 
     /// <summary>

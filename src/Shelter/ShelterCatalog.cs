@@ -11,11 +11,11 @@ namespace Shelter
         [SerializeField] private List<ShelterCatalogItem> items = new List<ShelterCatalogItem>();
 
         /// <summary>
-        /// Null for an unknown or empty id.
+        /// Null for an unknown id.
         /// </summary>
         public ShelterCatalogItem GetItem(string catalogId)
         {
-            return string.IsNullOrEmpty(catalogId) ? null : items.Find(i => i != null && i.catalogId == catalogId);
+            return items.Find(i => i.catalogId == catalogId);
         }
 
         public List<ShelterCatalogItem> GetAllItems()

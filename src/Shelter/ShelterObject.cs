@@ -21,7 +21,6 @@ namespace Shelter
         /// </summary>
         public ShelterObjectData GetData()
         {
-            data ??= new ShelterObjectData();
             data.Position = transform.position;
             data.Rotation = transform.eulerAngles.z;
             return data;

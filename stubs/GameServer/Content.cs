@@ -52,20 +52,15 @@ namespace GameServer
             LatestVersion = latestVersion;
             var bundles = new JsonArray();
             var maps = new JsonArray();
-            var tileNames = Maps.Select(m => m.Ground).Concat(new[] { "wall", "rock" }).Distinct().ToArray();
+            var tileNames = Maps.Select(m => m.Ground).Append("wall").Distinct().ToArray();
             var palette = Node("tile_palette", 0, 0, new JsonArray(), tileNames.Select(t =>
                 Node(t, 0, 0, new JsonArray(new JsonObject { ["type"] = "SpriteRenderer", ["sprite"] = t }))).ToArray());
             bundles.Add(Bundle("shared_tiles", new string[0], Asset("tile_palette", palette)));
             foreach (var map in Maps)
             {
                 var name = "map_" + map.Slug;
-                var entry = Bundle(name, new[] { "shared_tiles" }, Asset(name, MapRoot(map)));
-                bundles.Add(entry);
-                maps.Add(new JsonObject
-                {
-                    ["slug"] = map.Slug, ["location_slug"] = map.Slug, ["bundle_name"] = name, ["entry_asset"] = name,
-                    ["platforms"] = entry["platforms"].DeepClone()
-                });
+                bundles.Add(Bundle(name, new[] { "shared_tiles" }, Asset(name, MapRoot(map))));
+                maps.Add(new JsonObject { ["slug"] = map.Slug, ["location_slug"] = map.Slug, ["bundle_name"] = name, ["entry_asset"] = name });
             }
             var catalogHash = Md5(string.Join(",", bundles.Select(b => b["platforms"]["windows"]["hash"].ToString())));
             CatalogJson = new JsonObject
@@ -81,19 +76,14 @@ namespace GameServer
                 Files[path] = (BlankPng, "image/png");
                 backgrounds[ThemeBackgrounds[i]] = Program.MetaUrl + path;
             }
-            var colors = new JsonObject
-            {
-                ["primary"] = "#DAA520", ["accent"] = "#E67E22", ["background"] = "#111525", ["text"] = "#F0F0F0"
-            };
-            var themeHash = Md5(colors.ToJsonString() + backgrounds.ToJsonString());
             ThemeJson = new JsonObject
             {
-                ["version"] = 1 + Convert.ToInt32(themeHash.Substring(0, 5), 16), ["name"] = "Stand-in theme",
-                ["colors"] = colors, ["backgrounds"] = backgrounds
+                ["version"] = 1 + Convert.ToInt32(Md5(backgrounds.ToJsonString()).Substring(0, 5), 16), ["name"] = "Stand-in theme",
+                ["backgrounds"] = backgrounds
             }.ToJsonString(Program.Json);
         }
 
-        public static MapDef Map(string slug) => Maps.FirstOrDefault(m => m.Slug == slug) ?? Maps.Last();
+        public static MapDef Map(string slug) => Maps.First(m => m.Slug == slug);
 
         public static object Location(MapDef m) => new
         {
@@ -104,32 +94,20 @@ namespace GameServer
         /// <summary>The release announced by /downloads/latest.</summary>
         public object Latest() => new
         {
-            data = new
-            {
-                windows = new { version = LatestVersion, url = $"{Program.MetaUrl}/downloads/game-{LatestVersion}-windows.zip" },
-                android = new { version = LatestVersion, url = $"{Program.MetaUrl}/downloads/game-{LatestVersion}.apk" }
-            }
+            data = new { windows = new { version = LatestVersion, url = $"{Program.MetaUrl}/downloads/game-{LatestVersion}-windows.zip" } }
         };
 
         /// <summary>
         /// A Tiled-style map: root with SuperMap, a Grid child holding the ground and collision
-        /// tilemap layers (walls on the border, a few rocks placed from the slug) and an object
-        /// layer with the spawn_player_N markers.
+        /// tilemap layers (walls on the border) and an object layer with the spawn_player_N markers.
         /// </summary>
         private static JsonObject MapRoot(MapDef m)
         {
             int w = m.Width, h = m.Height;
-            var walls = new List<JsonObject> { Rect("wall", 0, 0, w, 1), Rect("wall", 0, h - 1, w, 1), Rect("wall", 0, 1, 1, h - 2), Rect("wall", w - 1, 1, 1, h - 2) };
-            var random = new Random(m.Slug.Aggregate(17, (a, c) => a * 31 + c));
-            for (int i = 0; i < 3; i++)
-                walls.Add(Rect("rock", random.Next(9, w - 12), random.Next(9, h - 12), random.Next(2, 4), random.Next(2, 4)));
-            var spawns = m.Spawns.Select((s, i) => Node($"spawn_player_{i + 1}", s.X, s.Y, new JsonArray(new JsonObject
-            {
-                ["type"] = "SuperCustomProperties", ["properties"] = new JsonObject { ["kind"] = "spawn_player", ["index"] = (i + 1).ToString() }
-            }))).ToArray();
+            var spawns = m.Spawns.Select((s, i) => Node($"spawn_player_{i + 1}", s.X, s.Y, new JsonArray())).ToArray();
             var grid = Node("Grid", 0, 0, new JsonArray(new JsonObject { ["type"] = "Grid", ["cellSize"] = Vec(1, 1, 0) }),
                 Layer("ground", 0, Rect(m.Ground, 0, 0, w, h)),
-                Layer("collision", 1, walls.ToArray()),
+                Layer("collision", 1, Rect("wall", 0, 0, w, 1), Rect("wall", 0, h - 1, w, 1), Rect("wall", 0, 1, 1, h - 2), Rect("wall", w - 1, 1, 1, h - 2)),
                 Node("objects", 0, 0, new JsonArray(), spawns));
             return Node(m.Slug, 0, 0, new JsonArray(new JsonObject
             {

@@ -23,8 +23,7 @@ namespace GameServer
         private sealed class Account
         {
             public int Id;
-            public string Email, Username, PasswordHash, GamepushKey;
-            public bool Guest;
+            public string Email, PasswordHash, GamepushKey;
         }
 
         private sealed class Ticket
@@ -54,20 +53,15 @@ namespace GameServer
             app.MapPost("/auth/register", async (HttpContext ctx) =>
             {
                 var body = await Program.Body(ctx);
-                string email = Program.Str(body, "email")?.Trim(), password = Program.Str(body, "password");
-                if (string.IsNullOrEmpty(email))
-                    return Invalid("email", "The email field is required.");
-                if (!email.Contains('@'))
+                string email = Program.Str(body, "email")?.Trim();
+                if (email?.Contains('@') != true)
                     return Invalid("email", "The email field must be a valid email address.");
-                if (string.IsNullOrEmpty(password))
-                    return Invalid("password", "The password field is required.");
                 lock (gate)
                 {
-                    if (accounts.Values.Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)))
+                    if (FindByEmail(email) != null)
                         return Invalid("email", "The email has already been taken.");
-                    var username = Program.Str(body, "username");
-                    var account = Add(email, string.IsNullOrEmpty(username) ? email.Split('@')[0] : username);
-                    account.PasswordHash = Hash(account.Id, password);
+                    var account = Add(email);
+                    account.PasswordHash = Hash(account.Id, Program.Str(body, "password"));
                     return SignedIn(201, account);
                 }
             });
@@ -75,13 +69,10 @@ namespace GameServer
             app.MapPost("/auth/login", async (HttpContext ctx) =>
             {
                 var body = await Program.Body(ctx);
-                string email = Program.Str(body, "email")?.Trim(), password = Program.Str(body, "password");
-                if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
-                    return Invalid(string.IsNullOrEmpty(email) ? "email" : "password", "The email and password fields are required.");
                 lock (gate)
                 {
-                    var account = accounts.Values.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
-                    if (account?.PasswordHash == null || account.PasswordHash != Hash(account.Id, password))
+                    var account = FindByEmail(Program.Str(body, "email")?.Trim());
+                    if (account?.PasswordHash == null || account.PasswordHash != Hash(account.Id, Program.Str(body, "password")))
                         return Program.Reply(401, new { message = "Invalid credentials." });
                     return SignedIn(200, account);
                 }
@@ -90,27 +81,19 @@ namespace GameServer
             app.MapPost("/auth/guest", () =>
             {
                 lock (gate)
-                {
-                    var account = Add(null, null);
-                    account.Username = "Guest" + account.Id;
-                    account.Guest = true;
-                    return SignedIn(201, account);
-                }
+                    return SignedIn(201, Add(null));
             });
 
             app.MapPost("/auth/gamepush", async (HttpContext ctx) =>
             {
                 var body = await Program.Body(ctx);
-                var token = Program.Str(body, "gamepush_token");
-                if (string.IsNullOrEmpty(token))
-                    return Invalid("gamepush_token", "The gamepush token field is required.");
-                var key = (Program.Str(body, "platform") ?? "") + ":" + token;
+                var key = Program.Str(body, "platform") + ":" + Program.Str(body, "gamepush_token");
                 lock (gate)
                 {
                     var account = accounts.Values.FirstOrDefault(a => a.GamepushKey == key);
                     if (account != null)
                         return SignedIn(200, account);
-                    account = Add(null, "Player" + (accounts.Count + 1));
+                    account = Add(null);
                     account.GamepushKey = key;
                     return SignedIn(201, account);
                 }
@@ -139,13 +122,10 @@ namespace GameServer
                 return Authed(ctx, (account, _) =>
                 {
                     var slug = Program.Str(body, "location_slug");
-                    var map = Content.Maps.FirstOrDefault(m => m.Slug == slug);
-                    if (map == null)
+                    if (Content.Maps.FirstOrDefault(m => m.Slug == slug)?.Type != "raid")
                         return Invalid("location_slug", "The selected location slug is invalid.");
-                    if (map.Type != "raid")
-                        return Invalid("location_slug", $"Location '{slug}' is entered without matchmaking.");
                     queue[account.Id] = new Ticket { Slug = slug };
-                    return Program.Reply(200, new { data = new { status = "queued", location_slug = slug } });
+                    return Program.Reply(200, new { data = new { status = "queued" } });
                 });
             });
 
@@ -154,7 +134,7 @@ namespace GameServer
                 if (!queue.TryGetValue(account.Id, out var ticket))
                     return Program.Reply(200, new { data = new { status = "not_queued" } });
                 ticket.Polls++;
-                return Program.Reply(200, new { data = new { status = ticket.Polls >= 2 ? "ready" : "queued", location_slug = ticket.Slug } });
+                return Program.Reply(200, new { data = new { status = ticket.Polls >= 2 ? "ready" : "queued" } });
             }));
 
             app.MapPost("/matchmaking/accept", (HttpContext ctx) => Authed(ctx, (account, _) =>
@@ -162,12 +142,9 @@ namespace GameServer
                 if (!queue.TryGetValue(account.Id, out var ticket) || ticket.Polls < 2)
                     return Program.Reply(409, new { message = "No match is ready to accept." });
                 queue.Remove(account.Id);
-                var matchId = realtime.FindOrCreateMatch(ticket.Slug, Content.Map(ticket.Slug).MaxPlayers);
-                var session = realtime.AddSession(account.Id, ticket.Slug, matchId);
-                return Program.Reply(200, new
-                {
-                    data = new { nakama_match_id = matchId, session_token = session.Token, session_id = session.Id, location_slug = ticket.Slug }
-                });
+                var matchId = realtime.FindOrCreateMatch(ticket.Slug);
+                var session = realtime.AddSession(matchId);
+                return Program.Reply(200, new { data = new { nakama_match_id = matchId, session_token = session.Token, session_id = session.Id } });
             }));
 
             app.MapPost("/matchmaking/cancel", (HttpContext ctx) => Authed(ctx, (account, _) =>
@@ -181,12 +158,9 @@ namespace GameServer
                 var s = realtime.FindSession(sessionId);
                 if (s == null)
                     return Program.Reply(404, new { message = "Raid session not found." });
-                if (s.MetaUserId != account.Id)
-                    return Program.Reply(403, new { message = "This action is unauthorized." });
-                var outcome = s.Left ? "extracted" : s.Joined ? "in_raid" : "missing";
                 return Program.Reply(200, new
                 {
-                    data = new { session_id = s.Id, location_slug = s.Slug, outcome, coins_gained = s.Left ? 25 + 10 * s.ItemsFound : 0, items_found = s.ItemsFound }
+                    data = new { outcome = s.Left ? "extracted" : "missing", coins_gained = s.Left ? 25 + 10 * s.ItemsFound : 0 }
                 });
             }));
 
@@ -202,9 +176,12 @@ namespace GameServer
                 : Program.Reply(404, new { message = "Not Found." }));
         }
 
-        private Account Add(string email, string username)
+        private Account FindByEmail(string email) =>
+            accounts.Values.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+
+        private Account Add(string email)
         {
-            var account = new Account { Id = accounts.Count == 0 ? 1 : accounts.Keys.Max() + 1, Email = email, Username = username };
+            var account = new Account { Id = accounts.Count == 0 ? 1 : accounts.Keys.Max() + 1, Email = email };
             accounts[account.Id] = account;
             return account;
         }
@@ -217,13 +194,10 @@ namespace GameServer
 
         private static IResult SignedIn(int status, Account a)
         {
-            var claims = new JsonObject { ["uid"] = a.Id, ["email"] = a.Email, ["usn"] = a.Username, ["guest"] = a.Guest, ["jti"] = Guid.NewGuid().ToString("N") };
+            var claims = new JsonObject { ["uid"] = a.Id, ["email"] = a.Email, ["jti"] = Guid.NewGuid().ToString("N") };
             var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(claims.ToJsonString()));
             var token = payload + "." + Convert.ToHexStringLower(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(payload)));
-            return Program.Reply(status, new
-            {
-                data = new { token, token_type = "Bearer", user = new { id = a.Id, email = a.Email, username = a.Username, is_guest = a.Guest } }
-            });
+            return Program.Reply(status, new { data = new { token, user = new { id = a.Id } } });
         }
 
         /// <summary>
@@ -243,10 +217,7 @@ namespace GameServer
                     var jti = Program.Str(claims, "jti");
                     var id = claims["uid"].GetValue<int>();
                     if (!accounts.TryGetValue(id, out var account))
-                        accounts[id] = account = new Account
-                        {
-                            Id = id, Email = Program.Str(claims, "email"), Username = Program.Str(claims, "usn"), Guest = claims["guest"]?.GetValue<bool>() == true
-                        };
+                        accounts[id] = account = new Account { Id = id, Email = Program.Str(claims, "email") };
                     if (!revoked.Contains(jti) && account.Email == Program.Str(claims, "email"))
                         return action(account, jti);
                 }

@@ -26,23 +26,23 @@ namespace GameServer
 
         public sealed class RaidSession
         {
-            public string Id, Token, Slug, MatchId, NakamaUserId;
-            public int MetaUserId, ItemsFound;
-            public bool Joined, Left;
+            public string Id, Token, MatchId, NakamaUserId;
+            public int ItemsFound;
+            public bool Left;
         }
 
         private sealed class Conn
         {
-            public string UserId, Username, SessionId;
+            public string UserId, Username;
             public readonly Channel<string> Outbox = Channel.CreateUnbounded<string>();
             public void Send(object envelope) => Outbox.Writer.TryWrite(JsonSerializer.Serialize(envelope, Program.Json));
-            public object Presence => new { user_id = UserId, session_id = SessionId, username = Username, persistence = false, status = "" };
         }
 
         private sealed class Player
         {
+            public const float Health = 100;
             public Conn Conn;
-            public float X, Y, Health = 100;
+            public float X, Y;
             public bool Running;
             public int Sequence;
             public DateTime LastInput = DateTime.UtcNow;
@@ -68,34 +68,33 @@ namespace GameServer
 
         public Realtime(JsonNode appConfig, JsonNode playerConfig)
         {
-            binaryDeltas = appConfig?["UseBinaryProtocol"]?.GetValue<bool>() == true;
-            walkSpeed = playerConfig?["PlayerWalkingSpeed"]?.GetValue<float>() ?? 3f;
-            runSpeed = playerConfig?["PlayerRunningSpeed"]?.GetValue<float>() ?? walkSpeed * 1.6f;
+            binaryDeltas = appConfig["UseBinaryProtocol"].GetValue<bool>();
+            walkSpeed = playerConfig["PlayerWalkingSpeed"].GetValue<float>();
+            runSpeed = playerConfig["PlayerRunningSpeed"].GetValue<float>();
         }
 
         // ==================== matches and raid sessions (metaserver and RPC side) ====================
 
         /// <summary>An active match of this map with room left, or a new one.</summary>
-        public string FindOrCreateMatch(string map, int maxPlayers)
+        public string FindOrCreateMatch(string map)
         {
             lock (gate)
             {
                 var match = matches.Values.FirstOrDefault(m => m.Active && m.Map == map && m.Players.Count < m.MaxPlayers);
                 if (match == null)
                 {
-                    match = new Match { Id = Guid.NewGuid() + ".nakama", Map = map, MaxPlayers = Math.Max(1, maxPlayers) };
+                    match = new Match { Id = Guid.NewGuid() + ".nakama", Map = map, MaxPlayers = Content.Map(map).MaxPlayers };
                     matches[match.Id] = match;
                 }
                 return match.Id;
             }
         }
 
-        public RaidSession AddSession(int metaUserId, string slug, string matchId)
+        public RaidSession AddSession(string matchId)
         {
             var s = new RaidSession
             {
-                Id = "rs_" + Guid.NewGuid().ToString("N").Substring(0, 12), Token = Convert.ToHexStringLower(Guid.NewGuid().ToByteArray()),
-                Slug = slug, MatchId = matchId, MetaUserId = metaUserId
+                Id = "rs_" + Guid.NewGuid().ToString("N").Substring(0, 12), Token = Convert.ToHexStringLower(Guid.NewGuid().ToByteArray()), MatchId = matchId
             };
             lock (gate)
                 sessions.Add(s);
@@ -118,7 +117,7 @@ namespace GameServer
         public object JoinRpc(string matchId)
         {
             if (string.IsNullOrEmpty(matchId))
-                matchId = FindOrCreateMatch("raid_field", Content.Map("raid_field").MaxPlayers);
+                matchId = FindOrCreateMatch("raid_field");
             lock (gate)
             {
                 if (!matches.TryGetValue(matchId, out var m))
@@ -154,7 +153,7 @@ namespace GameServer
         /// <summary>Serves one socket until the client closes it or <paramref name="stopping"/> (server shutdown) fires.</summary>
         public async Task RunSocket(WebSocket ws, string userId, string username, CancellationToken stopping)
         {
-            var conn = new Conn { UserId = userId, Username = username, SessionId = Guid.NewGuid().ToString() };
+            var conn = new Conn { UserId = userId, Username = username };
             var writer = Task.Run(async () =>
             {
                 await foreach (var text in conn.Outbox.Reader.ReadAllAsync())
@@ -236,45 +235,19 @@ namespace GameServer
                     return;
                 }
                 var token = Program.Str(metadata, "session_token");
-                var session = string.IsNullOrEmpty(token) ? null : sessions.FirstOrDefault(s => s.Token == token);
-                if (!string.IsNullOrEmpty(token) && session?.MatchId != m.Id)
+                var session = sessions.FirstOrDefault(s => s.Token == token && s.MatchId == m.Id);
+                if (session != null)
+                    session.NakamaUserId = conn.UserId;
+                if (!m.Players.Any(p => p.Conn == conn))
                 {
-                    conn.Send(new { cid, error = new { code = 5, message = "Match join rejected: unknown session_token for this match" } });
-                    return;
-                }
-                var self = m.Players.FirstOrDefault(p => p.Conn == conn);
-                if (self == null)
-                {
-                    if (m.Players.Count >= m.MaxPlayers)
-                    {
-                        conn.Send(new { cid, error = new { code = 5, message = "Match join rejected: match is full" } });
-                        return;
-                    }
                     var spawn = Content.Map(m.Map).Spawns[m.Joins++ % 4];
-                    self = new Player { Conn = conn, X = spawn.X, Y = spawn.Y };
+                    var self = new Player { Conn = conn, X = spawn.X, Y = spawn.Y };
                     foreach (var other in m.Players)
-                    {
-                        other.Conn.Send(new { match_presence_event = new { match_id = m.Id, joins = new[] { conn.Presence } } });
                         other.Conn.Send(Data(m.Id, PlayerJoined, JoinedPayload(self)));
-                    }
                     m.Players.Add(self);
                     m.Active = true;
                 }
-                if (session != null)
-                {
-                    session.NakamaUserId = conn.UserId;
-                    session.Joined = true;
-                }
-                conn.Send(new
-                {
-                    cid,
-                    match = new
-                    {
-                        match_id = m.Id, authoritative = true, label = JsonSerializer.Serialize(new { map = m.Map }),
-                        size = m.Players.Count, presences = m.Players.Where(p => p != self).Select(p => p.Conn.Presence).ToArray(),
-                        self = conn.Presence
-                    }
-                });
+                conn.Send(new { cid, match = new { match_id = m.Id, authoritative = true, size = m.Players.Count } });
             }
             _ = SendJoinedAfterTick(matchId, conn);
         }
@@ -300,10 +273,7 @@ namespace GameServer
             foreach (var s in sessions.Where(s => s.MatchId == m.Id && s.NakamaUserId == p.Conn.UserId))
                 s.Left = true;
             foreach (var other in m.Players)
-            {
-                other.Conn.Send(new { match_presence_event = new { match_id = m.Id, leaves = new[] { p.Conn.Presence } } });
                 other.Conn.Send(Data(m.Id, PlayerLeft, new { user_id = p.Conn.UserId, timestamp = Now() }));
-            }
         }
 
         private void MatchDataSend(Conn conn, string matchId, long opCode, byte[] data)
@@ -317,9 +287,9 @@ namespace GameServer
                     Move(m, player, data);
                     var players = m.Players.Select(p => new
                     {
-                        user_id = p.Conn.UserId, position = new { x = p.X, y = p.Y }, health = p.Health, is_running = p.Running, sequence = p.Sequence
+                        user_id = p.Conn.UserId, position = new { x = p.X, y = p.Y }, health = Player.Health, is_running = p.Running, sequence = p.Sequence
                     }).ToArray();
-                    var delta = binaryDeltas ? Data(m.Id, DeltaUpdate, BinaryDelta(m)) : Data(m.Id, DeltaUpdate, new { players, timestamp = Now() });
+                    var delta = Data(m.Id, DeltaUpdate, binaryDeltas ? BinaryDelta(m) : new { players });
                     foreach (var p in m.Players)
                         p.Conn.Send(delta);
                     return;
@@ -334,14 +304,10 @@ namespace GameServer
                     m.Containers[containerId] = items;
                 }
                 if (opCode == ClientInteract)
-                {
-                    bool locked = containerId.Contains("locked");
                     conn.Send(Data(m.Id, ContainerContents, new
                     {
-                        container_id = containerId, is_locked = locked, required_key = locked ? "key_rusty" : null,
-                        items = locked ? new object[0] : items.Select(i => (object)new { id = i.Id, item_slug = i.Slug, quantity = i.Quantity }).ToArray()
+                        container_id = containerId, items = items.Select(i => new { id = i.Id, item_slug = i.Slug, quantity = i.Quantity }).ToArray()
                     }));
-                }
                 else if (opCode == ClientPickupItem)
                 {
                     var itemId = Program.Str(request, "loot_item_id");
@@ -416,7 +382,7 @@ namespace GameServer
                 w.Write(id);
                 w.Write(p.X);
                 w.Write(p.Y);
-                w.Write(p.Health);
+                w.Write(Player.Health);
                 w.Write(p.Sequence);
                 w.Write(p.Running ? (byte)1 : (byte)0);
             }

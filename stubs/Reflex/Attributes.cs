@@ -3,7 +3,7 @@ using System;
 
 namespace Reflex.Attributes
 {
-    /// <summary>Marks a field, property or method that the container fills after construction.</summary>
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Method)]
+    /// <summary>Marks a field that the container fills after construction.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
     public sealed class InjectAttribute : Attribute { }
 }

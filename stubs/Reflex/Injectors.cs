@@ -1,36 +1,29 @@
-// Stand-in for Reflex.Injectors and the scene scopes: [Inject] members and per-scene containers (Reflex DI replacement, not Reflex).
+// Stand-in for Reflex.Injectors and the scene scopes: [Inject] fields and per-scene containers (Reflex DI replacement, not Reflex).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Reflex.Attributes;
 using Reflex.Core;
+using Reflex.Injectors;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace Reflex.Injectors
 {
-    public static class AttributeInjector
+    internal static class AttributeInjector
     {
-        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-
-        /// <summary>Fills [Inject] fields, properties and methods (private ones and those of base classes too).</summary>
+        /// <summary>Fills [Inject] fields (private ones and those of base classes too).</summary>
         public static void Inject(object obj, Container container)
         {
-            for (Type t = obj.GetType(); t != null && t != typeof(object); t = t.BaseType)
+            for (Type t = obj.GetType(); t != null; t = t.BaseType)
             {
-                foreach (FieldInfo f in t.GetFields(Flags).Where(f => f.IsDefined(typeof(InjectAttribute), false)))
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    f.SetValue(obj, container.Resolve(f.FieldType));
-                }
-                foreach (PropertyInfo p in t.GetProperties(Flags).Where(p => p.IsDefined(typeof(InjectAttribute), false) && p.CanWrite))
-                {
-                    p.SetValue(obj, container.Resolve(p.PropertyType));
-                }
-                foreach (MethodInfo m in t.GetMethods(Flags).Where(m => m.IsDefined(typeof(InjectAttribute), false)))
-                {
-                    m.Invoke(obj, m.GetParameters().Select(p => container.Resolve(p.ParameterType)).ToArray());
+                    if (f.IsDefined(typeof(InjectAttribute), false))
+                    {
+                        f.SetValue(obj, container.Resolve(f.FieldType));
+                    }
                 }
             }
         }
@@ -46,15 +39,6 @@ namespace Reflex.Injectors
                 AttributeInjector.Inject(mb, container);
             }
         }
-
-        /// <summary>Injects the components of the object and all its children, inactive ones included.</summary>
-        public static void InjectRecursive(GameObject gameObject, Container container)
-        {
-            foreach (MonoBehaviour mb in gameObject.GetComponentsInChildren<MonoBehaviour>(true))
-            {
-                AttributeInjector.Inject(mb, container);
-            }
-        }
     }
 }
 
@@ -64,50 +48,24 @@ namespace Reflex.Core
     internal static class SceneScopes
     {
         internal static readonly Dictionary<Scene, Container> Containers = new Dictionary<Scene, Container>();
-        private static bool hooked;
 
         [ModuleInitializer]
         internal static void Hook()
         {
-            if (hooked)
-            {
-                return;
-            }
-            hooked = true;
             EngineHost.SceneBuilt += OnSceneBuilt;
-            SceneManager.sceneUnloaded += OnSceneUnloaded;
+            SceneManager.sceneUnloaded += scene => Containers.Remove(scene);
         }
 
         private static void OnSceneBuilt(Scene scene)
         {
-            var builder = new ContainerBuilder().SetName(scene.name);
-            if (ProjectScope.Container != null)
-            {
-                builder.SetParent(ProjectScope.Container);
-            }
-            Container container = builder.Build();
+            Container container = new ContainerBuilder().Build(scene.name, ProjectScope.Container);
             Containers[scene] = container;
             foreach (GameObject root in scene.GetRootGameObjects())
             {
                 foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
-                    try
-                    {
-                        Injectors.AttributeInjector.Inject(mb, container);
-                    }
-                    catch (Exception e)
-                    {
-                        Debug.LogError("Injection of " + mb.GetType().Name + " on '" + mb.name + "' failed: " + e.Message);
-                    }
+                    AttributeInjector.Inject(mb, container);
                 }
-            }
-        }
-
-        private static void OnSceneUnloaded(Scene scene)
-        {
-            if (Containers.Remove(scene, out Container c))
-            {
-                c.Dispose();
             }
         }
     }

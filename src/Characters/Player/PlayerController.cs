@@ -41,14 +41,7 @@ namespace Characters.Player
             bool running = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             Vector2 velocity = move * (running ? RunningSpeed : WalkingSpeed);
 
-            if (body != null)
-            {
-                body.linearVelocity = velocity;
-            }
-            else
-            {
-                transform.position += (Vector3)(velocity * Time.deltaTime);
-            }
+            body.linearVelocity = velocity;
 
             sendTimer += Time.deltaTime;
             if (sendTimer >= interpolation.sendInterval)
@@ -60,10 +53,7 @@ namespace Characters.Player
 
         private void OnDisable()
         {
-            if (body != null)
-            {
-                body.linearVelocity = Vector2.zero;
-            }
+            body.linearVelocity = Vector2.zero;
         }
 
         /// <summary>

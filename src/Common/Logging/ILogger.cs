@@ -1,13 +1,9 @@
 namespace Common.Logging
 {
     /// <summary>
-    /// Injectable form of <see cref="Logger"/>.
+    /// Injectable form of <see cref="Logger"/>; its users only hold it, so it has no members yet.
     /// </summary>
     public interface ILogger
     {
-        void Debug(string message, string tag);
-        void Info(string message, string tag);
-        void Warning(string message, string tag);
-        void Error(string message, string tag);
     }
 }

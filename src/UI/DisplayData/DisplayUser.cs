@@ -17,15 +17,16 @@ namespace Ui.DisplayData
         // Use this for initialization
         void Awake()
         {
-            // When the field is null the text is left untouched.
+            // Reflex injects after Awake here only if the object is built through the container;
+            // when the field is null the text is left untouched. Session is assumed to be
+            // non-null.
             if (nakamaService == null)
             {
                 Debug.LogError("[NakamaServiceExample] Сервис не был инжектирован");
                 return;
             }
-        }
 
-        // The session exists only after sign-in, so the id is read once it does.
-        void Update() => text.text = nakamaService?.Session?.UserId ?? text.text;
+            text.text = nakamaService.Session.UserId;
+        }
     }
 }

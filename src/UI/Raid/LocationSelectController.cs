@@ -51,7 +51,7 @@ namespace Ui.Raid
         private bool isProcessing
         {
             get => processing;
-            set { processing = value; if (!value && btnRaid != null) btnRaid.text = "В рейд!"; }
+            set { processing = value; if (!value) btnRaid.text = "В рейд!"; }
         }
         private bool processing;
 

@@ -11,84 +11,64 @@ namespace UnityEngine
     /// <summary>
     /// Game components get their serialized fields copied (public or [SerializeField], not readonly or [NonSerialized]);
     /// engine components all their fields except [NonSerialized]. References to objects inside the copied
-    /// hierarchy point to the copies; lists, arrays and [Serializable] classes are copied by value.
+    /// hierarchy point to the copies; lists, arrays, dictionaries and [Serializable] classes are copied by value.
     /// </summary>
     internal static class Cloner
     {
         private static readonly Assembly engine = typeof(Object).Assembly;
         private static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
 
-        public static Object Clone(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+        public static GameObject Clone(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            if (!original)
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-            if (original is ScriptableObject || !(original is GameObject || original is Component))
-            {
-                Object copy = (Object)CreateInstance(original.GetType());
-                CopyFields(original, copy, new Dictionary<Object, Object>(), 0);
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
-            GameObject source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<Object, Object>();
             Lifecycle.Suspend();
-            try
+            GameObject root = CopyTree(source, map);
+            root.name = source.name + "(Clone)";
+            Transform st = source.transform, rt = root.transform;
+            if (parent != null)
             {
-                GameObject root = CopyTree(source, map);
-                root.name = source.name + "(Clone)";
-                Transform st = source.transform, rt = root.transform;
-                rt.localScale = st.localScale;
-                if (parent != null)
-                {
-                    rt.LinkParent(parent);
-                }
-                else
-                {
-                    SceneRegistry.AddNewRoot(root);
-                }
-                if (position.HasValue)
-                {
-                    rt.position = position.Value;
-                    rt.rotation = rotation ?? Quaternion.identity;
-                }
-                else if (worldSpace || parent == null)
-                {
-                    rt.position = st.position;
-                    rt.rotation = st.rotation;
-                }
-                else
-                {
-                    rt.localPosition = st.localPosition;
-                    rt.localRotation = st.localRotation;
-                }
-                foreach (var pair in map)
-                {
-                    if (pair.Key is Component c && !(c is Transform))
-                    {
-                        CopyFields(c, pair.Value, map, 0);
-                    }
-                }
-                foreach (var pair in map)
-                {
-                    if (pair.Value is Component c)
-                    {
-                        Lifecycle.Refresh(c);
-                    }
-                }
-                return map[original];
+                rt.LinkParent(parent);
             }
-            finally
+            else
             {
-                Lifecycle.Resume();
+                SceneRegistry.AddNewRoot(root);
             }
+            if (position.HasValue)
+            {
+                rt.position = position.Value;
+                rt.rotation = rotation.Value;
+            }
+            else if (parent == null)
+            {
+                rt.position = st.position;
+                rt.rotation = st.rotation;
+            }
+            else
+            {
+                rt.localPosition = st.localPosition;
+                rt.localRotation = st.localRotation;
+            }
+            foreach (var pair in map)
+            {
+                if (pair.Key is Component c && !(c is Transform))
+                {
+                    CopyFields(c, pair.Value, map, 0);
+                }
+            }
+            foreach (var pair in map)
+            {
+                if (pair.Value is Component c)
+                {
+                    Lifecycle.Refresh(c);
+                }
+            }
+            Lifecycle.Resume();
+            return root;
         }
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, true);
-            go.CopyStateFrom(source);
+            var go = new GameObject(source);
             map[source] = go;
             foreach (Component c in source.ComponentList)
             {
@@ -96,27 +76,11 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                Component copy;
+                Component copy = (Component)CreateInstance(c.GetType());
                 if (c is Transform t)
                 {
-                    Transform nt = (Transform)CreateInstance(t.GetType());
-                    nt.localPosition = t.localPosition;
-                    nt.localRotation = t.localRotation;
-                    nt.localScale = t.localScale;
-                    if (t is RectTransform rs)
-                    {
-                        var rn = (RectTransform)nt;
-                        rn.anchorMin = rs.anchorMin;
-                        rn.anchorMax = rs.anchorMax;
-                        rn.pivot = rs.pivot;
-                        rn.sizeDelta = rs.sizeDelta;
-                        rn.anchoredPosition = rs.anchoredPosition;
-                    }
-                    copy = nt;
-                }
-                else
-                {
-                    copy = (Component)CreateInstance(c.GetType());
+                    ((Transform)copy).localPosition = t.localPosition;
+                    ((Transform)copy).localRotation = t.localRotation;
                 }
                 copy.AttachTo(go);
                 go.ComponentList.Add(copy);
@@ -124,8 +88,7 @@ namespace UnityEngine
             }
             foreach (Transform child in source.transform.ChildList)
             {
-                GameObject cc = CopyTree(child.gameObject, map);
-                cc.transform.LinkParent(go.transform);
+                CopyTree(child.gameObject, map).transform.LinkParent(go.transform);
             }
             return go;
         }
@@ -149,16 +112,13 @@ namespace UnityEngine
                 return result;
             }
             var list = new List<FieldInfo>();
-            for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
+            for (Type t = type; t != null; t = t.BaseType)
             {
                 bool isEngine = t.Assembly == engine;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType))
-                    {
-                        continue;
-                    }
-                    if (isEngine || ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly))
+                    if (!f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
+                        && (isEngine || ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly)))
                     {
                         list.Add(f);
                     }
@@ -177,9 +137,11 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Unity's serializer stops at depth 10; delegates are not serialized.</summary>
         private static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
         {
-            if (v == null || v is string || v.GetType().IsPrimitive || v.GetType().IsEnum || v is Type)
+            Type t = v?.GetType();
+            if (v == null || t.IsValueType || v is string || v is Type)
             {
                 return v;
             }
@@ -191,12 +153,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            Type t = v.GetType();
-            if (t.IsValueType)
-            {
-                return v;
-            }
-            if (v is UnityEventBase)
+            if (v is UnityEvent)
             {
                 return CreateInstance(t);
             }
@@ -209,7 +166,7 @@ namespace UnityEngine
                 }
                 return na;
             }
-            if (v is IList list && t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null)
+            if (v is IList list)
             {
                 var nl = (IList)Activator.CreateInstance(t);
                 foreach (object item in list)
@@ -218,7 +175,7 @@ namespace UnityEngine
                 }
                 return nl;
             }
-            if (v is IDictionary dict && t.GetConstructor(Type.EmptyTypes) != null)
+            if (v is IDictionary dict)
             {
                 var nd = (IDictionary)Activator.CreateInstance(t);
                 foreach (DictionaryEntry e in dict)
@@ -226,10 +183,6 @@ namespace UnityEngine
                     nd[CopyValue(e.Key, map, depth + 1)] = CopyValue(e.Value, map, depth + 1);
                 }
                 return nd;
-            }
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
-            {
-                return Activator.CreateInstance(t, v);
             }
             if (t.IsSerializable && t.Assembly != typeof(object).Assembly)
             {

@@ -10,64 +10,44 @@ namespace UnityEngine
 {
     public static class EngineHost
     {
-        private static readonly MainThreadContext context = new MainThreadContext();
-
-        /// <summary>The main-thread context; installed as SynchronizationContext.Current by Start and Frame.</summary>
-        public static SynchronizationContext MainThread => context;
+        internal static readonly MainThreadContext MainThread = new MainThreadContext();
 
         /// <summary>Raised after a scene's builder ran, before any of its objects gets Awake/OnEnable.</summary>
         public static event Action<Scene> SceneBuilt;
 
-        public static event Action FrameStarting;
-        public static event Action<float> PhysicsStep;
-        public static event Action FrameEnded;
-
-        /// <summary>Set by Application.Quit; the host ends its loop when it sees it.</summary>
-        public static bool QuitRequested { get; internal set; }
-
         public static bool Started { get; private set; }
 
         /// <summary>Registers the builder of a scene; while it runs, every new GameObject goes into that scene.</summary>
-        public static void RegisterScene(string name, Action build) => SceneRegistry.Register(name, build);
+        public static void RegisterScene(string name, Action build) => SceneRegistry.Builders[name] = build;
 
         /// <summary>Runs the start-up hooks and loads <paramref name="firstScene"/> at once.</summary>
         public static void Start(string firstScene)
         {
-            InstallContext();
+            SynchronizationContext.SetSynchronizationContext(MainThread);
             Started = true;
-            RunHooks(RuntimeInitializeLoadType.SubsystemRegistration);
-            RunHooks(RuntimeInitializeLoadType.AfterAssembliesLoaded);
-            RunHooks(RuntimeInitializeLoadType.BeforeSplashScreen);
-            RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
-            if (!SceneRegistry.Builders.ContainsKey(firstScene))
-            {
-                Debug.LogError("Scene '" + firstScene + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-            }
-            else
-            {
-                SceneRegistry.Load(firstScene, LoadSceneMode.Single);
-            }
-            RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
+            List<MethodInfo> hooks = GameTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(m => m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false))
+                .ToList();
+            RunHooks(hooks, RuntimeInitializeLoadType.BeforeSceneLoad);
+            SceneManager.LoadScene(firstScene);
+            SceneRegistry.RunPending();
+            RunHooks(hooks, RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
         /// <summary>One frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Frame(float deltaTime)
         {
-            InstallContext();
+            SynchronizationContext.SetSynchronizationContext(MainThread);
             Time.Advance(deltaTime);
-            Raise(FrameStarting);
+            InputState.BeginFrame();
             SceneRegistry.RunPending();
-            context.Pump();
+            MainThread.Pump();
             Lifecycle.RunStarts();
             Lifecycle.RunUpdate();
-            Coroutines.Tick(false);
-            Time.inFixedTimeStep = true;
-            Lifecycle.RunFixedUpdate();
-            Lifecycle.Raise(PhysicsStep, Time.deltaTime);
-            Time.inFixedTimeStep = false;
+            Coroutines.Tick();
+            Physics2D.Step(deltaTime);
             Lifecycle.RunLateUpdate();
-            Coroutines.Tick(true);
-            Raise(FrameEnded);
             Lifecycle.RunDestroyQueue();
             Invoker.Tick();
         }
@@ -75,17 +55,10 @@ namespace UnityEngine
         /// <summary>OnApplicationQuit on every live component, Application.quitting, then every object is destroyed.</summary>
         public static void Quit()
         {
-            InstallContext();
-            Lifecycle.SendQuit();
+            SynchronizationContext.SetSynchronizationContext(MainThread);
+            Lifecycle.Send(SceneRegistry.AllObjects(false), "OnApplicationQuit");
             Application.RaiseQuitting();
-            try
-            {
-                PlayerPrefs.Save();
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
+            PlayerPrefs.Save();
             foreach (SceneData s in SceneRegistry.Loaded.ToArray())
             {
                 foreach (GameObject go in s.Roots.ToArray())
@@ -93,11 +66,11 @@ namespace UnityEngine
                     Lifecycle.DestroyNow(go);
                 }
             }
-            context.Pump();
+            MainThread.Pump();
         }
 
         /// <summary>OnApplicationPause(paused) on every live component.</summary>
-        public static void Pause(bool paused) => Lifecycle.SendPause(paused);
+        public static void Pause(bool paused) => Lifecycle.Send(SceneRegistry.AllObjects(false), "OnApplicationPause", paused);
 
         /// <summary>Every live object (roots and children) of the loaded scenes and DontDestroyOnLoad.</summary>
         public static IEnumerable<GameObject> AllObjects(bool includeInactive) => SceneRegistry.AllObjects(includeInactive);
@@ -135,84 +108,26 @@ namespace UnityEngine
             Invoker.Reset();
             SceneRegistry.Reset();
             Time.Reset();
-            context.Clear();
-            QuitRequested = false;
+            MainThread.Clear();
             Started = false;
-            startup = null;
             Localization.Settings.LocalizationSettings.Reset();
+            InputState.Reset();
+            AssetBundle.Reset();
         }
 
-        internal static void RaiseSceneBuilt(Scene scene)
-        {
-            Lifecycle.Raise(SceneBuilt, scene);
-        }
+        /// <summary>The types of the loaded assemblies that use the engine (the game's, the host's, the tests').</summary>
+        internal static IEnumerable<Type> GameTypes() => AppDomain.CurrentDomain.GetAssemblies()
+            .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine"))
+            .SelectMany(a => a.GetTypes());
 
-        private static void Raise(Action a) => Lifecycle.Raise(a);
+        internal static void RaiseSceneBuilt(Scene scene) => Lifecycle.Raise(SceneBuilt, scene);
 
-        private static void InstallContext()
+        private static void RunHooks(List<MethodInfo> hooks, RuntimeInitializeLoadType type)
         {
-            if (SynchronizationContext.Current != context)
-            {
-                SynchronizationContext.SetSynchronizationContext(context);
-            }
-            context.ThreadId = Environment.CurrentManagedThreadId;
-        }
-
-        private static void RunHooks(RuntimeInitializeLoadType type)
-        {
-            foreach (MethodInfo m in StartupMethods().Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == type))
+            foreach (MethodInfo m in hooks.Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == type))
             {
                 Lifecycle.Call(null, m);
             }
-        }
-
-        private static List<MethodInfo> startup;
-
-        private static List<MethodInfo> StartupMethods()
-        {
-            if (startup != null)
-            {
-                return startup;
-            }
-            var asms = AppDomain.CurrentDomain.GetAssemblies().ToList();
-            Assembly entry = Assembly.GetEntryAssembly();
-            if (entry != null)
-            {
-                foreach (AssemblyName n in entry.GetReferencedAssemblies())
-                {
-                    try
-                    {
-                        asms.Add(Assembly.Load(n));
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }
-            startup = new List<MethodInfo>();
-            foreach (Assembly a in asms.Distinct().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine") || a == typeof(EngineHost).Assembly))
-            {
-                Type[] types;
-                try
-                {
-                    types = a.GetTypes();
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types = e.Types.Where(t => t != null).ToArray();
-                }
-                foreach (Type t in types)
-                {
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && m.GetParameters().Length == 0)
-                        {
-                            startup.Add(m);
-                        }
-                    }
-                }
-            }
-            return startup;
         }
     }
 }

@@ -10,55 +10,25 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        /// <summary>Fields as Unity serializes them; properties, [JsonProperty] names, dictionaries and DateTime are ignored.</summary>
+        /// <summary>Fields as Unity serializes them, under their own names; properties, dictionaries and DateTime are left out.</summary>
         private sealed class FieldsOnly : DefaultContractResolver
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)
             {
-                var list = new List<MemberInfo>();
-                for (Type t = objectType; t != null && t != typeof(object); t = t.BaseType)
-                {
-                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        if (!f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Supported(f.FieldType))
-                        {
-                            list.Add(f);
-                        }
-                    }
-                }
-                return list;
+                return objectType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .Where(f => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Supported(f.FieldType))
+                    .ToList<MemberInfo>();
             }
 
-            protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
-                return GetSerializableMembers(type).Select(m =>
+                JsonProperty p = base.CreateProperty(member, MemberSerialization.Fields);
+                p.PropertyName = member.Name;
+                if (p.PropertyType == typeof(string))
                 {
-                    JsonProperty p = base.CreateProperty(m, MemberSerialization.Fields);
-                    p.PropertyName = m.Name;
-                    p.Readable = p.Writable = true;
-                    p.Ignored = false;
-                    p.Required = Required.Default;
-                    p.Converter = null;
-                    p.NullValueHandling = null;
-                    p.DefaultValueHandling = null;
-                    if (p.PropertyType == typeof(string))
-                    {
-                        p.ValueProvider = new NullAsEmpty(p.ValueProvider);
-                    }
-                    return p;
-                }).ToList();
-            }
-
-            protected override JsonObjectContract CreateObjectContract(Type objectType)
-            {
-                JsonObjectContract c = base.CreateObjectContract(objectType);
-                if (c.DefaultCreator == null && !objectType.IsAbstract)
-                {
-                    c.DefaultCreator = () => System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(objectType);
+                    p.ValueProvider = new NullAsEmpty(p.ValueProvider);
                 }
-                c.CreatorParameters.Clear();
-                c.OverrideCreator = null;
-                return c;
+                return p;
             }
 
             /// <summary>Unity writes a null string as "".</summary>
@@ -95,46 +65,11 @@ namespace UnityEngine
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             ContractResolver = new FieldsOnly(),
-            ObjectCreationHandling = ObjectCreationHandling.Replace,
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-            MaxDepth = 10
+            ObjectCreationHandling = ObjectCreationHandling.Replace
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj) => JsonConvert.SerializeObject(obj, settings);
 
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            return obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
-        }
-
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-
-        public static object FromJson(string json, Type type)
-        {
-            if (string.IsNullOrEmpty(json))
-            {
-                return null;
-            }
-            try
-            {
-                return JsonConvert.DeserializeObject(json, type, settings);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            try
-            {
-                JsonConvert.PopulateObject(json, objectToOverwrite, settings);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
+        public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's script lifecycle: Awake/OnEnable/Start/Update/LateUpdate/OnDisable/OnDestroy by reflection (engine stand-in, not Unity).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -11,9 +10,8 @@ namespace UnityEngine
     {
         private sealed class Hooks
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationPause;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy;
             public int Order;
-            public bool Ticks => Start != null || Update != null || LateUpdate != null || FixedUpdate != null;
         }
 
         private static readonly Dictionary<Type, Hooks> hooks = new Dictionary<Type, Hooks>();
@@ -30,20 +28,16 @@ namespace UnityEngine
             suspend = 0;
         }
 
-        private static bool IsEngineBase(Type t) => t == typeof(MonoBehaviour) || t == typeof(Behaviour) || t == typeof(Component)
-            || t == typeof(Object) || t == typeof(ScriptableObject) || t == typeof(object) || t == null;
-
         /// <summary>The most derived instance method of that name and parameter count, private ones included.</summary>
         public static MethodInfo FindMethod(Type type, string name, int paramCount)
         {
-            for (Type t = type; !IsEngineBase(t); t = t.BaseType)
+            for (Type t = type; t != null; t = t.BaseType)
             {
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                MethodInfo m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == paramCount);
+                if (m != null)
                 {
-                    if (m.Name == name && m.GetParameters().Length == paramCount && !m.IsGenericMethodDefinition)
-                    {
-                        return m;
-                    }
+                    return m;
                 }
             }
             return null;
@@ -60,11 +54,8 @@ namespace UnityEngine
                     Start = FindMethod(t, "Start", 0),
                     Update = FindMethod(t, "Update", 0),
                     LateUpdate = FindMethod(t, "LateUpdate", 0),
-                    FixedUpdate = FindMethod(t, "FixedUpdate", 0),
                     OnDisable = FindMethod(t, "OnDisable", 0),
                     OnDestroy = FindMethod(t, "OnDestroy", 0),
-                    OnApplicationQuit = FindMethod(t, "OnApplicationQuit", 0),
-                    OnApplicationPause = FindMethod(t, "OnApplicationPause", 1),
                     Order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0
                 };
                 hooks[t] = h;
@@ -73,43 +64,25 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a lifecycle method; an exception is logged, as Unity does, and the loop goes on.</summary>
-        public static object Call(object target, MethodInfo m, params object[] args)
+        public static void Call(object target, MethodInfo m, params object[] args)
         {
-            if (m == null)
-            {
-                return null;
-            }
             try
             {
-                return m.Invoke(target, args.Length == 0 ? null : args);
-            }
-            catch (TargetInvocationException e)
-            {
-                Debug.LogException(e.InnerException ?? e);
+                m?.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
             }
             catch (Exception e)
             {
                 Debug.LogException(e);
             }
-            return null;
         }
 
-        /// <summary>Calls a method by name with no argument or with <paramref name="value"/>; true if it exists.</summary>
-        public static bool CallMessage(object target, string name, object value)
+        /// <summary>Calls the named method, taking <paramref name="args"/>, on every woken MonoBehaviour of <paramref name="objects"/>.</summary>
+        public static void Send(IEnumerable<GameObject> objects, string name, params object[] args)
         {
-            MethodInfo m = FindMethod(target.GetType(), name, 1);
-            if (m != null && (value == null || m.GetParameters()[0].ParameterType.IsInstanceOfType(value)))
+            foreach (Component c in objects.SelectMany(g => g.ComponentList.ToArray()).Where(c => c is MonoBehaviour && c.awoken && !c.destroyed).ToList())
             {
-                Call(target, m, value);
-                return true;
+                Call(c, FindMethod(c.GetType(), name, args.Length), args);
             }
-            m = FindMethod(target.GetType(), name, 0);
-            if (m != null)
-            {
-                Call(target, m);
-                return true;
-            }
-            return false;
         }
 
         /// <summary>Live objects get lifecycle calls: active in hierarchy and in a loaded scene (not an asset).</summary>
@@ -134,25 +107,25 @@ namespace UnityEngine
                 }
                 catch (TargetInvocationException e)
                 {
-                    Debug.LogException(e.InnerException ?? e);
+                    Debug.LogException(e.InnerException);
                 }
             }
         }
 
         public static void Suspend() => suspend++;
 
+        /// <summary>Ends a suspension; the outermost one wakes the components added meanwhile, lowest execution order first.</summary>
         public static void Resume()
         {
             if (--suspend > 0)
             {
                 return;
             }
-            suspend = 0;
             while (pending.Count > 0)
             {
-                var batch = pending.Distinct().ToList();
+                var batch = pending.Distinct().OrderBy(c => For(c.GetType()).Order).ToList();
                 pending.Clear();
-                foreach (Component c in batch.OrderBy(c => For(c.GetType()).Order))
+                foreach (Component c in batch)
                 {
                     Refresh(c);
                 }
@@ -166,16 +139,17 @@ namespace UnityEngine
             Refresh(c);
         }
 
+        private static bool WantsEnabled(Component c) => IsLive(c.gameObject) && (!(c is Behaviour b) || b.enabled);
+
         /// <summary>Brings a component's Awake/OnEnable/OnDisable state in line with its object's state.</summary>
         public static void Refresh(Component c)
         {
-            if (c.destroyed || c.gameObject == null)
+            if (c.destroyed)
             {
                 return;
             }
             bool live = IsLive(c.gameObject);
-            bool wantEnabled = live && (!(c is Behaviour b) || b.enabled);
-            if (suspend > 0 && !(c.enabledNow && !wantEnabled))
+            if (suspend > 0 && !(c.enabledNow && !WantsEnabled(c)))
             {
                 pending.Add(c);
                 return;
@@ -184,7 +158,7 @@ namespace UnityEngine
             if (live && !c.awoken)
             {
                 c.awoken = true;
-                if (h.Ticks)
+                if (h.Start != null || h.Update != null || h.LateUpdate != null)
                 {
                     int i = ticking.FindLastIndex(x => For(x.GetType()).Order <= h.Order);
                     ticking.Insert(i + 1, c);
@@ -194,9 +168,8 @@ namespace UnityEngine
                 {
                     return;
                 }
-                live = IsLive(c.gameObject);
-                wantEnabled = live && (!(c is Behaviour b2) || b2.enabled);
             }
+            bool wantEnabled = WantsEnabled(c);
             if (wantEnabled && !c.enabledNow)
             {
                 c.enabledNow = true;
@@ -207,7 +180,7 @@ namespace UnityEngine
                 c.enabledNow = false;
                 Call(c, h.OnDisable);
             }
-            if (!live && c is MonoBehaviour mb)
+            if (!IsLive(c.gameObject) && c is MonoBehaviour mb)
             {
                 Coroutines.StopAll(mb);
             }
@@ -236,10 +209,7 @@ namespace UnityEngine
                 if (Runs(c) && !c.started)
                 {
                     c.started = true;
-                    if (Call(c, For(c.GetType()).Start) is IEnumerator e && c is MonoBehaviour mb && mb.gameObject.activeInHierarchy)
-                    {
-                        mb.StartCoroutine(e);
-                    }
+                    Call(c, For(c.GetType()).Start);
                 }
             }
         }
@@ -258,30 +228,10 @@ namespace UnityEngine
 
         public static void RunUpdate() => Run(h => h.Update);
         public static void RunLateUpdate() => Run(h => h.LateUpdate);
-        public static void RunFixedUpdate() => Run(h => h.FixedUpdate);
-
-        /// <summary>Every woken component of the live objects (for quit and pause messages).</summary>
-        private static IEnumerable<Component> Woken() => SceneRegistry.AllObjects(false).SelectMany(g => g.ComponentList.ToArray()).Where(c => c.awoken && !c.destroyed);
-
-        public static void SendQuit()
-        {
-            foreach (Component c in Woken().ToList())
-            {
-                Call(c, For(c.GetType()).OnApplicationQuit);
-            }
-        }
-
-        public static void SendPause(bool paused)
-        {
-            foreach (Component c in Woken().ToList())
-            {
-                Call(c, For(c.GetType()).OnApplicationPause, paused);
-            }
-        }
 
         // ---- destruction ----
 
-        public static void ScheduleDestroy(Object obj, float t) => destroyQueue.Add((obj, Time.time + Math.Max(t, 0f)));
+        public static void ScheduleDestroy(Object obj, float t) => destroyQueue.Add((obj, Time.time + t));
 
         /// <summary>Destroys what was asked for this frame (and delayed destroys now due).</summary>
         public static void RunDestroyQueue()
@@ -294,86 +244,47 @@ namespace UnityEngine
             }
         }
 
-        private static void Subtree(GameObject go, List<GameObject> list)
-        {
-            list.Add(go);
-            foreach (Transform c in go.transform.ChildList)
-            {
-                Subtree(c.gameObject, list);
-            }
-        }
+        private static IEnumerable<GameObject> Subtree(GameObject go) => new[] { go }.Concat(go.transform.ChildList.SelectMany(c => Subtree(c.gameObject)));
 
+        /// <summary>A GameObject goes with its children: OnDisable, then OnDestroy on the woken components; other objects are only marked.</summary>
         public static void DestroyNow(Object obj)
         {
-            if (obj is null || obj.destroyed)
+            if (obj.destroyed || !(obj is GameObject go))
             {
+                obj.destroyed = true;
                 return;
             }
-            if (obj is GameObject go)
+            List<GameObject> list = Subtree(go).ToList();
+            var comps = list.SelectMany(g => g.ComponentList).ToList();
+            foreach (Component c in comps.Where(c => c.enabledNow))
             {
-                var list = new List<GameObject>();
-                Subtree(go, list);
-                var comps = list.SelectMany(g => g.ComponentList).ToList();
-                foreach (Component c in comps.Where(c => c.enabledNow))
-                {
-                    c.enabledNow = false;
-                    Call(c, For(c.GetType()).OnDisable);
-                }
-                foreach (Component c in comps.Where(c => c.awoken && !c.destroyed))
-                {
-                    Call(c, For(c.GetType()).OnDestroy);
-                }
-                foreach (Component c in comps)
-                {
-                    Forget(c);
-                }
-                foreach (GameObject g in list)
-                {
-                    g.destroyed = true;
-                }
-                if (go.transform.ParentRaw != null)
-                {
-                    go.transform.ParentRaw.ChildList.Remove(go.transform);
-                }
-                else
-                {
-                    SceneRegistry.RemoveRoot(go);
-                }
+                c.enabledNow = false;
+                Call(c, For(c.GetType()).OnDisable);
             }
-            else if (obj is Transform t)
+            foreach (Component c in comps.Where(c => c.awoken && !c.destroyed))
             {
-                Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+                Call(c, For(c.GetType()).OnDestroy);
             }
-            else if (obj is Component c)
+            foreach (Component c in comps)
             {
-                if (c.enabledNow)
+                if (c is MonoBehaviour mb)
                 {
-                    c.enabledNow = false;
-                    Call(c, For(c.GetType()).OnDisable);
+                    Coroutines.StopAll(mb);
                 }
-                if (c.awoken)
-                {
-                    Call(c, For(c.GetType()).OnDestroy);
-                }
-                Forget(c);
-                c.gameObject?.ComponentList.Remove(c);
+                c.destroyed = true;
+            }
+            foreach (GameObject g in list)
+            {
+                g.destroyed = true;
+            }
+            if (go.transform.ParentRaw != null)
+            {
+                go.transform.ParentRaw.ChildList.Remove(go.transform);
             }
             else
             {
-                CallMessage(obj, "OnDisable", null);
-                CallMessage(obj, "OnDestroy", null);
-                obj.destroyed = true;
+                SceneRegistry.RemoveRoot(go);
             }
-        }
-
-        private static void Forget(Component c)
-        {
-            if (c is MonoBehaviour mb)
-            {
-                Coroutines.StopAll(mb);
-                Invoker.Cancel(mb, null);
-            }
-            c.destroyed = true;
         }
     }
 }

@@ -14,26 +14,11 @@ namespace UnityEngine.Localization
         public LocaleIdentifier(string code) => Code = code;
 
         public string Code { get; }
-
-        public static implicit operator LocaleIdentifier(string code) => new LocaleIdentifier(code);
-        public override string ToString() => Code;
     }
 
     public class Locale : ScriptableObject
     {
-        public LocaleIdentifier Identifier { get; private set; }
-        public string LocaleName { get; private set; }
-
-        public static Locale CreateLocale(string code, string localeName = null)
-        {
-            var locale = CreateInstance<Locale>();
-            locale.Identifier = new LocaleIdentifier(code);
-            locale.LocaleName = localeName ?? code;
-            locale.name = $"{locale.LocaleName} ({code})";
-            return locale;
-        }
-
-        public override string ToString() => name;
+        public LocaleIdentifier Identifier { get; internal set; }
     }
 
     /// <summary>One entry of a string table in the selected locale. Subscribing to
@@ -42,16 +27,15 @@ namespace UnityEngine.Localization
     {
         public delegate void ChangeHandler(string value);
 
+        private readonly TableReference table;
+        private readonly TableEntryReference entry;
         private ChangeHandler handlers;
 
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
         {
-            TableReference = tableReference;
-            TableEntryReference = entryReference;
+            table = tableReference;
+            entry = entryReference;
         }
-
-        public TableReference TableReference { get; set; }
-        public TableEntryReference TableEntryReference { get; set; }
 
         public event ChangeHandler StringChanged
         {
@@ -74,12 +58,9 @@ namespace UnityEngine.Localization
             }
         }
 
-        public string GetLocalizedString() =>
-            LocalizationSettings.StringDatabase.GetLocalizedString(TableReference, TableEntryReference);
+        public string GetLocalizedString() => LocalizationSettings.StringDatabase.GetLocalizedString(table.Name, entry.Key);
 
-        public void RefreshString() => handlers?.Invoke(GetLocalizedString());
-
-        private void OnLocaleChanged(Locale locale) => RefreshString();
+        private void OnLocaleChanged(Locale locale) => handlers?.Invoke(GetLocalizedString());
     }
 }
 
@@ -87,18 +68,16 @@ namespace UnityEngine.Localization.Tables
 {
     public struct TableReference
     {
-        public string TableCollectionName { get; set; }
+        internal string Name;
 
-        public static implicit operator TableReference(string name) => new TableReference { TableCollectionName = name };
-        public override string ToString() => TableCollectionName;
+        public static implicit operator TableReference(string name) => new TableReference { Name = name };
     }
 
     public struct TableEntryReference
     {
-        public string Key { get; set; }
+        internal string Key;
 
         public static implicit operator TableEntryReference(string key) => new TableEntryReference { Key = key };
-        public override string ToString() => Key;
     }
 }
 
@@ -120,7 +99,7 @@ namespace UnityEngine.Localization.Settings
         void PostInitialization(LocalizationSettings settings);
     }
 
-    public class LocalesProvider : ILocalesProvider
+    internal class LocalesProvider : ILocalesProvider
     {
         public List<Locale> Locales { get; } = new List<Locale>();
 
@@ -128,42 +107,39 @@ namespace UnityEngine.Localization.Settings
     }
 
     /// <summary>String tables read from Resources/Localization/{table}.json: {"en":{"key":"text"},"ru":{...}}.</summary>
-    public class LocalizedStringDatabase
+    internal class LocalizedStringDatabase
     {
         private readonly Dictionary<string, Dictionary<string, Dictionary<string, string>>> tables = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
 
-        public string GetLocalizedString(TableReference table, TableEntryReference entry, Locale locale = null)
+        public string GetLocalizedString(string table, string key)
         {
-            string name = table.TableCollectionName;
-            if (!tables.TryGetValue(name, out var byLocale))
+            if (!tables.TryGetValue(table, out var byLocale))
             {
-                TextAsset file = Resources.Load<TextAsset>("Localization/" + name);
-                byLocale = file != null
+                TextAsset file = Resources.Load<TextAsset>("Localization/" + table);
+                tables[table] = byLocale = file != null
                     ? JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(file.text)
                     : new Dictionary<string, Dictionary<string, string>>();
-                tables[name] = byLocale;
             }
-            string code = (locale ?? LocalizationSettings.SelectedLocale)?.Identifier.Code ?? "";
-            return byLocale.TryGetValue(code, out var strings) && strings.TryGetValue(entry.Key, out string text)
+            return byLocale.TryGetValue(LocalizationSettings.SelectedLocale?.Identifier.Code ?? "", out var strings) && strings.TryGetValue(key, out string text)
                 ? text
-                : $"No translation found for '{entry.Key}' in {name}";
+                : $"No translation found for '{key}' in {table}";
         }
     }
 
     /// <summary>Initialised on first use from Resources/Localization/LocalizationSettings.json:
-    /// {"projectLocale":"en","locales":[{"code","name"}],"startupSelectors":["TypeName",...]}.
+    /// {"projectLocale":"en","locales":[{"code"}],"startupSelectors":["TypeName",...]}.
     /// The first startup selector that returns a locale picks it, else the project locale.</summary>
     public class LocalizationSettings : ScriptableObject
     {
         private static LocalizationSettings instance;
         private static Locale selected;
-        private LocalesProvider locales;
+        private readonly LocalesProvider locales = new LocalesProvider();
 
         public static event Action<Locale> SelectedLocaleChanged;
 
-        public static LocalizationSettings Instance => instance ?? Initialize();
+        private static LocalizationSettings Instance => instance ?? Initialize();
         public static ILocalesProvider AvailableLocales => Instance.locales;
-        public static LocalizedStringDatabase StringDatabase { get; } = new LocalizedStringDatabase();
+        internal static LocalizedStringDatabase StringDatabase { get; } = new LocalizedStringDatabase();
 
         public static Locale SelectedLocale
         {
@@ -175,13 +151,11 @@ namespace UnityEngine.Localization.Settings
             set
             {
                 _ = Instance;
-                if (value == selected)
+                if (value != selected)
                 {
-                    return;
+                    selected = value;
+                    SelectedLocaleChanged?.Invoke(value);
                 }
-                selected = value;
-                Debug.Log($"[Localization] Selected locale: {value?.Identifier.Code}");
-                SelectedLocaleChanged?.Invoke(value);
             }
         }
 
@@ -193,28 +167,20 @@ namespace UnityEngine.Localization.Settings
         private static LocalizationSettings Initialize()
         {
             instance = CreateInstance<LocalizationSettings>();
-            instance.locales = new LocalesProvider();
-            JObject data = JObject.Parse(Resources.Load<TextAsset>("Localization/LocalizationSettings")?.text ?? "{}");
-            foreach (JToken l in data["locales"] ?? new JArray())
+            JObject data = JObject.Parse(Resources.Load<TextAsset>("Localization/LocalizationSettings").text);
+            foreach (JToken l in data["locales"])
             {
-                instance.locales.Locales.Add(Locale.CreateLocale((string)l["code"], (string)l["name"]));
+                var locale = CreateInstance<Locale>();
+                locale.Identifier = new LocaleIdentifier((string)l["code"]);
+                locale.name = locale.Identifier.Code;
+                instance.locales.Locales.Add(locale);
             }
-            var selectors = new List<IStartupLocaleSelector>();
-            foreach (string typeName in data["startupSelectors"]?.Values<string>() ?? Enumerable.Empty<string>())
-            {
-                Type type = AppDomain.CurrentDomain.GetAssemblies()
-                    .SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
-                    .FirstOrDefault(t => t.Name == typeName && typeof(IStartupLocaleSelector).IsAssignableFrom(t));
-                if (type == null)
-                {
-                    Debug.LogWarning($"[Localization] Startup selector not found: {typeName}");
-                    continue;
-                }
-                selectors.Add((IStartupLocaleSelector)Activator.CreateInstance(type));
-            }
+            var selectors = data["startupSelectors"].Values<string>()
+                .Select(n => EngineHost.GameTypes().First(t => t.Name == n && typeof(IStartupLocaleSelector).IsAssignableFrom(t)))
+                .Select(t => (IStartupLocaleSelector)Activator.CreateInstance(t))
+                .ToList();
             selected = selectors.Select(s => s.GetStartupLocale(instance.locales)).FirstOrDefault(l => l != null)
-                ?? instance.locales.GetLocale((string)data["projectLocale"] ?? "en")
-                ?? instance.locales.Locales.FirstOrDefault();
+                ?? instance.locales.GetLocale(new LocaleIdentifier((string)data["projectLocale"]));
             foreach (IInitialize init in selectors.OfType<IInitialize>())
             {
                 init.PostInitialization(instance);

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AssetBundle and Hash128; a bundle file is JSON in the stand-in's own format (engine stand-in, not Unity).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,10 +12,10 @@ using UnityEngine.Tilemaps;
 namespace UnityEngine
 {
     /// <summary>
-    /// Named assets, each a GameObject tree built on first load as an inactive-scene template (like a
-    /// prefab) that callers Instantiate. File format: { "name"?: "...", "assets": [ { "name", "root": NODE } ] },
-    /// NODE = { name, active, position, components: [ { type: Grid|Tilemap|TilemapRenderer|SpriteRenderer|
-    /// SuperMap|SuperCustomProperties|BoxCollider2D, ... } ], children: [NODE] }.
+    /// Named assets, each a GameObject tree built on first load as a template (like a prefab, in no scene)
+    /// that callers Instantiate. File format: { "assets": [ { "name", "root": NODE } ] },
+    /// NODE = { name, active, position: [x, y, z], components: [ { type: Grid|Tilemap|TilemapRenderer|SpriteRenderer|
+    /// SuperMap|SuperCustomProperties, ... } ], children: [NODE] }.
     /// </summary>
     public class AssetBundle : Object
     {
@@ -25,37 +26,28 @@ namespace UnityEngine
         private readonly Dictionary<string, Tile> tiles = new Dictionary<string, Tile>();
         private Texture2D atlas;
 
-#pragma warning disable CA2255 // the stand-in hooks itself into the quit when loaded
-        [System.Runtime.CompilerServices.ModuleInitializer]
-#pragma warning restore CA2255
-        internal static void Hook() => Application.quitting += () => { lock (loaded) loaded.Clear(); };
-
         /// <summary>Parses and registers a bundle; null with an error text when it is no bundle or its assets are already loaded.</summary>
-        internal static AssetBundle Load(byte[] data, string source, out string error)
+        internal static AssetBundle Load(byte[] data, string url, out string error)
         {
             error = null;
-            var bundle = new AssetBundle();
+            var bundle = new AssetBundle { name = Path.GetFileName(new Uri(url).AbsolutePath) };
             try
             {
-                var json = JObject.Parse(Encoding.UTF8.GetString(data ?? Array.Empty<byte>()));
-                foreach (var a in (JArray)json["assets"] ?? new JArray())
+                foreach (JToken a in JObject.Parse(Encoding.UTF8.GetString(data))["assets"])
                 {
-                    bundle.assets.Add(((string)a["name"] ?? "", (JObject)a["root"] ?? new JObject()));
+                    bundle.assets.Add(((string)a["name"], (JObject)a["root"]));
                 }
-                string file = source == null ? "" : Path.GetFileName(source.Split('?')[0]);
-                bundle.name = (string)json["name"] ?? file;
             }
             catch (Exception)
             {
-                error = $"Failed to decompress data for the AssetBundle '{source}'.";
+                error = $"Failed to decompress data for the AssetBundle '{url}'.";
                 return null;
             }
             lock (loaded)
             {
-                var names = new HashSet<string>(bundle.assets.Select(a => a.name), StringComparer.OrdinalIgnoreCase);
-                if (loaded.Any(b => b.assets.Any(a => names.Contains(a.name))))
+                if (loaded.Any(b => b.assets.Any(a => bundle.assets.Any(n => n.name == a.name))))
                 {
-                    error = $"The AssetBundle '{source}' can't be loaded because another AssetBundle with the same files is already loaded.";
+                    error = $"The AssetBundle '{url}' can't be loaded because another AssetBundle with the same files is already loaded.";
                     return null;
                 }
                 loaded.Add(bundle);
@@ -63,48 +55,33 @@ namespace UnityEngine
             return bundle;
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary)
+        /// <summary>Forgets every loaded bundle (EngineHost.Reset, between tests).</summary>
+        internal static void Reset()
         {
-            var b = Load(binary, "memory", out string error);
-            if (b == null) Debug.LogError(error);
-            return b;
-        }
-
-        public static AssetBundle LoadFromFile(string path)
-        {
-            if (!File.Exists(path))
+            lock (loaded)
             {
-                Debug.LogError($"Unable to open archive file: {path}");
-                return null;
+                loaded.Clear();
             }
-            var b = Load(File.ReadAllBytes(path), path, out string error);
-            if (b == null) Debug.LogError(error);
-            return b;
         }
 
         public string[] GetAllAssetNames() => assets.Select(a => a.name).ToArray();
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
+        public Object LoadAsset(string name) => LoadAsset<Object>(name);
 
-        public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-
-        public Object LoadAsset(string name, Type type)
+        /// <summary>By name, ignoring case, or by the file name without extension.</summary>
+        public T LoadAsset<T>(string name) where T : Object
         {
-            var (assetName, root) = Find(name);
-            if (root == null) return null;
-            if (!built.TryGetValue(assetName, out var go) || go == null)
+            var (assetName, root) = assets.FirstOrDefault(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Path.GetFileNameWithoutExtension(a.name), name, StringComparison.OrdinalIgnoreCase));
+            if (root == null)
             {
-                SceneRegistry.AssetDepth++;
-                try
-                {
-                    built[assetName] = go = Build(root, null);
-                }
-                finally
-                {
-                    SceneRegistry.AssetDepth--;
-                }
+                return null;
             }
-            return type.IsInstanceOfType(go) ? go : null;
+            if (!built.TryGetValue(assetName, out var go))
+            {
+                built[assetName] = go = EngineHost.BuildAsset(() => Build(root, null));
+            }
+            return go as T;
         }
 
         public Object[] LoadAssetWithSubAssets(string name)
@@ -113,51 +90,42 @@ namespace UnityEngine
             return asset == null ? Array.Empty<Object>() : new[] { asset };
         }
 
-        public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
-
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => LoadAssetAsync(name, typeof(T));
-
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest(LoadAsset(name, type));
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest(LoadAsset<T>(name));
 
         /// <summary>Releases the bundle; with true, the loaded templates are destroyed too.</summary>
         public void Unload(bool unloadAllLoadedObjects)
         {
-            lock (loaded) loaded.Remove(this);
+            lock (loaded)
+            {
+                loaded.Remove(this);
+            }
             if (unloadAllLoadedObjects)
             {
-                foreach (var go in built.Values) DestroyImmediate(go);
+                foreach (var go in built.Values)
+                {
+                    DestroyImmediate(go);
+                }
             }
             built.Clear();
         }
 
-        /// <summary>By exact name, ignoring case, or by the file name without extension.</summary>
-        private (string name, JObject root) Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return (null, null);
-            foreach (var a in assets)
-            {
-                if (string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(Path.GetFileNameWithoutExtension(a.name), name, StringComparison.OrdinalIgnoreCase))
-                    return a;
-            }
-            return (null, null);
-        }
-
         private GameObject Build(JObject node, Transform parent)
         {
-            var go = new GameObject((string)node["name"] ?? "GameObject");
-            if (parent != null) go.transform.SetParent(parent, false);
-            var p = node["position"] as JArray;
-            if (p != null) go.transform.localPosition = new Vector3(F(p, 0), F(p, 1), F(p, 2));
-            foreach (JObject c in (JArray)node["components"] ?? new JArray())
+            var go = new GameObject((string)node["name"]);
+            if (parent != null)
+            {
+                go.transform.SetParent(parent, false);
+            }
+            go.transform.localPosition = Vec(node["position"]);
+            foreach (JObject c in node["components"])
             {
                 AddComponent(go, c);
             }
-            foreach (JObject child in (JArray)node["children"] ?? new JArray())
+            foreach (JObject child in node["children"])
             {
                 Build(child, go.transform);
             }
-            if ((bool?)node["active"] == false) go.SetActive(false);
+            go.SetActive((bool)node["active"]);
             return go;
         }
 
@@ -166,46 +134,44 @@ namespace UnityEngine
             switch ((string)c["type"])
             {
                 case "Grid":
-                    var cs = c["cellSize"] as JArray;
-                    go.AddComponent<Grid>().cellSize = cs == null ? new Vector3(1, 1, 0) : new Vector3(F(cs, 0), F(cs, 1), F(cs, 2));
+                    go.AddComponent<Grid>().cellSize = Vec(c["cellSize"]);
                     break;
                 case "Tilemap":
                     var tm = go.AddComponent<Tilemap>();
-                    foreach (var r in (JArray)c["tiles"] ?? new JArray())
+                    foreach (var r in c["tiles"])
                     {
-                        var tile = TileNamed((string)r["tile"] ?? "tile");
-                        int x0 = (int?)r["x"] ?? 0, y0 = (int?)r["y"] ?? 0, w = (int?)r["w"] ?? 1, h = (int?)r["h"] ?? 1;
-                        for (int y = y0; y < y0 + h; y++)
-                        for (int x = x0; x < x0 + w; x++)
-                            tm.SetTile(new Vector3Int(x, y, 0), tile);
+                        Tile tile = TileNamed((string)r["tile"]);
+                        int x0 = (int)r["x"], y0 = (int)r["y"];
+                        for (int y = y0; y < y0 + (int)r["h"]; y++)
+                        {
+                            for (int x = x0; x < x0 + (int)r["w"]; x++)
+                            {
+                                tm.SetTile(new Vector3Int(x, y, 0), tile);
+                            }
+                        }
                     }
                     break;
                 case "TilemapRenderer":
-                    go.AddComponent<TilemapRenderer>().sortingOrder = (int?)c["sortingOrder"] ?? 0;
+                    go.AddComponent<TilemapRenderer>().sortingOrder = (int)c["sortingOrder"];
                     break;
                 case "SpriteRenderer":
-                    go.AddComponent<SpriteRenderer>().sprite = BlankSprite((string)c["sprite"] ?? go.name);
+                    go.AddComponent<SpriteRenderer>().sprite = BlankSprite((string)c["sprite"]);
                     break;
                 case "SuperMap":
                     var map = go.AddComponent<SuperMap>();
-                    map.m_Width = (int?)c["width"] ?? 0;
-                    map.m_Height = (int?)c["height"] ?? 0;
-                    map.m_TileWidth = (int?)c["tileWidth"] ?? 0;
-                    map.m_TileHeight = (int?)c["tileHeight"] ?? 0;
+                    map.m_Width = (int)c["width"];
+                    map.m_Height = (int)c["height"];
+                    map.m_TileWidth = (int)c["tileWidth"];
+                    map.m_TileHeight = (int)c["tileHeight"];
                     map.m_Version = (string)c["version"];
                     map.m_TiledVersion = (string)c["tiledVersion"];
                     break;
                 case "SuperCustomProperties":
                     var props = go.AddComponent<SuperCustomProperties>();
-                    foreach (var kv in (JObject)c["properties"] ?? new JObject())
+                    foreach (var kv in (JObject)c["properties"])
                     {
-                        props.m_Properties.Add(new CustomProperty { m_Name = kv.Key, m_Value = kv.Value?.ToString() });
+                        props.m_Properties.Add(new CustomProperty { m_Name = kv.Key, m_Value = kv.Value.ToString() });
                     }
-                    break;
-                case "BoxCollider2D":
-                    var box = go.AddComponent<BoxCollider2D>();
-                    if (c["size"] is JArray size) box.size = new Vector2(F(size, 0), F(size, 1));
-                    box.isTrigger = (bool?)c["isTrigger"] ?? false;
                     break;
             }
         }
@@ -225,56 +191,35 @@ namespace UnityEngine
         /// <summary>Blank placeholder art: one shared 16x16 texture.</summary>
         private Sprite BlankSprite(string spriteName)
         {
-            atlas ??= new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = name + "_atlas", filterMode = FilterMode.Point };
+            atlas ??= new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = name + "_atlas" };
             var s = Sprite.Create(atlas, new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f), 16);
             s.name = spriteName;
             return s;
         }
 
-        private static float F(JArray a, int i) => a.Count > i ? (float)a[i] : 0f;
+        private static Vector3 Vec(JToken a) => new Vector3((float)a[0], (float)a[1], (float)a[2]);
     }
 
+    /// <summary>Done at once: the asset is loaded when the request is made.</summary>
     public class AssetBundleRequest : AsyncOperation
     {
-        internal AssetBundleRequest(Object asset)
-        {
-            this.asset = asset;
-            SetDone();
-        }
+        internal AssetBundleRequest(Object asset) => this.asset = asset;
 
         public Object asset { get; }
-        public Object[] allAssets => asset == null ? Array.Empty<Object>() : new[] { asset };
     }
 
     /// <summary>A 128-bit hash written as 32 hex digits.</summary>
-    [Serializable]
-    public struct Hash128 : IEquatable<Hash128>
+    public struct Hash128
     {
-        public ulong u64_0, u64_1;
-
-        public Hash128(ulong u64_0, ulong u64_1)
-        {
-            this.u64_0 = u64_0;
-            this.u64_1 = u64_1;
-        }
-
-        public bool isValid => u64_0 != 0 || u64_1 != 0;
+        private ulong u64_0, u64_1;
 
         /// <summary>The first 32 hex digits; anything unreadable gives the zero hash.</summary>
         public static Hash128 Parse(string hashString)
         {
-            var s = (hashString ?? "").Trim().PadRight(32, '0');
-            if (!ulong.TryParse(s.Substring(0, 16), System.Globalization.NumberStyles.HexNumber, null, out var a)
-                || !ulong.TryParse(s.Substring(16, 16), System.Globalization.NumberStyles.HexNumber, null, out var b))
-                return default;
-            return new Hash128(a, b);
+            var s = hashString.Trim().PadRight(32, '0');
+            ulong.TryParse(s.Substring(0, 16), NumberStyles.HexNumber, null, out var a);
+            ulong.TryParse(s.Substring(16, 16), NumberStyles.HexNumber, null, out var b);
+            return new Hash128 { u64_0 = a, u64_1 = b };
         }
-
-        public override string ToString() => u64_0.ToString("x16") + u64_1.ToString("x16");
-        public bool Equals(Hash128 o) => u64_0 == o.u64_0 && u64_1 == o.u64_1;
-        public override bool Equals(object o) => o is Hash128 h && Equals(h);
-        public override int GetHashCode() => HashCode.Combine(u64_0, u64_1);
-        public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
-        public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
     }
 }

@@ -9,57 +9,42 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    /// <summary>isDone turns true when the transfer ends (any thread); completed is raised on the main thread.</summary>
+    /// <summary>isDone turns true when the transfer ends; progress follows the bytes received.</summary>
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        private volatile bool finished;
+        private readonly UnityWebRequest request;
 
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request) => this.request = request;
 
-        public UnityWebRequest webRequest { get; }
-        public override bool isDone => finished;
-        public override float progress => isDone ? 1f : webRequest.downloadProgress;
+        internal volatile bool Finished;
 
-        internal void Finish()
-        {
-            finished = true;
-            EngineHost.MainThread.Post(_ => SetDone(), null);
-        }
+        public override bool isDone => Finished;
+        public override float progress => isDone ? 1f : request.DownloadProgress;
     }
 
     /// <summary>
-    /// One HTTP request. SendWebRequest runs the transfer on a background task; isDone, progress,
-    /// result, responseCode and error follow it as in Unity.
+    /// One HTTP request. SendWebRequest runs the transfer on a background task; progress, result,
+    /// responseCode and error follow it as in Unity (an HTTP error status is ProtocolError).
     /// </summary>
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public const string kHttpVerbGET = "GET";
-
         private static readonly HttpClient http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
-        private UnityWebRequestAsyncOperation operation;
+        private readonly string method;
         private long received, expected = -1;
 
-        public UnityWebRequest() : this(null, kHttpVerbGET) { }
+        internal readonly string Url;
 
         public UnityWebRequest(string url, string method)
         {
-            this.url = url;
+            Url = url;
             this.method = method;
         }
 
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method)
-        {
-            this.downloadHandler = downloadHandler;
-            this.uploadHandler = uploadHandler;
-        }
-
-        public string url { get; set; }
-        public string method { get; set; }
         /// <summary>Seconds; 0 means no timeout.</summary>
         public int timeout { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -67,59 +52,47 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => operation != null && operation.isDone;
 
-        public float downloadProgress
+        internal float DownloadProgress
         {
             get
             {
-                if (operation == null) return 0f;
-                if (isDone) return 1f;
                 long total = Interlocked.Read(ref expected);
                 return total > 0 ? Math.Min(1f, (float)Interlocked.Read(ref received) / total) : 0f;
             }
         }
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its field cannot be changed.");
-            operation = new UnityWebRequestAsyncOperation(this);
-            Task.Run(Transfer);
+            var operation = new UnityWebRequestAsyncOperation(this);
+            Task.Run(() => Transfer(operation));
             return operation;
         }
 
-        public void Dispose()
-        {
-            cancel.Cancel();
-            downloadHandler?.Dispose();
-            uploadHandler?.Dispose();
-        }
+        public void Dispose() => cancel.Cancel();
 
-        private async Task Transfer()
+        private async Task Transfer(UnityWebRequestAsyncOperation operation)
         {
             try
             {
-                if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
-                using var msg = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), url);
-                if (uploadHandler?.data != null)
+                if (timeout > 0)
                 {
-                    msg.Content = new ByteArrayContent(uploadHandler.data);
-                    if (uploadHandler.contentType != null) msg.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
+                    cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
+                }
+                using var msg = new HttpRequestMessage(new HttpMethod(method), Url);
+                if (uploadHandler != null)
+                {
+                    msg.Content = new ByteArrayContent(uploadHandler.Data);
                 }
                 foreach (var h in requestHeaders)
                 {
-                    if (msg.Content != null && h.Key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase))
+                    if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value))
                     {
-                        msg.Content.Headers.Remove(h.Key);
-                        msg.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                    }
-                    else
-                    {
-                        msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                        msg.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     }
                 }
 
@@ -130,14 +103,17 @@ namespace UnityEngine.Networking
                 {
                     var buf = new byte[81920];
                     int n;
-                    while ((n = await stream.ReadAsync(buf, 0, buf.Length, cancel.Token)) > 0)
+                    while ((n = await stream.ReadAsync(buf, cancel.Token)) > 0)
                     {
                         body.Write(buf, 0, n);
                         Interlocked.Add(ref received, n);
                     }
                 }
                 responseCode = (long)resp.StatusCode;
-                if (downloadHandler != null) downloadHandler.data = body.ToArray();
+                if (downloadHandler != null)
+                {
+                    downloadHandler.Data = body.ToArray();
+                }
                 if (responseCode >= 400)
                 {
                     result = Result.ProtocolError;
@@ -152,43 +128,35 @@ namespace UnityEngine.Networking
             catch (OperationCanceledException)
             {
                 result = Result.ConnectionError;
-                error = timeout > 0 ? "Request timeout" : "Request aborted";
+                error = "Request timeout";
             }
-            catch (HttpRequestException)
+            catch (Exception)
             {
                 result = Result.ConnectionError;
                 error = "Cannot connect to destination host";
             }
-            catch (Exception e)
-            {
-                result = Result.ConnectionError;
-                error = e.Message;
-            }
-            operation.Finish();
+            operation.Finished = true;
         }
     }
 
-    public abstract class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
-        public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-        public void Dispose() { }
+        internal byte[] Data;
     }
 
     public class UploadHandlerRaw : UploadHandler
     {
-        public UploadHandlerRaw(byte[] data) { this.data = data; }
+        public UploadHandlerRaw(byte[] data) => Data = data;
     }
 
-    public abstract class DownloadHandler : IDisposable
+    public abstract class DownloadHandler
     {
-        public byte[] data { get; internal set; }
-        public string text => data == null ? null : Encoding.UTF8.GetString(data);
+        internal byte[] Data;
+
+        public string text => Data == null ? null : Encoding.UTF8.GetString(Data);
 
         /// <summary>Turns the received body into the handler's content; returns an error text or null.</summary>
         internal virtual string Process(UnityWebRequest request) => null;
-
-        public virtual void Dispose() { }
     }
 
     public class DownloadHandlerBuffer : DownloadHandler
@@ -197,49 +165,44 @@ namespace UnityEngine.Networking
 
     public class DownloadHandlerTexture : DownloadHandler
     {
-        public DownloadHandlerTexture(bool readable = true) { }
+        private Texture2D texture;
 
-        public Texture2D texture { get; private set; }
+        internal DownloadHandlerTexture() { }
 
-        public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
+        public static Texture2D GetContent(UnityWebRequest www) => ((DownloadHandlerTexture)www.downloadHandler).texture;
 
         internal override string Process(UnityWebRequest request)
         {
-            var tex = new Texture2D(2, 2);
-            if (!tex.LoadImage(data)) return "Failed to decode texture";
-            texture = tex;
-            return null;
+            texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            return texture.LoadImage(Data) ? null : "Failed to decode texture";
         }
     }
 
+    /// <summary>Loads the bundle file (the stand-in's JSON format) when the transfer ends.</summary>
     public class DownloadHandlerAssetBundle : DownloadHandler
     {
-        public DownloadHandlerAssetBundle(string url, uint crc) { }
+        private AssetBundle assetBundle;
 
-        public AssetBundle assetBundle { get; private set; }
+        internal DownloadHandlerAssetBundle() { }
 
-        public static AssetBundle GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAssetBundle)?.assetBundle;
+        public static AssetBundle GetContent(UnityWebRequest www) => ((DownloadHandlerAssetBundle)www.downloadHandler).assetBundle;
 
         internal override string Process(UnityWebRequest request)
         {
-            assetBundle = AssetBundle.Load(data, request.url, out string err);
+            assetBundle = AssetBundle.Load(Data, request.Url, out string err);
             return err;
         }
     }
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
+        public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerTexture() };
     }
 
-    /// <summary>Downloads a bundle file (the stand-in's JSON format) and loads it when the transfer ends.</summary>
     public static class UnityWebRequestAssetBundle
     {
-        public static UnityWebRequest GetAssetBundle(string uri) => GetAssetBundle(uri, 0u);
-        public static UnityWebRequest GetAssetBundle(string uri, uint crc) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAssetBundle(uri, crc), null);
-        public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc = 0) => GetAssetBundle(uri, crc);
+        /// <summary>The hash and crc are not checked (no cache in the stand-in).</summary>
+        public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash, uint crc = 0) =>
+            new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAssetBundle() };
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Unity packages Cinemachine, URP PixelPerfectCamera and SuperTiled2Unity, and the Nakama Unity extension NewSocket (engine stand-in, not those packages).
 using System;
 using System.Collections.Generic;
-using Nakama;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 
@@ -25,7 +24,10 @@ namespace Unity.Cinemachine
                 transform.position = new Vector3(f.x, f.y, transform.position.z);
             }
             var main = Camera.main;
-            if (main == null) return;
+            if (main == null)
+            {
+                return;
+            }
             var p = transform.position;
             main.transform.position = new Vector3(p.x, p.y, main.transform.position.z);
             transform.position = p;
@@ -73,7 +75,6 @@ namespace SuperTiled2Unity
     public class CustomProperty
     {
         public string m_Name;
-        public string m_Type = "string";
         public string m_Value;
     }
 
@@ -90,28 +91,24 @@ namespace SuperTiled2Unity
 
     public class ImportErrors : ScriptableObject
     {
-        [Serializable]
         public class WrongTextureSize
         {
             public string m_TextureAssetPath;
             public int m_ExpectedWidth, m_ExpectedHeight, m_ActualWidth, m_ActualHeight;
         }
 
-        [Serializable]
         public class ErrorsInDependency
         {
             public string m_DependencyAssetPath;
             public List<string> m_Reasons = new List<string>();
         }
 
-        [Serializable]
         public class WrongPixelsPerUnit
         {
             public string m_DependencyAssetPath;
             public float m_DependencyPPU, m_ExpectingPPU;
         }
 
-        [Serializable]
         public class MissingTileSprites
         {
             public string m_TextureAssetPath;
@@ -135,9 +132,6 @@ namespace Nakama
     /// <summary>The Nakama Unity package's socket factory; events come on the socket's worker thread.</summary>
     public static class ClientExtensions
     {
-        public static ISocket NewSocket(this IClient client, bool useMainThread = false, ISocketAdapter adapter = null)
-        {
-            return adapter == null ? Socket.From(client) : Socket.From(client, adapter);
-        }
+        public static ISocket NewSocket(this IClient client) => Socket.From(client);
     }
 }

@@ -1,49 +1,43 @@
 // Stand-in for UnityEngine textures, sprites, renderers, materials, shaders, camera, light, audio, particles and Gizmos (engine stand-in, not Unity; nothing is drawn or played).
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using StbImageSharp;
 using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGB24, RGBA32 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat }
 
+    /// <summary>Sampling settings are fixed: bilinear, repeat, no mipmaps.</summary>
     public class Texture : Object
     {
-        public int width { get; set; }
-        public int height { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public virtual int mipmapCount => 1;
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode => FilterMode.Bilinear;
+        public TextureWrapMode wrapMode => TextureWrapMode.Repeat;
+        public int anisoLevel => 1;
+        public int mipmapCount => 1;
     }
 
-    /// <summary>An RGBA32 pixel buffer; LoadImage and EncodeTo* hand on to StbImageSharp / StbImageWriteSharp.</summary>
+    /// <summary>An RGBA pixel buffer; LoadImage and EncodeToJPG hand on to StbImageSharp / StbImageWriteSharp.</summary>
     public class Texture2D : Texture
     {
         private static Texture2D white;
         private byte[] pixels;
-        private readonly bool mipChain;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
             format = textureFormat;
-            this.mipChain = mipChain;
             pixels = new byte[width * height * 4];
         }
 
         public TextureFormat format { get; private set; }
-        public override int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
 
         /// <summary>A 4x4 white texture.</summary>
         public static Texture2D whiteTexture
@@ -52,7 +46,7 @@ namespace UnityEngine
             {
                 if (white == null)
                 {
-                    white = new Texture2D(4, 4) { name = "UnityWhite" };
+                    white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
                     Array.Fill(white.pixels, (byte)255);
                 }
                 return white;
@@ -60,9 +54,8 @@ namespace UnityEngine
         }
 
         /// <summary>Decodes PNG/JPG data and resizes the texture to the image; false when the data is no image.</summary>
-        public bool LoadImage(byte[] data, bool markNonReadable = false)
+        public bool LoadImage(byte[] data)
         {
-            if (data == null || data.Length == 0) return false;
             try
             {
                 var img = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
@@ -78,41 +71,17 @@ namespace UnityEngine
             }
         }
 
-        public byte[] EncodeToJPG(int quality = 75)
+        public byte[] EncodeToJPG(int quality)
         {
             using var ms = new MemoryStream();
             new ImageWriter().WriteJpg(pixels, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, quality);
             return ms.ToArray();
         }
 
-        public byte[] EncodeToPNG()
+        /// <summary>A texture from a .png/.jpg file (Resources.Load).</summary>
+        internal static Texture2D ReadFile(string file)
         {
-            using var ms = new MemoryStream();
-            new ImageWriter().WritePng(pixels, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-            return ms.ToArray();
-        }
-
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-
-        /// <summary>Resources.Load of Texture2D and Sprite reads .png/.jpg files.</summary>
-#pragma warning disable CA2255 // the stand-in registers its Resources loaders when loaded
-        [ModuleInitializer]
-#pragma warning restore CA2255
-        internal static void RegisterLoaders()
-        {
-            Resources.RegisterLoader(typeof(Texture2D), ReadFile);
-            Resources.RegisterLoader(typeof(Sprite), f =>
-            {
-                var tex = ReadFile(f);
-                return tex == null ? null : Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-            });
-        }
-
-        private static Texture2D ReadFile(string file)
-        {
-            string ext = Path.GetExtension(file).ToLowerInvariant();
-            if (ext != ".png" && ext != ".jpg" && ext != ".jpeg") return null;
-            var tex = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(file) };
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             return tex.LoadImage(File.ReadAllBytes(file)) ? tex : null;
         }
     }
@@ -120,34 +89,23 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 
+    /// <summary>Any name gives a shader of that name.</summary>
     public class Shader : Object
     {
-        private static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
-
-        /// <summary>Any non-empty name gives a shader of that name.</summary>
-        public static Shader Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            lock (shaders)
-            {
-                if (!shaders.TryGetValue(name, out var s)) shaders[name] = s = new Shader { name = name };
-                return s;
-            }
-        }
+        public static Shader Find(string name) => new Shader { name = name };
     }
 
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; set; }
+        public Shader shader { get; }
     }
 
     /// <summary>Draws nothing; keeps the settings the code reads back.</summary>
@@ -155,8 +113,8 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public string sortingLayerName { get; set; } = "Default";
+        public Material material { set => sharedMaterial = value; }
+        public string sortingLayerName => "Default";
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
@@ -167,12 +125,10 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
     }
 
-    /// <summary>Orthographic camera; screen math uses Screen.width/height.</summary>
+    /// <summary>Orthographic camera of size 5; screen math uses Screen.width/height.</summary>
     public class Camera : Behaviour
     {
-        public bool orthographic { get; set; } = true;
-        public float orthographicSize { get; set; } = 5f;
-        public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
+        private const float OrthographicSize = 5f;
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main
@@ -181,9 +137,11 @@ namespace UnityEngine
             {
                 foreach (var go in EngineHost.AllObjects(false))
                 {
-                    if (!go.CompareTag("MainCamera")) continue;
-                    var cam = go.GetComponent<Camera>();
-                    if (cam != null && cam.enabled) return cam;
+                    var cam = go.CompareTag("MainCamera") ? go.GetComponent<Camera>() : null;
+                    if (cam != null && cam.enabled)
+                    {
+                        return cam;
+                    }
                 }
                 return null;
             }
@@ -191,22 +149,15 @@ namespace UnityEngine
 
         public Vector3 ScreenToWorldPoint(Vector3 p)
         {
-            float unitsPerPixel = 2f * orthographicSize / Math.Max(1, Screen.height);
+            float unitsPerPixel = 2f * OrthographicSize / Screen.height;
             var c = transform.position;
             return new Vector3(c.x + (p.x - Screen.width / 2f) * unitsPerPixel, c.y + (p.y - Screen.height / 2f) * unitsPerPixel, c.z + p.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            float pixelsPerUnit = Math.Max(1, Screen.height) / (2f * orthographicSize);
-            var c = transform.position;
-            return new Vector3(Screen.width / 2f + (p.x - c.x) * pixelsPerUnit, Screen.height / 2f + (p.y - c.y) * pixelsPerUnit, p.z - c.z);
         }
     }
 
     public class Light : Behaviour
     {
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
     }
 
     public class AudioClip : Object
@@ -217,9 +168,9 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
+        public float volume { get; set; }
         public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
+        public bool playOnAwake { get; set; }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
@@ -235,7 +186,7 @@ namespace UnityEngine
     /// <summary>Editor drawing; no-ops.</summary>
     public static class Gizmos
     {
-        public static Color color { get; set; } = Color.white;
+        public static Color color { get; set; }
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
     }

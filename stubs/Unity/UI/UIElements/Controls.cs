@@ -19,30 +19,20 @@ namespace UnityEngine.UIElements
     /// <summary>A button: a click that reaches it raises <see cref="clicked"/> through its Clickable.</summary>
     public class Button : TextElement
     {
-        private Clickable clickableField;
+        private readonly Clickable clickable;
 
         public Button() : this(null) { }
 
-        public Button(Action clickEvent) => clickable = new Clickable(clickEvent);
-
-        public Clickable clickable
+        public Button(Action clickEvent)
         {
-            get => clickableField;
-            set
-            {
-                if (clickableField != null)
-                {
-                    clickableField.target = null;
-                }
-                clickableField = value;
-                this.AddManipulator(value);
-            }
+            clickable = new Clickable(clickEvent);
+            this.AddManipulator(clickable);
         }
 
         public event Action clicked
         {
-            add => clickableField.clicked += value;
-            remove => clickableField.clicked -= value;
+            add => clickable.clicked += value;
+            remove => clickable.clicked -= value;
         }
     }
 
@@ -53,18 +43,11 @@ namespace UnityEngine.UIElements
 
     public class TextField : VisualElement, ITextEdition
     {
-        private string placeholderText = "";
-
-        public string label { get; set; }
         public string value { get; set; } = "";
         public bool isPasswordField { get; set; }
         public ITextEdition textEdition => this;
 
-        string ITextEdition.placeholder
-        {
-            get => placeholderText;
-            set => placeholderText = value;
-        }
+        string ITextEdition.placeholder { get; set; } = "";
     }
 
     /// <summary>Added children go to <see cref="contentContainer"/>, an inner element.</summary>
@@ -79,22 +62,11 @@ namespace UnityEngine.UIElements
 
     public class DropdownField : VisualElement
     {
-        private int selected = -1;
-
-        public string label { get; set; }
         public List<string> choices { get; set; } = new List<string>();
 
         /// <summary>Index in <see cref="choices"/>; -1 when nothing is chosen.</summary>
-        public int index
-        {
-            get => selected;
-            set => selected = choices != null && value >= 0 && value < choices.Count ? value : -1;
-        }
+        public int index { get; set; } = -1;
 
-        public string value
-        {
-            get => selected >= 0 && selected < choices.Count ? choices[selected] : null;
-            set => selected = choices.IndexOf(value);
-        }
+        public string value => index >= 0 && index < choices.Count ? choices[index] : null;
     }
 }

@@ -2,18 +2,18 @@
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleCenter }
 }
 
 namespace UnityEngine.UIElements
 {
     public enum DisplayStyle { Flex, None }
     public enum Position { Relative, Absolute }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum WhiteSpace { Normal, NoWrap }
+    public enum Align { Center, Stretch }
+    public enum Justify { Center }
+    public enum WhiteSpace { Normal }
     public enum LengthUnit { Pixel, Percent }
 
     public struct Length
@@ -24,19 +24,18 @@ namespace UnityEngine.UIElements
             this.unit = unit;
         }
 
-        public float value { get; set; }
-        public LengthUnit unit { get; set; }
+        public float value { get; }
+        public LengthUnit unit { get; }
 
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static implicit operator Length(float value) => new Length(value);
-        public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
     }
 
     public struct StyleLength
     {
         public StyleLength(Length v) => value = v;
 
-        public Length value { get; set; }
+        public Length value { get; }
 
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
@@ -46,7 +45,7 @@ namespace UnityEngine.UIElements
     {
         public StyleFloat(float v) => value = v;
 
-        public float value { get; set; }
+        public float value { get; }
 
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
     }
@@ -55,7 +54,7 @@ namespace UnityEngine.UIElements
     {
         public StyleColor(Color v) => value = v;
 
-        public Color value { get; set; }
+        public Color value { get; }
 
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
     }
@@ -64,7 +63,7 @@ namespace UnityEngine.UIElements
     {
         public StyleEnum(T v) => value = v;
 
-        public T value { get; set; }
+        public T value { get; }
 
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
     }

@@ -1,8 +1,5 @@
 // Stand-in for UnityEngine.UIElements UIDocument, VisualTreeAsset (UXML) and PanelSettings (engine stand-in, not Unity).
 using System;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -63,32 +60,22 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class TemplateContainer : VisualElement { }
-
     /// <summary>A parsed UXML file. Tags name element types (VisualElement, Label, Button, TextField,
-    /// ScrollView, DropdownField); attributes name, class, text, value, label, picking-mode,
-    /// is-password-field, placeholder-text, choices, index, enabled. Style tags are skipped.</summary>
+    /// ScrollView, DropdownField); attributes name, class, text, picking-mode, is-password-field.</summary>
     public class VisualTreeAsset : ScriptableObject
     {
         private XElement uxml;
 
-        public static VisualTreeAsset FromText(string text)
+        internal static VisualTreeAsset FromText(string text)
         {
             var asset = CreateInstance<VisualTreeAsset>();
             asset.uxml = XElement.Parse(text);
             return asset;
         }
 
-        public TemplateContainer Instantiate()
+        internal void CloneTree(VisualElement target)
         {
-            var container = new TemplateContainer();
-            CloneTree(container);
-            return container;
-        }
-
-        public void CloneTree(VisualElement target)
-        {
-            foreach (XElement x in uxml.Elements().Where(x => x.Name.LocalName != "Style"))
+            foreach (XElement x in uxml.Elements())
             {
                 target.Add(Build(x));
             }
@@ -115,28 +102,15 @@ namespace UnityEngine.UIElements
             {
                 e.pickingMode = PickingMode.Ignore;
             }
-            if (A("enabled") == "false")
+            if (e is TextElement t)
             {
-                e.SetEnabled(false);
-            }
-            if (e is TextElement t && A("text") != null)
-            {
-                t.text = A("text");
+                t.text = A("text") ?? "";
             }
             if (e is TextField f)
             {
-                f.label = A("label");
-                f.value = A("value") ?? "";
                 f.isPasswordField = A("is-password-field") == "true";
-                f.textEdition.placeholder = A("placeholder-text") ?? "";
             }
-            if (e is DropdownField d)
-            {
-                d.label = A("label");
-                d.choices = (A("choices") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
-                d.index = int.TryParse(A("index"), out int i) ? i : -1;
-            }
-            foreach (XElement child in x.Elements().Where(c => c.Name.LocalName != "Style"))
+            foreach (XElement child in x.Elements())
             {
                 e.Add(Build(child));
             }
@@ -144,7 +118,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
+    public enum PanelScaleMode { ScaleWithScreenSize }
 
     /// <summary>Panel scaling values; read from a JSON file {"scaleMode","referenceResolution":[w,h],"match"}.</summary>
     public class PanelSettings : ScriptableObject
@@ -153,24 +127,14 @@ namespace UnityEngine.UIElements
         public Vector2Int referenceResolution { get; set; }
         public float match { get; set; }
 
-        public static PanelSettings FromText(string text)
+        internal static PanelSettings FromText(string text)
         {
             JObject j = JObject.Parse(text);
             var ps = CreateInstance<PanelSettings>();
-            ps.scaleMode = Enum.Parse<PanelScaleMode>((string)j["scaleMode"] ?? "ScaleWithScreenSize");
-            ps.referenceResolution = new Vector2Int((int?)j["referenceResolution"]?[0] ?? 1280, (int?)j["referenceResolution"]?[1] ?? 800);
-            ps.match = (float?)j["match"] ?? 0f;
+            ps.scaleMode = Enum.Parse<PanelScaleMode>((string)j["scaleMode"]);
+            ps.referenceResolution = new Vector2Int((int)j["referenceResolution"][0], (int)j["referenceResolution"][1]);
+            ps.match = (float)j["match"];
             return ps;
-        }
-    }
-
-    internal static class UIResourceLoaders
-    {
-        [ModuleInitializer]
-        internal static void Register()
-        {
-            Resources.RegisterLoader(typeof(VisualTreeAsset), file => VisualTreeAsset.FromText(File.ReadAllText(file)));
-            Resources.RegisterLoader(typeof(PanelSettings), file => PanelSettings.FromText(File.ReadAllText(file)));
         }
     }
 }

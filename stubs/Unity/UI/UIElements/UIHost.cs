@@ -87,7 +87,7 @@ namespace UnityEngine.UIElements
 
         private static void Dump(VisualElement e, string indent, StringBuilder sb)
         {
-            if (e.style.display.value == DisplayStyle.None || e.ClassListContains("hidden"))
+            if (e.HiddenSelf)
             {
                 return;
             }

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.UIElements VisualElement, events and queries (engine stand-in, not Unity).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.UIElements
 {
@@ -18,23 +19,17 @@ namespace UnityEngine.UIElements
     public abstract class EventBase
     {
         public IEventHandler target { get; internal set; }
-        public IEventHandler currentTarget { get; internal set; }
-        internal bool stopped;
-
-        public void StopPropagation() => stopped = true;
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
-
     /// <summary>Sent by <see cref="UIHost.Click"/> to the clicked element; bubbles to its ancestors.</summary>
-    public sealed class ClickEvent : EventBase<ClickEvent> { }
+    public sealed class ClickEvent : EventBase { }
 
     /// <summary>A tree node: children, classes, inline style, enabled state and event callbacks.</summary>
     public class VisualElement : IEventHandler
     {
         private readonly List<VisualElement> kids = new List<VisualElement>();
         private readonly List<string> classes = new List<string>();
-        private readonly List<(Type type, Delegate callback, Action<EventBase> call)> callbacks = new List<(Type, Delegate, Action<EventBase>)>();
+        private readonly List<(Type type, Action<EventBase> call)> callbacks = new List<(Type, Action<EventBase>)>();
 
         /// <summary>The UIDocument whose root this is (null for other elements).</summary>
         internal UIDocument document;
@@ -45,12 +40,15 @@ namespace UnityEngine.UIElements
         public PickingMode pickingMode { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
+
+        /// <summary>Nothing is laid out: always the empty rectangle.</summary>
         public Rect layout => default;
 
         /// <summary>Where Add, Clear and childCount go (an inner element for ScrollView).</summary>
         public virtual VisualElement contentContainer => this;
-        public int childCount => contentContainer == this ? kids.Count : contentContainer.childCount;
+        public int childCount => contentContainer.kids.Count;
 
+        /// <summary>The panel of a tree shown by a UIDocument; its visual tree is the document's root.</summary>
         public IPanel panel
         {
             get
@@ -64,46 +62,27 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public void Add(VisualElement child)
-        {
-            if (contentContainer != this)
-            {
-                contentContainer.Add(child);
-                return;
-            }
-            HierarchyAdd(child);
-        }
+        public void Add(VisualElement child) => contentContainer.HierarchyAdd(child);
 
         /// <summary>Adds a physical child, bypassing <see cref="contentContainer"/>.</summary>
         internal void HierarchyAdd(VisualElement child)
         {
-            child.RemoveFromHierarchy();
+            child.parent?.kids.Remove(child);
             child.parent = this;
             kids.Add(child);
         }
 
         public void Clear()
         {
-            if (contentContainer != this)
-            {
-                contentContainer.Clear();
-                return;
-            }
-            foreach (VisualElement k in kids)
+            foreach (VisualElement k in contentContainer.kids)
             {
                 k.parent = null;
             }
-            kids.Clear();
-        }
-
-        public void RemoveFromHierarchy()
-        {
-            parent?.kids.Remove(this);
-            parent = null;
+            contentContainer.kids.Clear();
         }
 
         /// <summary>The physical children (a ScrollView's content container included).</summary>
-        public IEnumerable<VisualElement> Children() => kids;
+        internal IEnumerable<VisualElement> Children() => kids;
 
         /// <summary>True when this element is an ancestor of <paramref name="child"/> (not itself).</summary>
         public bool Contains(VisualElement child)
@@ -128,7 +107,7 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string className) => classes.Contains(className);
-        public IEnumerable<string> GetClasses() => classes;
+        internal IEnumerable<string> GetClasses() => classes;
 
         public void EnableInClassList(string className, bool enable)
         {
@@ -144,28 +123,20 @@ namespace UnityEngine.UIElements
 
         public void SetEnabled(bool value) => enabledSelf = value;
 
-        /// <summary>The element that last called Focus.</summary>
-        public static VisualElement focused { get; private set; }
+        /// <summary>No effect: there is no keyboard focus in the stand-in.</summary>
+        public void Focus() { }
 
-        public void Focus() => focused = this;
-
-        public void RegisterCallback<TEventType>(EventCallback<TEventType> callback) where TEventType : EventBase<TEventType>, new()
+        public void RegisterCallback<TEventType>(EventCallback<TEventType> callback) where TEventType : EventBase
         {
-            callbacks.Add((typeof(TEventType), callback, e => callback((TEventType)e)));
+            callbacks.Add((typeof(TEventType), e => callback((TEventType)e)));
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback) where TEventType : EventBase<TEventType>, new()
+        /// <summary>Delivers the event to this element, then to each ancestor.</summary>
+        internal void SendEvent(EventBase evt)
         {
-            callbacks.RemoveAll(c => c.callback.Equals(callback));
-        }
-
-        /// <summary>Delivers the event to this element, then to each ancestor until stopped.</summary>
-        public void SendEvent(EventBase evt)
-        {
-            evt.target ??= this;
-            for (VisualElement e = this; e != null && !evt.stopped; e = e.parent)
+            evt.target = this;
+            for (VisualElement e = this; e != null; e = e.parent)
             {
-                evt.currentTarget = e;
                 foreach (var c in e.callbacks.ToArray())
                 {
                     if (c.type == evt.GetType())
@@ -176,23 +147,23 @@ namespace UnityEngine.UIElements
             }
         }
 
+        /// <summary>Display None or the class "hidden" (USS is not parsed; that class stands for its display: none).</summary>
+        internal bool HiddenSelf => style.display.value == DisplayStyle.None || ClassListContains("hidden");
+
         /// <summary>Shown: this and every ancestor have display Flex and no "hidden" class, and the
         /// tree's UIDocument is active and enabled.</summary>
-        public bool IsDisplayed()
+        internal bool IsDisplayed()
         {
             VisualElement e = this;
-            while (true)
+            while (!e.HiddenSelf)
             {
-                if (e.style.display.value == DisplayStyle.None || e.ClassListContains("hidden"))
-                {
-                    return false;
-                }
                 if (e.parent == null)
                 {
                     return e.document != null && e.document.isActiveAndEnabled;
                 }
                 e = e.parent;
             }
+            return false;
         }
 
         private sealed class Panel : IPanel
@@ -209,15 +180,9 @@ namespace UnityEngine.UIElements
 
         internal UQueryBuilder(List<T> matches) => this.matches = matches;
 
-        public List<T> ToList() => new List<T>(matches);
+        internal List<T> ToList() => matches;
 
-        public void ForEach(Action<T> funcCall)
-        {
-            foreach (T m in matches)
-            {
-                funcCall(m);
-            }
-        }
+        public void ForEach(Action<T> funcCall) => matches.ForEach(funcCall);
     }
 
     public static class UQueryExtensions
@@ -228,9 +193,7 @@ namespace UnityEngine.UIElements
         /// a null or empty name or class does not filter.</summary>
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
         {
-            var found = new List<T>();
-            Collect(e, name, className, found, true);
-            return found.Count > 0 ? found[0] : null;
+            return Query<T>(e, name, className).ToList().FirstOrDefault();
         }
 
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => Query<VisualElement>(e, name, className);
@@ -238,28 +201,20 @@ namespace UnityEngine.UIElements
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
         {
             var found = new List<T>();
-            Collect(e, name, className, found, false);
+            Collect(e, name, className, found);
             return new UQueryBuilder<T>(found);
         }
 
-        private static bool Collect<T>(VisualElement e, string name, string className, List<T> found, bool firstOnly) where T : VisualElement
+        private static void Collect<T>(VisualElement e, string name, string className, List<T> found) where T : VisualElement
         {
             if (e is T t && (string.IsNullOrEmpty(name) || e.name == name) && (string.IsNullOrEmpty(className) || e.ClassListContains(className)))
             {
                 found.Add(t);
-                if (firstOnly)
-                {
-                    return true;
-                }
             }
             foreach (VisualElement k in e.Children())
             {
-                if (Collect(k, name, className, found, firstOnly))
-                {
-                    return true;
-                }
+                Collect(k, name, className, found);
             }
-            return false;
         }
     }
 
@@ -270,13 +225,7 @@ namespace UnityEngine.UIElements
 
     public static class VisualElementExtensions
     {
-        public static void AddManipulator(this VisualElement ele, IManipulator manipulator)
-        {
-            if (manipulator != null)
-            {
-                manipulator.target = ele;
-            }
-        }
+        public static void AddManipulator(this VisualElement ele, IManipulator manipulator) => manipulator.target = ele;
     }
 
     /// <summary>Raises <see cref="clicked"/> when a click reaches its target element.</summary>
@@ -288,17 +237,15 @@ namespace UnityEngine.UIElements
 
         public event Action clicked;
 
+        /// <summary>Setting it listens for clicks on the new target.</summary>
         public VisualElement target
         {
             get => targetElement;
             set
             {
-                targetElement?.UnregisterCallback<ClickEvent>(OnClick);
                 targetElement = value;
-                targetElement?.RegisterCallback<ClickEvent>(OnClick);
+                value.RegisterCallback<ClickEvent>(_ => clicked?.Invoke());
             }
         }
-
-        private void OnClick(ClickEvent evt) => clicked?.Invoke();
     }
 }
