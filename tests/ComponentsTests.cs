@@ -75,6 +75,7 @@ namespace Tests
             Assert.Contains("\"ID:gem_chest\"", show);
             Assert.Contains("\"Reward Type:chest\"", show);
 
+            Assert.True(TestGame.WaitForLog("Показываем главное меню") && TestGame.WaitForLog("[PlayerProgressService]"));
             TestGame.Run("click btn-start-game");
             Assert.True(TestGame.WaitForLog("Убежище готово"));
             string user = TestGame.Resolve<INakamaService>().Session.UserId;

@@ -139,6 +139,7 @@ namespace Tests
         [Fact]
         public async Task MapInfoIsFoundByLocationSlugBeforeSlug()
         {
+            TestGame.Start("TestStartup");
             var meta = DispatchProxy.Create<IMetaserverService, FakeMetaserver>();
             ((FakeMetaserver)(object)meta).Json = "{\"version\":\"1\",\"maps\":[{\"slug\":\"a\",\"location_slug\":\"x\"},{\"slug\":\"x\",\"location_slug\":\"y\"}]}";
             var loader = new MapLoaderService(meta, null);
