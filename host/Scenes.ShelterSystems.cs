@@ -4,7 +4,6 @@ using SceneBootLoaders;
 using Shelter;
 using UnityEngine;
 using UnityEngine.UI;
-using UIDocument = UnityEngine.UIElements.UIDocument;
 
 namespace Host
 {
@@ -32,9 +31,9 @@ namespace Host
             RaidZone(10f, "dark_forest", "Тёмный бор", "medium");
             RaidZone(20f, "abandoned_mine", "Заброшенная шахта", "hard");
 
-            ShelterScreen<Ui.Inventory.InventoryScreenController>("InventoryScreen");
-            ShelterScreen<Ui.Raid.RaidModalController>("RaidModal");
-            ShelterScreen<Ui.Quest.QuestModalController>("QuestModal");
+            Overlay<Ui.Inventory.InventoryScreenController>("InventoryScreen");
+            Overlay<Ui.Raid.RaidModalController>("RaidModal");
+            Overlay<Ui.Quest.QuestModalController>("QuestModal");
         }
 
         private static ShelterCatalogItem CatalogItem(string id, string name, string type, int cost)
@@ -72,14 +71,6 @@ namespace Host
             box.size = new Vector2(40f, 1.5f);
             box.isTrigger = true;
             go.AddComponent<RaidEntryZone>().Configure(slug, raidName, difficulty);
-        }
-
-        /// <summary>An inactive UI Toolkit screen over the shelter HUD; its controller loads its view on enable.</summary>
-        private static void ShelterScreen<T>(string name) where T : Component
-        {
-            var go = Inactive(name);
-            go.AddComponent<UIDocument>().sortingOrder = 10;
-            go.AddComponent<T>();
         }
     }
 }

@@ -47,8 +47,8 @@ namespace Host
             new GameObject("MainBootLoader").AddComponent<MainBootLoader>();
             Inactive("AuthScreen").AddComponent<Ui.Auth.AuthScreenController>();
             Inactive("HubScreen").AddComponent<Ui.Hub.HubScreenController>();
-            Inactive("ProfileOverlay").AddComponent<Ui.Profile.ProfileOverlayController>().GetComponent<UnityEngine.UIElements.UIDocument>().sortingOrder = 10;
-            Inactive("SettingsOverlay").AddComponent<Ui.Settings.SettingsOverlayController>().GetComponent<UnityEngine.UIElements.UIDocument>().sortingOrder = 10;
+            Overlay<Ui.Profile.ProfileOverlayController>("ProfileOverlay");
+            Overlay<Ui.Settings.SettingsOverlayController>("SettingsOverlay");
         }
 
         /// <summary>A new object that starts inactive, as a screen placed disabled in a scene.</summary>
@@ -57,6 +57,14 @@ namespace Host
             var go = new GameObject(name);
             go.SetActive(false);
             return go;
+        }
+
+        /// <summary>An inactive UI Toolkit screen drawn over the scene's other screens; its controller loads its view on enable.</summary>
+        internal static void Overlay<T>(string name) where T : Component
+        {
+            var go = Inactive(name);
+            go.AddComponent<UnityEngine.UIElements.UIDocument>().sortingOrder = 10;
+            go.AddComponent<T>();
         }
 
         /// <summary>A new UI object under <paramref name="parent"/> (or a root when null) holding a RectTransform and a T.</summary>
