@@ -43,7 +43,7 @@ namespace GameServer
             public const float Health = 100;
             public Conn Conn;
             public float X, Y;
-            public bool Running;
+            public bool Running, Heard;
             public int Sequence;
             public DateTime LastInput = DateTime.UtcNow;
         }
@@ -253,16 +253,22 @@ namespace GameServer
         }
 
         /// <summary>
-        /// PLAYER_JOINED of every player to the joiner, one match tick after the join reply (as a
-        /// Nakama match loop sends at its next tick), so the client has subscribed by then.
+        /// PLAYER_JOINED of every player to the joiner at each match tick after the join reply (as a
+        /// Nakama match loop sends at its ticks) until the joiner's first input shows it has them.
         /// </summary>
         private async Task SendJoinedAfterTick(string matchId, Conn conn)
         {
-            await Task.Delay(JoinTickMs);
-            lock (gate)
-                if (matches.TryGetValue(matchId, out var m) && m.Players.Any(p => p.Conn == conn))
+            while (true)
+            {
+                await Task.Delay(JoinTickMs);
+                lock (gate)
+                {
+                    if (!matches.TryGetValue(matchId, out var m) || m.Players.FirstOrDefault(p => p.Conn == conn) is not Player self || self.Heard)
+                        return;
                     foreach (var p in m.Players)
                         conn.Send(Data(m.Id, PlayerJoined, JoinedPayload(p)));
+                }
+            }
         }
 
         private void RemovePlayer(Match m, Player p)
@@ -284,6 +290,7 @@ namespace GameServer
                     return;
                 if (opCode == ClientInput)
                 {
+                    player.Heard = true;
                     Move(m, player, data);
                     var players = m.Players.Select(p => new
                     {
