@@ -303,7 +303,7 @@ namespace SceneBootLoaders
     private async Task LoadShelterMapAsync()
     {
       // The session slug is used only for a shelter location; otherwise the shelter map.
-      string locationSlug = Services.RaidSessionContext.LocationType != "shelter" || string.IsNullOrEmpty(Services.RaidSessionContext.LocationSlug)
+      string locationSlug = Services.RaidSessionContext.LocationType != Models.GameLocationType.Shelter || string.IsNullOrEmpty(Services.RaidSessionContext.LocationSlug)
         ? DefaultShelterSlug
         : Services.RaidSessionContext.LocationSlug;
 
@@ -434,24 +434,8 @@ namespace SceneBootLoaders
       {
         // A null catalog or an unknown id gives a null item; that entry is logged and skipped, not
         // aborted.
-        var catalogItem = shelterCatalog?.GetItem(shelterData.CatalogId);
-        if (catalogItem?.prefab != null)
+        if (InstantiateShelterObject(shelterData))
         {
-          GameObject instance = Instantiate(catalogItem.prefab, shelterObjectsContainer);
-          instance.transform.position = shelterData.Position;
-          instance.transform.rotation = Quaternion.Euler(0f, 0f, shelterData.Rotation);
-
-          var shelterObject = instance.GetComponent<Shelter.ShelterObject>();
-          if (shelterObject == null)
-          {
-            // Prefabs without a ShelterObject get one so every restored object can be saved back
-            // through GetData.
-            shelterObject = instance.AddComponent<Shelter.ShelterObject>();
-          }
-
-          shelterObject.Initialize(shelterData);
-          instantiatedShelterObjects.Add(shelterObject);
-
           Logger.Debug($"Создан объект убежища: {shelterData.CatalogId}", TAG);
         }
         else
@@ -461,6 +445,35 @@ namespace SceneBootLoaders
       }
 
       Logger.Info($"Загружено {instantiatedShelterObjects.Count} объектов убежища", TAG);
+    }
+
+    /// <summary>
+    /// Creates the catalog prefab of one saved object under the container and tracks it; false
+    /// when the catalog has no prefab for it.
+    /// </summary>
+    private bool InstantiateShelterObject(Data.ShelterObjectData shelterData)
+    {
+      var catalogItem = shelterCatalog?.GetItem(shelterData.CatalogId);
+      if (catalogItem?.prefab == null)
+      {
+        return false;
+      }
+
+      GameObject instance = Instantiate(catalogItem.prefab, shelterObjectsContainer);
+      instance.transform.position = shelterData.Position;
+      instance.transform.rotation = Quaternion.Euler(0f, 0f, shelterData.Rotation);
+
+      var shelterObject = instance.GetComponent<Shelter.ShelterObject>();
+      if (shelterObject == null)
+      {
+        // Prefabs without a ShelterObject get one so every restored object can be saved back
+        // through GetData.
+        shelterObject = instance.AddComponent<Shelter.ShelterObject>();
+      }
+
+      shelterObject.Initialize(shelterData);
+      instantiatedShelterObjects.Add(shelterObject);
+      return true;
     }
 
     /// <summary>
@@ -527,14 +540,9 @@ namespace SceneBootLoaders
     private void OnShelterObjectPlaced(Data.ShelterObjectData shelterData)
     {
       Logger.Info($"Объект размещен в убежище: {shelterData.CatalogId}", TAG);
-      var catalogItem = shelterCatalog?.GetItem(shelterData.CatalogId);
-      if (catalogItem?.prefab != null && shelterObjectsContainer != null)
+      if (shelterObjectsContainer != null)
       {
-        GameObject instance = Instantiate(catalogItem.prefab, shelterData.Position, Quaternion.Euler(0f, 0f, shelterData.Rotation), shelterObjectsContainer);
-        var shelterObject = instance.GetComponent<Shelter.ShelterObject>();
-        if (shelterObject == null) shelterObject = instance.AddComponent<Shelter.ShelterObject>();
-        shelterObject.Initialize(shelterData);
-        instantiatedShelterObjects.Add(shelterObject);
+        InstantiateShelterObject(shelterData);
       }
       // Not awaited; errors are only logged inside the save method.
       SaveShelterStateAsync();
@@ -642,7 +650,6 @@ namespace SceneBootLoaders
           inventoryController.gameObject.SetActive(false);
         }
 
-        Services.RaidSessionContext.Reset();
         Services.RaidSessionContext.LocationSlug = locationSlug;
         Services.RaidSessionContext.LocationType = Models.GameLocationType.Raid;
         Services.RaidSessionContext.NakamaMatchId = acceptData.nakama_match_id;

@@ -24,7 +24,7 @@ namespace Shelter
         private float rotation;
         private int startFrame;
 
-        public bool IsPlacing { get; private set; }
+        public bool IsPlacing => preview != null;
 
         public void StartPlacement(string catalogId, GameObject prefab)
         {
@@ -41,7 +41,6 @@ namespace Shelter
             startFrame = Time.frameCount;
             preview = Instantiate(prefab, PointerWorldPosition(), Quaternion.identity);
             preview.name = "Preview_" + catalogId;
-            IsPlacing = true;
         }
 
         public void RotatePreview(float angleDegrees)
@@ -104,7 +103,6 @@ namespace Shelter
             }
 
             preview = null;
-            IsPlacing = false;
         }
 
         private static Vector3 PointerWorldPosition()

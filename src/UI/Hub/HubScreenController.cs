@@ -182,16 +182,7 @@ namespace Ui.Hub
                     await playerProgressService.LoadProgressAsync();
 
                 var progress = playerProgressService.PlayerProgress;
-                // A player counts as having progress if anything differs from a fresh save: level
-                // above 1, or any experience, coins, inventory, shelter objects or a saved shelter
-                // position. The same rule is repeated in OnStartGame and both copies must stay in step.
-                bool hasProgress = progress != null &&
-                    (progress.Level > 1 ||
-                     progress.Experience > 0 ||
-                     progress.Coins > 0 ||
-                     progress.Inventory.Count > 0 ||
-                     progress.ShelterObjects.Count > 0 ||
-                     progress.LastShelterPosition != Vector2.zero);
+                bool hasProgress = HasProgress(progress);
 
                 // With progress the button reads as "continue" and shows level and coins, for
                 // example "Уровень 3 · Монет 120"; otherwise it offers a new game.
@@ -224,6 +215,21 @@ namespace Ui.Hub
             menuPopup?.EnableInClassList("hidden", true);
         }
 
+        /// <summary>
+        /// A player counts as having progress if anything differs from a fresh save: level above 1,
+        /// or any experience, coins, inventory, shelter objects or a saved shelter position.
+        /// </summary>
+        private static bool HasProgress(Data.PlayerProgress progress)
+        {
+            return progress != null &&
+                (progress.Level > 1 ||
+                 progress.Experience > 0 ||
+                 progress.Coins > 0 ||
+                 progress.Inventory.Count > 0 ||
+                 progress.ShelterObjects.Count > 0 ||
+                 progress.LastShelterPosition != Vector2.zero);
+        }
+
         private void OnStartGame()
         {
             // A pending app update blocks entering the game; the update prompt is shown instead
@@ -239,14 +245,7 @@ namespace Ui.Hub
             // with whatever state the service holds.
             if (playerProgressService != null && playerProgressService.IsProgressLoaded)
             {
-                var progress = playerProgressService.PlayerProgress;
-                bool hasProgress = progress != null &&
-                    (progress.Level > 1 ||
-                     progress.Experience > 0 ||
-                     progress.Coins > 0 ||
-                     progress.Inventory.Count > 0 ||
-                     progress.ShelterObjects.Count > 0 ||
-                     progress.LastShelterPosition != Vector2.zero);
+                bool hasProgress = HasProgress(playerProgressService.PlayerProgress);
 
                 // An empty save is reset to a clean state and saved before the scene loads. The
                 // save is not awaited, so it may still be running when Shelter starts.
@@ -301,10 +300,7 @@ namespace Ui.Hub
             // 2 goes to 0. If the selected locale is not in the list, IndexOf gives -1, so the
             // first locale is chosen.
             int next = (index + 1) % locales.Count;
-            LocalizationSettings.SelectedLocale = locales[next];
-            PlayerPrefs.SetString("selected-locale", locales[next].Identifier.Code);
-            PlayerPrefs.Save();
-            UI.Localizaton.RefreshCurrentLocale.TriggerLanguageChangeEvent();
+            UI.Localizaton.LocaleButtonBehaviour.Select(locales[next]);
             Logger.Info("Локаль переключена: " + locales[next].Identifier.Code, TAG);
         }
 

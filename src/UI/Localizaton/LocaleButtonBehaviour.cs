@@ -41,6 +41,12 @@ namespace UI.Localizaton
 
         private void OnClicked()
         {
+            Select(locale);
+        }
+
+        /// <summary>Selects the locale, saves it for the next start and raises the language-change event.</summary>
+        public static void Select(Locale locale)
+        {
             LocalizationSettings.SelectedLocale = locale;
             // The locale code is saved under "selected-locale", the same key RefreshCurrentLocale
             // reads back.
