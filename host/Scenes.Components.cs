@@ -10,33 +10,6 @@ namespace Host
 {
     public static partial class Scenes
     {
-        static partial void Components(string scene)
-        {
-            switch (scene)
-            {
-                case "Boot":
-                    // Boot loads once, so the persistent overlay exists once.
-                    var overlay = new GameObject("VersionOverlay", typeof(RectTransform), typeof(Canvas));
-                    Set(overlay.AddComponent<VersionOverlay>(), "versionText", TmpLabel(overlay, "VersionText"));
-                    break;
-                case "MainMenu":
-                    LanguageButtons();
-                    DebugDisplays();
-                    break;
-                case "Shelter":
-                    // The user id display reads the Nakama session in Awake, so it lives past sign-in.
-                    var user = new GameObject("UserCanvas", typeof(RectTransform), typeof(Canvas));
-                    Set(UiChild<DisplayUser>(user, "User"), "text", TmpLabel(user, "UserText"));
-                    TouchControls();
-                    break;
-                case "Raid":
-                case "RaidOffline":
-                case "Field":
-                    TouchControls();
-                    break;
-            }
-        }
-
         /// <summary>One uGUI button per available locale, and the current-language holder.</summary>
         private static void LanguageButtons()
         {

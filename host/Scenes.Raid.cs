@@ -18,12 +18,14 @@ namespace Host
             Gameplay();
             new GameObject("ContainerView").AddComponent<ContainerViewController>();
             Inactive("RaidResults").AddComponent<RaidResultsController>();
+            TouchControls();
         }
 
         private static void RaidOffline()
         {
             var spawner = Gameplay();
             Set(new GameObject("RaidOfflineBootLoader").AddComponent<RaidOfflineBootLoader>(), "playerSpawnManager", spawner);
+            TouchControls();
         }
 
         /// <summary>The older shared raid: the built-in map "Field" and its boot loader, which joins a match.</summary>
@@ -32,6 +34,7 @@ namespace Host
             new GameObject("Field");
             new GameObject("FieldBootLoader").AddComponent<FieldBootLoader>();
             Gameplay();
+            TouchControls();
         }
 
         private static void LocationSelect()

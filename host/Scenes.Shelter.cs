@@ -14,16 +14,16 @@ namespace Host
         private static void Shelter()
         {
             CameraRig();
-            var loader = new GameObject("ShelterBootLoader");
-            Set(loader.AddComponent<ShelterBootLoader>(), "playerPrefab", PlayerPrefab());
+            var loader = Set(new GameObject("ShelterBootLoader").AddComponent<ShelterBootLoader>(), "playerPrefab", PlayerPrefab());
             ShelterSystems(loader);
             new GameObject("RaidZoneManager").AddComponent<RaidZoneManager>();
             // Its debug info on: the status of the shelter systems and raid zones is logged every 300 frames.
             Set(new GameObject("ShelterSceneController").AddComponent<ShelterSceneController>(), "showDebugInfo", true);
+            // The user id display reads the Nakama session in Awake, so it lives past sign-in.
+            var user = new GameObject("UserCanvas", typeof(RectTransform), typeof(Canvas));
+            Set(UiChild<Ui.DisplayData.DisplayUser>(user, "User"), "text", TmpLabel(user, "UserText"));
+            TouchControls();
         }
-
-        /// <summary>Shelter systems: catalog, placement, modals, raid zones (filled by the shelter-systems part).</summary>
-        static partial void ShelterSystems(GameObject bootLoader);
 
         /// <summary>
         /// The player prefab: Rigidbody2D, non-trigger box collider, PlayerController and

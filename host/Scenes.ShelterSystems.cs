@@ -9,7 +9,8 @@ namespace Host
 {
     public static partial class Scenes
     {
-        static partial void ShelterSystems(GameObject bootLoader)
+        /// <summary>Shelter systems: catalog, placement, modals, raid zones.</summary>
+        private static void ShelterSystems(ShelterBootLoader loader)
         {
             var catalog = new GameObject("ShelterCatalog").AddComponent<ShelterCatalog>();
             Set(catalog, "items", new List<ShelterCatalogItem>
@@ -20,7 +21,6 @@ namespace Host
                 CatalogItem("generator", "Генератор", "machine", 200)
             });
             var placement = new GameObject("ShelterObjectPlacement").AddComponent<ShelterObjectPlacement>();
-            var loader = bootLoader.GetComponent<ShelterBootLoader>();
             Set(loader, "shelterObjectPlacement", placement);
             Set(loader, "shelterCatalog", catalog);
             Set(loader, "shelterObjectsContainer", new GameObject("ShelterObjects").transform);

@@ -12,27 +12,15 @@ namespace Host
     {
         public static void Register()
         {
-            Add("Boot", Boot);
-            Add("MainMenu", MainMenu);
-            Add("Shelter", Shelter);
-            Add("Raid", Raid);
-            Add("RaidOffline", RaidOffline);
-            Add("Field", Field);
-            Add("LocationSelect", LocationSelect);
-            Add("TestStartup", TestStartup);
+            EngineHost.RegisterScene("Boot", Boot);
+            EngineHost.RegisterScene("MainMenu", MainMenu);
+            EngineHost.RegisterScene("Shelter", Shelter);
+            EngineHost.RegisterScene("Raid", Raid);
+            EngineHost.RegisterScene("RaidOffline", RaidOffline);
+            EngineHost.RegisterScene("Field", Field);
+            EngineHost.RegisterScene("LocationSelect", LocationSelect);
+            EngineHost.RegisterScene("TestStartup", TestStartup);
         }
-
-        private static void Add(string name, Action build)
-        {
-            EngineHost.RegisterScene(name, () =>
-            {
-                build();
-                Components(name);
-            });
-        }
-
-        /// <summary>Components that several scenes hold (layout helpers, language and debug displays).</summary>
-        static partial void Components(string scene);
 
         private static void Boot()
         {
@@ -40,6 +28,9 @@ namespace Host
             var loader = new GameObject("Loader", typeof(RectTransform));
             loader.transform.SetParent(canvas.transform, false);
             new GameObject("BootSceneLoader").AddComponent<BootSceneLoader>();
+            // Boot loads once, so the persistent overlay exists once.
+            var overlay = new GameObject("VersionOverlay", typeof(RectTransform), typeof(Canvas));
+            Set(overlay.AddComponent<Ui.DisplayData.VersionOverlay>(), "versionText", TmpLabel(overlay, "VersionText"));
         }
 
         private static void MainMenu()
@@ -49,6 +40,8 @@ namespace Host
             Inactive("HubScreen").AddComponent<Ui.Hub.HubScreenController>();
             Overlay<Ui.Profile.ProfileOverlayController>("ProfileOverlay");
             Overlay<Ui.Settings.SettingsOverlayController>("SettingsOverlay");
+            LanguageButtons();
+            DebugDisplays();
         }
 
         /// <summary>A new object that starts inactive, as a screen placed disabled in a scene.</summary>

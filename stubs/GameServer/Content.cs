@@ -147,7 +147,7 @@ namespace GameServer
             };
         }
 
-        private static string Md5(string text) => Md5(Encoding.UTF8.GetBytes(text));
+        internal static string Md5(string text) => Md5(Encoding.UTF8.GetBytes(text));
 
         private static string Md5(byte[] bytes) => Convert.ToHexStringLower(MD5.HashData(bytes));
     }

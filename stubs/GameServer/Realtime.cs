@@ -135,8 +135,7 @@ namespace GameServer
             {
                 if (!matches.TryGetValue(matchId ?? "", out var m))
                     return new { success = false, error = "Match not found" };
-                foreach (var p in m.Players.Where(p => p.Conn.UserId == userId).ToList())
-                    RemovePlayer(m, p);
+                RemovePlayers(m, p => p.Conn.UserId == userId);
                 return new { success = true };
             }
         }
@@ -190,8 +189,7 @@ namespace GameServer
             {
                 lock (gate)
                     foreach (var m in matches.Values)
-                        foreach (var p in m.Players.Where(p => p.Conn == conn).ToList())
-                            RemovePlayer(m, p);
+                        RemovePlayers(m, p => p.Conn == conn);
                 conn.Outbox.Writer.TryComplete();
                 try
                 {
@@ -214,8 +212,7 @@ namespace GameServer
             {
                 lock (gate)
                     if (matches.TryGetValue(Program.Str(leave, "match_id") ?? "", out var m))
-                        foreach (var p in m.Players.Where(p => p.Conn == conn).ToList())
-                            RemovePlayer(m, p);
+                        RemovePlayers(m, p => p.Conn == conn);
                 conn.Send(new { cid });
             }
             else if (envelope["match_data_send"] is JsonObject data)
@@ -242,8 +239,7 @@ namespace GameServer
                 {
                     var spawn = Content.Map(m.Map).Spawns[m.Joins++ % 4];
                     var self = new Player { Conn = conn, X = spawn.X, Y = spawn.Y };
-                    foreach (var other in m.Players)
-                        other.Conn.Send(Data(m.Id, PlayerJoined, JoinedPayload(self)));
+                    Broadcast(m.Players, Data(m.Id, PlayerJoined, JoinedPayload(self)));
                     m.Players.Add(self);
                     m.Active = true;
                 }
@@ -278,8 +274,21 @@ namespace GameServer
                 m.Active = false;
             foreach (var s in sessions.Where(s => s.MatchId == m.Id && s.NakamaUserId == p.Conn.UserId))
                 s.Left = true;
-            foreach (var other in m.Players)
-                other.Conn.Send(Data(m.Id, PlayerLeft, new { user_id = p.Conn.UserId, timestamp = Now() }));
+            Broadcast(m.Players, Data(m.Id, PlayerLeft, new { user_id = p.Conn.UserId, timestamp = Now() }));
+        }
+
+        private void RemovePlayers(Match m, Func<Player, bool> which)
+        {
+            foreach (var p in m.Players.Where(which).ToList())
+                RemovePlayer(m, p);
+        }
+
+        /// <summary>One envelope to each of the players, serialized once.</summary>
+        private static void Broadcast(IEnumerable<Player> to, object envelope)
+        {
+            var text = JsonSerializer.Serialize(envelope, Program.Json);
+            foreach (var p in to)
+                p.Conn.Outbox.Writer.TryWrite(text);
         }
 
         private void MatchDataSend(Conn conn, string matchId, long opCode, byte[] data)
@@ -292,13 +301,13 @@ namespace GameServer
                 {
                     player.Heard = true;
                     Move(m, player, data);
-                    var players = m.Players.Select(p => new
+                    Broadcast(m.Players, Data(m.Id, DeltaUpdate, binaryDeltas ? BinaryDelta(m) : new
                     {
-                        user_id = p.Conn.UserId, position = new { x = p.X, y = p.Y }, health = Player.Health, is_running = p.Running, sequence = p.Sequence
-                    }).ToArray();
-                    var delta = Data(m.Id, DeltaUpdate, binaryDeltas ? BinaryDelta(m) : new { players });
-                    foreach (var p in m.Players)
-                        p.Conn.Send(delta);
+                        players = m.Players.Select(p => new
+                        {
+                            user_id = p.Conn.UserId, position = new { x = p.X, y = p.Y }, health = Player.Health, is_running = p.Running, sequence = p.Sequence
+                        }).ToArray()
+                    }));
                     return;
                 }
                 var request = JsonNode.Parse(data) as JsonObject;
@@ -322,8 +331,7 @@ namespace GameServer
                         return;
                     foreach (var s in sessions.Where(s => s.MatchId == m.Id && s.NakamaUserId == conn.UserId))
                         s.ItemsFound++;
-                    foreach (var p in m.Players)
-                        p.Conn.Send(Data(m.Id, ContainerUpdated, new { container_id = containerId, loot_item_id = itemId }));
+                    Broadcast(m.Players, Data(m.Id, ContainerUpdated, new { container_id = containerId, loot_item_id = itemId }));
                 }
             }
         }

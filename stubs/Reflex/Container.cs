@@ -116,6 +116,11 @@ namespace Reflex.Core
     {
         public static Container Container { get; private set; }
 
+        static ProjectScope()
+        {
+            Application.quitting += () => Container?.Dispose();
+        }
+
         /// <summary>Builds the project container from <paramref name="installer"/> (a second call replaces and disposes the first).</summary>
         public static Container Build(IInstaller installer)
         {
@@ -124,7 +129,6 @@ namespace Reflex.Core
             installer.InstallBindings(builder);
             Container built = builder.Build("ProjectContainer", null);
             Container = built;
-            Application.quitting += built.Dispose;
             return built;
         }
     }

@@ -43,23 +43,11 @@ namespace UnityEngine
                 rt.position = st.position;
                 rt.rotation = st.rotation;
             }
-            else
-            {
-                rt.localPosition = st.localPosition;
-                rt.localRotation = st.localRotation;
-            }
             foreach (var pair in map)
             {
                 if (pair.Key is Component c && !(c is Transform))
                 {
                     CopyFields(c, pair.Value, map, 0);
-                }
-            }
-            foreach (var pair in map)
-            {
-                if (pair.Value is Component c)
-                {
-                    Lifecycle.Refresh(c);
                 }
             }
             Lifecycle.Resume();
@@ -82,9 +70,8 @@ namespace UnityEngine
                     ((Transform)copy).localPosition = t.localPosition;
                     ((Transform)copy).localRotation = t.localRotation;
                 }
-                copy.AttachTo(go);
-                go.ComponentList.Add(copy);
                 map[c] = copy;
+                Lifecycle.Attach(go, copy);
             }
             foreach (Transform child in source.transform.ChildList)
             {
@@ -117,8 +104,7 @@ namespace UnityEngine
                 bool isEngine = t.Assembly == engine;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
-                        && (isEngine || ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly)))
+                    if (!typeof(Delegate).IsAssignableFrom(f.FieldType) && (isEngine ? !f.IsNotSerialized : JsonUtility.IsSerialized(f)))
                     {
                         list.Add(f);
                     }

@@ -73,7 +73,6 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
 
-        public void Invoke(string methodName, float time) => Invoker.Add(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Invoker.Add(this, methodName, time, repeatRate);
     }
 

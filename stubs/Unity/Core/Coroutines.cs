@@ -1,16 +1,10 @@
-// Stand-in for Unity coroutines, WaitForSeconds, AsyncOperation and Invoke timers (engine stand-in, not Unity).
+// Stand-in for Unity coroutines, AsyncOperation and Invoke timers (engine stand-in, not Unity).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class WaitForSeconds
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
-
     /// <summary>An operation that ends later; done at once unless a subclass says otherwise.</summary>
     public class AsyncOperation
     {
@@ -18,13 +12,12 @@ namespace UnityEngine
         public virtual float progress => isDone ? 1f : 0f;
     }
 
-    /// <summary>A running coroutine: each step waits one frame, or for the seconds of a WaitForSeconds.</summary>
+    /// <summary>A running coroutine: each step waits one frame.</summary>
     public sealed class Coroutine
     {
         internal MonoBehaviour Owner;
         internal IEnumerator Routine;
         internal int Frame;
-        internal float Until;
         internal bool Done;
     }
 
@@ -63,7 +56,6 @@ namespace UnityEngine
                 co.Done = true;
             }
             co.Frame = Time.frameCount;
-            co.Until = co.Routine.Current is WaitForSeconds w ? Time.time + w.Seconds : 0f;
         }
 
         /// <summary>Advances every coroutine whose wait is over.</summary>
@@ -71,7 +63,7 @@ namespace UnityEngine
         {
             foreach (Coroutine co in running.ToArray())
             {
-                if (!co.Done && Time.frameCount > co.Frame && Time.time >= co.Until)
+                if (!co.Done && Time.frameCount > co.Frame)
                 {
                     Step(co);
                 }

@@ -69,9 +69,6 @@ namespace UnityEngine
             MainThread.Pump();
         }
 
-        /// <summary>OnApplicationPause(paused) on every live component.</summary>
-        public static void Pause(bool paused) => Lifecycle.Send(SceneRegistry.AllObjects(false), "OnApplicationPause", paused);
-
         /// <summary>Every live object (roots and children) of the loaded scenes and DontDestroyOnLoad.</summary>
         public static IEnumerable<GameObject> AllObjects(bool includeInactive) => SceneRegistry.AllObjects(includeInactive);
 

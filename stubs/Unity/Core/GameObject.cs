@@ -66,7 +66,7 @@ namespace UnityEngine
         public string tag
         {
             get => tagName;
-            set => tagName = Array.IndexOf(Tags, value) >= 0 ? value : throw new UnityException("Tag: " + value + " is not defined.");
+            set => tagName = DefinedTag(value);
         }
 
         public int layer { get; set; }
@@ -149,12 +149,11 @@ namespace UnityEngine
 
         public static GameObject FindGameObjectWithTag(string tag)
         {
-            if (Array.IndexOf(Tags, tag) < 0)
-            {
-                throw new UnityException("Tag: " + tag + " is not defined.");
-            }
+            DefinedTag(tag);
             return SceneRegistry.AllObjects(false).FirstOrDefault(g => g.tagName == tag);
         }
+
+        private static string DefinedTag(string tag) => Array.IndexOf(Tags, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
 
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
     }

@@ -10,13 +10,16 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
+        /// <summary>A field Unity serializes: public or [SerializeField], not readonly or [NonSerialized].</summary>
+        internal static bool IsSerialized(FieldInfo f) => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false));
+
         /// <summary>Fields as Unity serializes them, under their own names; properties, dictionaries and DateTime are left out.</summary>
         private sealed class FieldsOnly : DefaultContractResolver
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)
             {
                 return objectType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    .Where(f => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Supported(f.FieldType))
+                    .Where(f => IsSerialized(f) && Supported(f.FieldType))
                     .ToList<MemberInfo>();
             }
 

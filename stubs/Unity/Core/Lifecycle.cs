@@ -148,12 +148,12 @@ namespace UnityEngine
             {
                 return;
             }
-            bool live = IsLive(c.gameObject);
             if (suspend > 0 && !(c.enabledNow && !WantsEnabled(c)))
             {
                 pending.Add(c);
                 return;
             }
+            bool live = IsLive(c.gameObject);
             Hooks h = For(c.GetType());
             if (live && !c.awoken)
             {

@@ -55,7 +55,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)(Object)Cloner.Clone(original as GameObject, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)(Object)Cloner.Clone(original as GameObject, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)(Object)Cloner.Clone(original as GameObject, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)(Object)Cloner.Clone(original as GameObject, parent, position, rotation);
 
         // ---- Destroy ----
 

@@ -1,15 +1,10 @@
-// Stand-in for UnityEngine.SceneManagement (Scene, SceneManager, LoadSceneMode): scenes are built by the host's builders (engine stand-in, not Unity).
+// Stand-in for UnityEngine.SceneManagement (Scene, SceneManager): scenes are built by the host's builders (engine stand-in, not Unity).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode
-    {
-        Single
-    }
-
     public struct Scene : IEquatable<Scene>
     {
         internal readonly SceneData Data;
@@ -27,7 +22,6 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
 
         /// <summary>Takes effect at the start of the next frame; an unknown name is logged as an error.</summary>
@@ -47,7 +41,6 @@ namespace UnityEngine.SceneManagement
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene) => SceneRegistry.Move(go, scene.Data);
 
-        internal static void RaiseLoaded(Scene s) => Lifecycle.Raise(sceneLoaded, s, LoadSceneMode.Single);
         internal static void RaiseUnloaded(Scene s) => Lifecycle.Raise(sceneUnloaded, s);
     }
 }
@@ -208,7 +201,6 @@ namespace UnityEngine
             d.IsLoaded = true;
             EngineHost.RaiseSceneBuilt(new Scene(d));
             Lifecycle.Resume();
-            SceneManager.RaiseLoaded(new Scene(d));
         }
     }
 }

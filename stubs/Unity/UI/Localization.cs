@@ -175,8 +175,9 @@ namespace UnityEngine.Localization.Settings
                 locale.name = locale.Identifier.Code;
                 instance.locales.Locales.Add(locale);
             }
+            var types = EngineHost.GameTypes().ToList();
             var selectors = data["startupSelectors"].Values<string>()
-                .Select(n => EngineHost.GameTypes().First(t => t.Name == n && typeof(IStartupLocaleSelector).IsAssignableFrom(t)))
+                .Select(n => types.First(t => t.Name == n && typeof(IStartupLocaleSelector).IsAssignableFrom(t)))
                 .Select(t => (IStartupLocaleSelector)Activator.CreateInstance(t))
                 .ToList();
             selected = selectors.Select(s => s.GetStartupLocale(instance.locales)).FirstOrDefault(l => l != null)

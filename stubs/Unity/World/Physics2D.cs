@@ -66,13 +66,14 @@ namespace UnityEngine
                 rb.transform.position += (Vector3)(rb.linearVelocity * dt);
             }
             var colliders = objects.SelectMany(go => go.GetComponents<Collider2D>()).Where(c => c.enabled).ToList();
+            var bodies = colliders.Select(c => c.Body).ToList();
             var now = new HashSet<(Collider2D, Collider2D)>();
             for (int i = 0; i < colliders.Count; i++)
             {
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
                     Collider2D a = colliders[i], b = colliders[j];
-                    Rigidbody2D ra = a.Body, rb = b.Body;
+                    Rigidbody2D ra = bodies[i], rb = bodies[j];
                     if ((a.isTrigger || b.isTrigger) && (ra != null || rb != null) && ra != rb && Overlap(a, b))
                     {
                         now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));

@@ -116,7 +116,7 @@ namespace UnityEngine.UIElements
             Live<UIDocument>().OrderByDescending(d => d.sortingOrder);
 
         private static IEnumerable<T> Live<T>() where T : Behaviour =>
-            EngineHost.AllObjects(false).SelectMany(go => go.GetComponents<T>()).Where(c => c.isActiveAndEnabled);
+            Object.FindObjectsOfType<T>().Where(c => c.isActiveAndEnabled);
 
         /// <summary>The first displayed T named <paramref name="name"/>, else the first displayed T whose text it is.</summary>
         private static T Find<T>(string name) where T : VisualElement

@@ -150,20 +150,17 @@ namespace UnityEngine.UIElements
         /// <summary>Display None or the class "hidden" (USS is not parsed; that class stands for its display: none).</summary>
         internal bool HiddenSelf => style.display.value == DisplayStyle.None || ClassListContains("hidden");
 
-        /// <summary>Shown: this and every ancestor have display Flex and no "hidden" class, and the
-        /// tree's UIDocument is active and enabled.</summary>
+        /// <summary>Shown in its tree: this and every ancestor have display Flex and no "hidden" class.</summary>
         internal bool IsDisplayed()
         {
-            VisualElement e = this;
-            while (!e.HiddenSelf)
+            for (VisualElement e = this; e != null; e = e.parent)
             {
-                if (e.parent == null)
+                if (e.HiddenSelf)
                 {
-                    return e.document != null && e.document.isActiveAndEnabled;
+                    return false;
                 }
-                e = e.parent;
             }
-            return false;
+            return true;
         }
 
         private sealed class Panel : IPanel
