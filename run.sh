@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The start: builds, starts the game server stand-in in the background, waits for its ports,
 # runs the host in the foreground and stops the server when the host exits.
-# Usage: ./run.sh [--scene NAME] [--data DIR] [--latest-version V]
+# Usage: ./run.sh [--scene NAME] [--data DIR] [--latest-version V] [--matchmaking off]
 set -euo pipefail
 cd "$(dirname "$0")"
 host_args=(); server_args=()

@@ -21,13 +21,15 @@ namespace Host
         {
             string scene = "Boot";
             string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".game-client");
+            bool matchmaking = true;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--scene") scene = args[i + 1];
                 else if (args[i] == "--data") data = args[i + 1];
+                else if (args[i] == "--matchmaking") matchmaking = args[i + 1] != "off";
             }
 
-            Start(scene, data);
+            Start(scene, data, matchmaking);
             var lines = new BlockingCollection<string>();
             new Thread(() =>
             {
@@ -55,9 +57,13 @@ namespace Host
             return 0;
         }
 
-        /// <summary>Sets the engine's settings, builds the project container and loads the first scene.</summary>
-        public static void Start(string scene, string dataPath)
+        /// <summary>
+        /// Sets the engine's settings, builds the project container and loads the first scene;
+        /// <paramref name="matchmaking"/> is the Shelter scene's matchmaking setting.
+        /// </summary>
+        public static void Start(string scene, string dataPath, bool matchmaking = true)
         {
+            Scenes.Matchmaking = matchmaking;
             Directory.CreateDirectory(dataPath);
             Application.persistentDataPath = dataPath;
             Application.version = "1.0.0";
@@ -89,7 +95,8 @@ namespace Host
             switch (parts[0])
             {
                 case "click":
-                    if (!UIHost.Click(Arg(1))) Console.WriteLine($"no element or button named '{Arg(1)}'");
+                    string name = line.Trim().Substring(parts[0].Length).Trim();
+                    if (!UIHost.Click(name)) Console.WriteLine($"no element or button named '{name}'");
                     Frames(1);
                     break;
                 case "type":

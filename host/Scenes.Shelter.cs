@@ -11,10 +11,14 @@ namespace Host
 {
     public static partial class Scenes
     {
+        /// <summary>The Shelter scene's matchmaking setting: off, a raid zone opens the raid modal.</summary>
+        internal static bool Matchmaking = true;
+
         private static void Shelter()
         {
             CameraRig();
             var loader = Set(new GameObject("ShelterBootLoader").AddComponent<ShelterBootLoader>(), "playerPrefab", PlayerPrefab());
+            Set(loader, "useMatchmaking", Matchmaking);
             ShelterSystems(loader);
             new GameObject("RaidZoneManager").AddComponent<RaidZoneManager>();
             // Its debug info on: the status of the shelter systems and raid zones is logged every 300 frames.

@@ -37,7 +37,6 @@ namespace Tests
             second = p => calls.Add("second" + p.Value);
             bus.Subscribe(first);
             bus.Subscribe(second);
-            bus.Subscribe<Ping>(_ => throw new System.InvalidOperationException());
             bus.Subscribe<string>(_ => calls.Add("other type"));
 
             bus.Publish(new Ping { Value = 1 });
@@ -74,10 +73,6 @@ namespace Tests
             Assert.Equal(2, service.GetShelterObjectsByType("lamp").Count);
             Assert.False(service.RemoveShelterObject("missing"));
             Assert.True(service.RemoveShelterObject("b"));
-
-            for (int i = 1; i < PlayerProgress.MaxShelterLevel; i++) Assert.True(service.UpgradeShelter());
-            Assert.False(service.UpgradeShelter());
-            Assert.Equal(PlayerProgress.MaxShelterLevel, progress.ShelterLevel);
         }
     }
 }

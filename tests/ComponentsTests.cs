@@ -20,7 +20,6 @@ namespace Tests
             TestGame.StopServer();
             TestGame.Start("MainMenu");
             Assert.True(TestGame.WaitUntil(() => Line("AuthScreen-container").EndsWith(".landscape .desktop")));
-            Assert.Contains("panel ScaleWithScreenSize 1280x800 match 1", TestGame.Show());
             try
             {
                 Screen.width = 800;

@@ -42,6 +42,7 @@ namespace Tests
             ToHub(data);
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ПРОДОЛЖИТЬ\"")));
             Assert.Contains("\"Уровень 3 · Монет 120\"", TestGame.Show());
+            Assert.Contains("coins-text (Label) \"120\"", TestGame.Show());
 
             // With progress, start keeps it: no reset before the shelter loads.
             TestGame.Run("click btn-start-game");
@@ -163,7 +164,7 @@ namespace Tests
             TestGame.Run("click Позже");
 
             var zone = Object.FindObjectsOfType<RaidEntryZone>().First(z => z.LocationSlug == "dark_forest");
-            GameObject.FindWithTag("Player").transform.position = zone.transform.position;
+            GameObject.FindGameObjectWithTag("Player").transform.position = zone.transform.position;
             Assert.True(TestGame.WaitForLog("Вход в рейд заблокирован: доступно обновление", 5f));
             Assert.Equal("Shelter", SceneManager.GetActiveScene().name);
             Assert.Contains("Новая версия: 9.9.9", TestGame.Show());

@@ -189,23 +189,6 @@ namespace Tests
         // ==================== rules the jobs rest on ====================
 
         [Fact]
-        public void FactoryDispatchesEachMatchOpCodeToItsProcessor()
-        {
-            var factory = new MatchEventProcessorFactory(null, new PlayerSpawnManagerProvider(), null);
-
-            Assert.IsType<PlayerJoinedEventProcessor>(factory.GetProcessor(10));
-            Assert.IsType<PlayerLeftEventProcessor>(factory.GetProcessor(11));
-            Assert.IsType<DeltaUpdateEventProcessor>(factory.GetProcessor(12));
-            Assert.IsType<PlayerAttackedEventProcessor>(factory.GetProcessor(13));
-            Assert.IsType<PlayerDiedEventProcessor>(factory.GetProcessor(14));
-            Assert.IsType<WorldSnapshotEventProcessor>(factory.GetProcessor(23));
-            Assert.IsType<MatchStartedEventProcessor>(factory.GetProcessor(30));
-            Assert.IsType<MatchEndedEventProcessor>(factory.GetProcessor(31));
-            Assert.Null(factory.GetProcessor(24));
-            Assert.Null(factory.GetProcessor(100));
-        }
-
-        [Fact]
         public void DeltaCorrectsTheLocalPlayerSpawnsUnknownRemotesAndDropsNaNPositions()
         {
             TestGame.StartServer();

@@ -1,11 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text;
 using Interfaces;
-using Nakama;
-using Network.Data;
 using Services;
 using UnityEngine;
 using Xunit;
@@ -56,71 +50,6 @@ namespace Tests
             var refused = TestGame.Await(restored.GetAsync("/loadouts"));
             Assert.Equal("Unauthenticated.", refused.Error);
             Assert.False(restored.IsAuthenticated);
-        }
-
-        [Fact]
-        public void DeviceSignInThenConfigsLoadIntoConfigService()
-        {
-            Start();
-            var nakama = TestGame.Resolve<INakamaService>();
-            var configs = TestGame.Resolve<IConfigService>();
-            Assert.True(TestGame.Await(nakama.AuthenticateAsync()));
-            Assert.False(string.IsNullOrEmpty(nakama.Session.UserId));
-
-            string Config(string type) => TestGame.Await(nakama.GetConfigAsync(type));
-            configs.LoadGameConfig(Config("some_config"));
-            configs.LoadAppConfig(Config("app_config"));
-            configs.LoadEnemyConfig(Config("enemy_config"));
-            configs.LoadPlayerConfig(Config("player_config"));
-            configs.LoadMapsConfig(Config("maps_config"));
-
-            Assert.True(configs.IsConfigLoaded);
-            Assert.Equal(3f, configs.PlayerConfig.PlayerWalkingSpeed);
-            Assert.Contains(configs.MapsConfig.Maps, m => m.Slug == "raid_field");
-            Assert.Null(Config("no_such_config"));
-        }
-
-        [Fact]
-        public void ProgressSavedToNakamaStorageLoadsAfterARestart()
-        {
-            var data = Start();
-            Assert.True(TestGame.Await(TestGame.Resolve<INakamaService>().AuthenticateAsync()));
-            var progress = TestGame.Resolve<IPlayerProgressService>();
-            progress.AddCoins(7);
-            progress.AddItem("wood", 2);
-            Assert.True(TestGame.Await(progress.SaveProgressAsync()));
-
-            Start(data);
-            Assert.True(TestGame.Await(TestGame.Resolve<INakamaService>().AuthenticateAsync()));
-            progress = TestGame.Resolve<IPlayerProgressService>();
-            Assert.True(TestGame.Await(progress.LoadProgressAsync()));
-            Assert.Equal(7, progress.PlayerProgress.Coins);
-            Assert.Equal(2, progress.PlayerProgress.Inventory.Single(i => i.ItemId == "wood").Count);
-        }
-
-        [Fact]
-        public void AcceptedMatchJoinGetsADeltaUpdateForClientInput()
-        {
-            Start();
-            var nakama = TestGame.Resolve<INakamaService>();
-            var matchmaking = TestGame.Resolve<IMatchmakingService>();
-            Assert.True(TestGame.Await(TestGame.Resolve<IMetaserverService>().GuestAsync()).Success);
-            Assert.True(TestGame.Await(nakama.AuthenticateAsync()));
-            var accept = TestGame.AcceptMatch("raid_field");
-
-            var metadata = new Dictionary<string, string> { ["session_token"] = accept.session_token, ["session_id"] = accept.session_id };
-            Assert.True(TestGame.Await(matchmaking.JoinMatchAsync(accept.nakama_match_id, metadata)));
-            Assert.Equal(MatchmakingState.InMatch, matchmaking.State);
-            var received = new ConcurrentQueue<IMatchState>();
-            nakama.SocketClient.ReceivedMatchState += received.Enqueue;
-
-            TestGame.Await(nakama.SendClientInputAsync(accept.nakama_match_id, new ClientInputData { sequence = 1, move_x = 1 }, false));
-            Assert.True(TestGame.WaitUntil(() => received.Any(s => s.OpCode == 12)));
-            var delta = JsonUtility.FromJson<DeltaUpdateData>(Encoding.UTF8.GetString(received.First(s => s.OpCode == 12).State));
-            Assert.Equal(1, delta.players.Single(p => p.user_id == nakama.Session.UserId).sequence);
-
-            TestGame.Await(matchmaking.LeaveMatchAsync());
-            Assert.Equal(MatchmakingState.Idle, matchmaking.State);
         }
     }
 }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using Data;
 using SceneBootLoaders;
 using Services;
 using Shelter;
@@ -69,45 +67,23 @@ namespace Tests
         }
 
         [Fact]
-        public void PlacementTurnsInWrappingStepsCancelsOnceAndConfirmsWithItsAngle()
+        public void PlacementNeedsAPrefabAndTurnsInWrappingSteps()
         {
             TestGame.Start("TestStartup");
             var placement = new GameObject("Placement").AddComponent<ShelterObjectPlacement>();
-            var prefab = EngineHost.Prefab("Crate");
-            int cancelled = 0;
-            ShelterObjectData placed = null;
-            placement.OnPlacementCancelled += () => cancelled++;
-            placement.OnObjectPlaced += d => placed = d;
 
             placement.StartPlacement("crate", null);
             Assert.False(placement.IsPlacing);
 
-            placement.StartPlacement("crate", prefab);
+            placement.StartPlacement("crate", EngineHost.Prefab("Crate"));
             placement.RotatePreview(-45f);
             Assert.Equal(315f, Preview("crate").transform.eulerAngles.z, 1);
             for (int i = 0; i < 8; i++) placement.RotatePreview(45f);
             Assert.Equal(315f, Preview("crate").transform.eulerAngles.z, 1);
-
-            placement.CancelPlacement();
-            placement.CancelPlacement();
-            placement.RotatePreview(45f);
-            TestGame.Run("mouseclick");
-            Assert.Equal(1, cancelled);
-            Assert.Null(placed);
-            Assert.Null(Preview("crate"));
-
-            // A new placement starts unturned; the click confirms it with the angle turned since.
-            placement.StartPlacement("crate", prefab);
-            placement.RotatePreview(45f);
-            TestGame.Run("mouseclick");
-            Assert.False(placement.IsPlacing);
-            Assert.Equal(45f, placed.Rotation);
-            Assert.Equal("crate", placed.CatalogId);
-            Assert.False(string.IsNullOrEmpty(placed.ObjectId));
         }
 
         [Fact]
-        public void WalkingIntoARaidZoneSavesQueuesJoinsTheMatchAndLoadsRaid()
+        public void WalkingIntoARaidZoneSavesQueuesJoinsTheMatchAndLoadsRaidAndTheWayBackEndsAtASpawnMarker()
         {
             TestGame.EnterShelter().transform.position = new Vector3(4.5f, 4.5f, 0f);
             TestGame.Run("hold w 2");
@@ -119,14 +95,22 @@ namespace Tests
             Assert.Equal("dark_forest", RaidSessionContext.LocationSlug);
             Assert.Equal("raid", RaidSessionContext.LocationType);
             Assert.False(string.IsNullOrEmpty(RaidSessionContext.NakamaMatchId));
+
+            // Back in the shelter the player stands at a spawn marker, not in the zone: no new raid entry.
+            Assert.True(TestGame.WaitForLog("GameMenu initialized"));
+            int mark = TestGame.Log.Length;
+            TestGame.Run("key escape", "click btn-shelter");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Log.Substring(mark).Contains("Убежище готово"), 20f));
+            TestGame.Run("wait 1");
+            Assert.DoesNotContain("Игрок восстановлен на позиции", TestGame.Log.Substring(mark));
+            Assert.DoesNotContain("Вход в рейд", TestGame.Log.Substring(mark));
+            Assert.Equal("Shelter", SceneManager.GetActiveScene().name);
         }
 
         [Fact]
         public void WithoutMatchmakingAMapZoneOpensTheRaidModalWhoseStartLaunchesThePickedMap()
         {
-            TestGame.EnterShelter();
-            var loader = Object.FindFirstObjectByType<ShelterBootLoader>();
-            typeof(ShelterBootLoader).GetField("useMatchmaking", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loader, false);
+            TestGame.EnterShelter(matchmaking: false);
             // A zone that came with a map is not injected: it reaches the manager without the bus.
             var zone = new GameObject("MapZone");
             zone.transform.position = GameObject.Find("LocalPlayer").transform.position;

@@ -31,7 +31,7 @@ namespace Tests
             var map = Map();
             var layers = map.GetComponentsInChildren<Tilemap>().ToDictionary(t => t.name);
             Assert.Equal(new Vector3Int(40, 30, 1), layers["ground"].cellBounds.size);
-            Assert.True(layers["collision"].HasTile(Vector3Int.zero));
+            Assert.NotNull(layers["collision"].GetTile(Vector3Int.zero));
             var log = TestGame.Log;
             Assert.True(log.IndexOf("Bundle 'shared_tiles' loaded") < log.IndexOf("Bundle 'map_shelter' loaded"));
             Assert.Contains("Стример создан для карты 'shelter'", log);
@@ -82,6 +82,8 @@ namespace Tests
             var data = Application.persistentDataPath;
             TestGame.Run("hold w 1", "wait 0.2");
             Vector2 stood = player.transform.position;
+            // Progress, so that the hub's start keeps the save.
+            TestGame.Resolve<IPlayerProgressService>().AddCoins(1);
 
             // The next start quits this game first, which saves the shelter.
             player = TestGame.EnterShelter(data, signIn: false);

@@ -47,6 +47,7 @@ namespace Tests
             TestGame.Run("click btn-guest");
             AtHub();
             Assert.Contains("Guest login successful", TestGame.Log);
+            Assert.Null(TestGame.Await(TestGame.Resolve<Interfaces.INakamaService>().GetConfigAsync("no_such_config")));
 
             TestGame.Start("Boot", data);
             AtHub();
@@ -83,6 +84,23 @@ namespace Tests
             TestGame.Run("type login-password secret1", "click btn-login-submit");
             AtHub();
             Assert.Contains("Login successful", TestGame.Log);
+        }
+
+        [Fact]
+        public void AnAccountRegisteredBeforeAServerRestartLogsInAfterIt()
+        {
+            string storage = Path.Combine(Path.GetTempPath(), "game-server-" + Guid.NewGuid().ToString("N") + ".json");
+            string email = NewEmail();
+            TestGame.StartServer("--storage", storage);
+            TestGame.Start("TestStartup");
+            Assert.True(TestGame.Await(TestGame.Resolve<Interfaces.IMetaserverService>().RegisterAsync(email, "secret1")).Success);
+
+            TestGame.StopServer();
+            TestGame.StartServer("--storage", storage);
+            TestGame.Start("Boot");
+            AtSignIn();
+            TestGame.Run("type login-email " + email, "type login-password secret1", "click btn-login-submit");
+            AtHub();
         }
 
         [Fact]

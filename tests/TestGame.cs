@@ -52,15 +52,15 @@ namespace Tests
             server = null;
         }
 
-        /// <summary>Starts the game in <paramref name="scene"/> with a new data folder (or the given one).</summary>
-        public static string Start(string scene, string dataPath = null)
+        /// <summary>Starts the game in <paramref name="scene"/> with a new data folder (or the given one) and the host's matchmaking option.</summary>
+        public static string Start(string scene, string dataPath = null, bool matchmaking = true)
         {
             if (EngineHost.Started) EngineHost.Quit();
             EngineHost.Reset();
             lock (sync) log.GetStringBuilder().Clear();
             Console.SetOut(TextWriter.Synchronized(log));
             dataPath ??= Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-            Host.Program.Start(scene, dataPath);
+            Host.Program.Start(scene, dataPath, matchmaking);
             return dataPath;
         }
 
@@ -102,9 +102,9 @@ namespace Tests
         /// Boots (in a new or the given data folder) against the running server, signs in as a guest
         /// if asked, waits for the hub and its progress load; returns the data folder.
         /// </summary>
-        public static string ToHub(string data = null, bool signIn = true)
+        public static string ToHub(string data = null, bool signIn = true, bool matchmaking = true)
         {
-            data = Start("Boot", data);
+            data = Start("Boot", data, matchmaking);
             if (signIn)
             {
                 Assert.True(WaitForLog("показываем экран авторизации"));
@@ -127,10 +127,10 @@ namespace Tests
         }
 
         /// <summary>The server, ToHub, then the start button; returns the player once the shelter is ready.</summary>
-        public static GameObject EnterShelter(string data = null, bool signIn = true)
+        public static GameObject EnterShelter(string data = null, bool signIn = true, bool matchmaking = true)
         {
             StartServer();
-            ToHub(data, signIn);
+            ToHub(data, signIn, matchmaking);
             Run("click btn-start-game");
             Assert.True(WaitForLog("Убежище готово"));
             Assert.Equal("Shelter", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);

@@ -10,8 +10,6 @@ namespace Data
     [Serializable]
     public class PlayerProgress
     {
-        public const int MaxShelterLevel = 5;
-
         public int Level = 1;
         public int Experience;
         public int Coins;
@@ -33,24 +31,37 @@ namespace Data
         {
             var item = Inventory.Find(i => i.ItemId == itemId);
             if (item != null)
+            {
                 item.Count += count;
+            }
             else
+            {
                 Inventory.Add(new InventoryItemData { ItemId = itemId, Count = count });
+            }
         }
 
         /// <summary>False (and nothing removed) when there are fewer than count.</summary>
         public bool RemoveItem(string itemId, int count)
         {
             var item = Inventory.Find(i => i.ItemId == itemId);
-            if (item == null || item.Count < count) return false;
+            if (item == null || item.Count < count)
+            {
+                return false;
+            }
             item.Count -= count;
-            if (item.Count == 0) Inventory.Remove(item);
+            if (item.Count == 0)
+            {
+                Inventory.Remove(item);
+            }
             return true;
         }
 
         public void UnlockItem(string itemId)
         {
-            if (!UnlockedItems.Contains(itemId)) UnlockedItems.Add(itemId);
+            if (!UnlockedItems.Contains(itemId))
+            {
+                UnlockedItems.Add(itemId);
+            }
         }
 
         public void AddShelterObject(ShelterObjectData shelterObject)
@@ -86,10 +97,9 @@ namespace Data
             ShelterObjects.Clear();
         }
 
-        /// <summary>Raises ShelterLevel by one; false at MaxShelterLevel.</summary>
+        /// <summary>Raises ShelterLevel by one.</summary>
         public bool UpgradeShelter()
         {
-            if (ShelterLevel >= MaxShelterLevel) return false;
             ShelterLevel++;
             return true;
         }

@@ -5,8 +5,7 @@ namespace Events
 {
     /// <summary>
     /// Calls the handlers of exactly the published type synchronously, in subscription order.
-    /// A publish walks a snapshot, so handlers may subscribe or unsubscribe meanwhile; a handler
-    /// that throws is logged and the others still run.
+    /// A publish walks a snapshot, so handlers may subscribe or unsubscribe meanwhile.
     /// </summary>
     public class EventBus : IEventBus
     {
@@ -17,14 +16,7 @@ namespace Events
             if (!handlers.TryGetValue(typeof(T), out var list)) return;
             foreach (var handler in list.ToArray())
             {
-                try
-                {
-                    ((Action<T>)handler)(evt);
-                }
-                catch (Exception e)
-                {
-                    Common.Logging.Logger.Error($"{typeof(T).Name} handler failed: {e}", nameof(EventBus));
-                }
+                ((Action<T>)handler)(evt);
             }
         }
 

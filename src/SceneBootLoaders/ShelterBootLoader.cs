@@ -478,9 +478,10 @@ namespace SceneBootLoaders
 
     /// <summary>
     /// Writes the current objects and player position into the shared progress object and then
-    /// persists it. Exceptions are logged, never thrown.
+    /// persists it; without keepPosition the position is cleared, so the next start uses a spawn
+    /// marker. Exceptions are logged, never thrown.
     /// </summary>
-    private async Task SaveShelterStateAsync()
+    private async Task SaveShelterStateAsync(bool keepPosition = true)
     {
       try
       {
@@ -501,7 +502,7 @@ namespace SceneBootLoaders
 
         var progress = playerProgressService.PlayerProgress;
         progress.ShelterObjects = currentShelterObjects;
-        progress.LastShelterPosition = new Vector2(playerInstance.transform.position.x, playerInstance.transform.position.y);
+        progress.LastShelterPosition = keepPosition ? new Vector2(playerInstance.transform.position.x, playerInstance.transform.position.y) : Vector2.zero;
 
         bool success = await playerProgressService.SaveProgressAsync();
         if (success)
@@ -602,8 +603,9 @@ namespace SceneBootLoaders
 
       try
       {
-        // Saves before leaving so shelter changes are not lost when the scene changes.
-        await SaveShelterStateAsync();
+        // Saves before leaving so shelter changes are not lost when the scene changes; the position
+        // inside the raid zone is not kept, or the return would enter the zone again.
+        await SaveShelterStateAsync(false);
 
         if (!await JoinQueueAsync(locationSlug))
         {

@@ -14,7 +14,8 @@ namespace GameServer
 {
     /// <summary>
     /// Accounts with signed bearer tokens (a token names its account, so a token kept by the
-    /// client outlives a restart of this process unless logged out), locations, loadouts,
+    /// client outlives a restart of this process unless logged out; accounts and revoked tokens
+    /// are kept in the storage file), locations, loadouts,
     /// matchmaking tickets, raid results, and the content files of <see cref="Content"/>.
     /// Replies wrap their data as {"data": ...}; errors are {"message": ...}.
     /// </summary>
@@ -36,16 +37,20 @@ namespace GameServer
         private static readonly object[] Loadouts = { new { id = 1, name = "Стандарт" }, new { id = 2, name = "Налегке" }, new { id = 3, name = "Штурм" } };
 
         private readonly object gate = new object();
-        private readonly Dictionary<int, Account> accounts = new Dictionary<int, Account>();
-        private readonly HashSet<string> revoked = new HashSet<string>();
+        private readonly Dictionary<int, Account> accounts;
+        private readonly HashSet<string> revoked;
         private readonly Dictionary<int, Ticket> queue = new Dictionary<int, Ticket>();
         private readonly Content content;
         private readonly Realtime realtime;
+        private readonly StorageFile file;
 
-        public Metaserver(Content content, Realtime realtime)
+        public Metaserver(Content content, Realtime realtime, StorageFile file)
         {
             this.content = content;
             this.realtime = realtime;
+            this.file = file;
+            accounts = file.Load<Dictionary<int, Account>>("accounts");
+            revoked = file.Load<HashSet<string>>("revoked");
         }
 
         public void Map(IEndpointRouteBuilder app)
@@ -108,6 +113,7 @@ namespace GameServer
             app.MapPost("/auth/logout", (HttpContext ctx) => Authed(ctx, (account, jti) =>
             {
                 revoked.Add(jti);
+                file.Save("revoked", revoked);
                 return Program.Reply(200, new { message = "Logged out." });
             }));
 
@@ -192,8 +198,11 @@ namespace GameServer
         private static IResult Invalid(string field, string message) =>
             Program.Reply(422, new { message, errors = new Dictionary<string, string[]> { [field] = new[] { message } } });
 
-        private static IResult SignedIn(int status, Account a)
+        /// <summary>Saves the accounts and revoked tokens (the callers change them), then answers with a new token.</summary>
+        private IResult SignedIn(int status, Account a)
         {
+            file.Save("accounts", accounts);
+            file.Save("revoked", revoked);
             var claims = new JsonObject { ["uid"] = a.Id, ["email"] = a.Email, ["jti"] = Guid.NewGuid().ToString("N") };
             var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(claims.ToJsonString()));
             var token = payload + "." + Convert.ToHexStringLower(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(payload)));

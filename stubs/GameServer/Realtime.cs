@@ -43,7 +43,7 @@ namespace GameServer
             public const float Health = 100;
             public Conn Conn;
             public float X, Y;
-            public bool Running, Heard;
+            public bool Running, Sent, Heard;
             public int Sequence;
             public DateTime LastInput = DateTime.UtcNow;
         }
@@ -250,7 +250,8 @@ namespace GameServer
 
         /// <summary>
         /// PLAYER_JOINED of every player to the joiner at each match tick after the join reply (as a
-        /// Nakama match loop sends at its ticks) until the joiner's first input shows it has them.
+        /// Nakama match loop sends at its ticks) until the joiner's first input after one was sent
+        /// shows it has them.
         /// </summary>
         private async Task SendJoinedAfterTick(string matchId, Conn conn)
         {
@@ -263,6 +264,7 @@ namespace GameServer
                         return;
                     foreach (var p in m.Players)
                         conn.Send(Data(m.Id, PlayerJoined, JoinedPayload(p)));
+                    self.Sent = true;
                 }
             }
         }
@@ -299,7 +301,7 @@ namespace GameServer
                     return;
                 if (opCode == ClientInput)
                 {
-                    player.Heard = true;
+                    player.Heard = player.Sent;
                     Move(m, player, data);
                     Broadcast(m.Players, Data(m.Id, DeltaUpdate, binaryDeltas ? BinaryDelta(m) : new
                     {

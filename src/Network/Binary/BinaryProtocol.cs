@@ -26,7 +26,7 @@ namespace Network.Binary
         public static void Initialize(BinaryProtocolConfig settings)
         {
             if (settings?.version != SupportedVersion.ToString())
-                Logger.Error($"Unsupported binary protocol version '{settings?.version}', using {SupportedVersion}", TAG);
+                Logger.Error($"Неподдерживаемая версия бинарного протокола '{settings?.version}', используем {SupportedVersion}", TAG);
         }
 
         public static byte[] SerializeClientInput(ClientInputData input)
@@ -51,7 +51,7 @@ namespace Network.Binary
             byte version = reader.ReadByte();
             if (version != SupportedVersion)
             {
-                Logger.Error($"Delta update of layout version {version}, expected {SupportedVersion}", TAG);
+                Logger.Error($"Дельта-обновление версии {version}, ожидалась {SupportedVersion}", TAG);
                 return null;
             }
 

@@ -182,7 +182,15 @@ namespace Ui.Hub
                     await playerProgressService.LoadProgressAsync();
 
                 var progress = playerProgressService.PlayerProgress;
-                bool hasProgress = HasProgress(progress);
+                // A player counts as having progress if anything differs from a fresh save: level
+                // above 1, or any experience, coins, inventory or shelter objects. The same rule
+                // is repeated in OnStartGame and both copies must stay in step.
+                bool hasProgress = progress != null &&
+                    (progress.Level > 1 ||
+                     progress.Experience > 0 ||
+                     progress.Coins > 0 ||
+                     progress.Inventory.Count > 0 ||
+                     progress.ShelterObjects.Count > 0);
 
                 // With progress the button reads as "continue" and shows level and coins, for
                 // example "Уровень 3 · Монет 120"; otherwise it offers a new game.
@@ -190,6 +198,7 @@ namespace Ui.Hub
                 {
                     if (startText != null) startText.text = "ПРОДОЛЖИТЬ";
                     if (startSubtitle != null) startSubtitle.text = $"Уровень {progress.Level} · Монет {progress.Coins}";
+                    SetCoins(progress.Coins);
                 }
                 else
                 {
@@ -215,21 +224,6 @@ namespace Ui.Hub
             menuPopup?.EnableInClassList("hidden", true);
         }
 
-        /// <summary>
-        /// A player counts as having progress if anything differs from a fresh save: level above 1,
-        /// or any experience, coins, inventory, shelter objects or a saved shelter position.
-        /// </summary>
-        private static bool HasProgress(Data.PlayerProgress progress)
-        {
-            return progress != null &&
-                (progress.Level > 1 ||
-                 progress.Experience > 0 ||
-                 progress.Coins > 0 ||
-                 progress.Inventory.Count > 0 ||
-                 progress.ShelterObjects.Count > 0 ||
-                 progress.LastShelterPosition != Vector2.zero);
-        }
-
         private void OnStartGame()
         {
             // A pending app update blocks entering the game; the update prompt is shown instead
@@ -245,7 +239,13 @@ namespace Ui.Hub
             // with whatever state the service holds.
             if (playerProgressService != null && playerProgressService.IsProgressLoaded)
             {
-                bool hasProgress = HasProgress(playerProgressService.PlayerProgress);
+                var progress = playerProgressService.PlayerProgress;
+                bool hasProgress = progress != null &&
+                    (progress.Level > 1 ||
+                     progress.Experience > 0 ||
+                     progress.Coins > 0 ||
+                     progress.Inventory.Count > 0 ||
+                     progress.ShelterObjects.Count > 0);
 
                 // An empty save is reset to a clean state and saved before the scene loads. The
                 // save is not awaited, so it may still be running when Shelter starts.

@@ -85,7 +85,10 @@ namespace Ui.Raid
 
         private void OnDisable()
         {
-            if (nakamaService != null) nakamaService.OnSocketReady -= SubscribeToSocket;
+            if (nakamaService != null)
+            {
+                nakamaService.OnSocketReady -= SubscribeToSocket;
+            }
             if (nakamaService?.SocketClient != null)
             {
                 nakamaService.SocketClient.ReceivedMatchState -= OnMatchState;
@@ -94,7 +97,10 @@ namespace Ui.Raid
 
         private void SubscribeToSocket()
         {
-            if (nakamaService.SocketClient != null) nakamaService.SocketClient.ReceivedMatchState += OnMatchState;
+            if (nakamaService.SocketClient != null)
+            {
+                nakamaService.SocketClient.ReceivedMatchState += OnMatchState;
+            }
         }
 
         /// <summary>Socket messages come on the socket's thread; they are handled on the main thread.</summary>

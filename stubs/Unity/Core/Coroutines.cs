@@ -72,7 +72,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Invoke and InvokeRepeating timers, fired at the end of each frame until their owner is destroyed.</summary>
+    /// <summary>InvokeRepeating timers, fired at the end of each frame until their owner is destroyed.</summary>
     internal static class Invoker
     {
         private sealed class Entry
@@ -102,14 +102,7 @@ namespace UnityEngine
                 }
                 else if (UnityEngine.Time.time >= e.Time)
                 {
-                    if (e.Repeat > 0f)
-                    {
-                        e.Time += e.Repeat;
-                    }
-                    else
-                    {
-                        entries.Remove(e);
-                    }
+                    e.Time += e.Repeat;
                     Lifecycle.Call(e.Owner, Lifecycle.FindMethod(e.Owner.GetType(), e.Method, 0));
                 }
             }

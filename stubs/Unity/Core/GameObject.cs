@@ -154,8 +154,6 @@ namespace UnityEngine
         }
 
         private static string DefinedTag(string tag) => Array.IndexOf(Tags, tag) >= 0 ? tag : throw new UnityException("Tag: " + tag + " is not defined.");
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
     }
 
     public struct LayerMask

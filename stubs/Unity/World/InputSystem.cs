@@ -8,7 +8,6 @@ namespace UnityEngine.InputSystem
     {
         private readonly string key;
         internal ButtonControl(string key) { this.key = key; }
-        public bool isPressed => InputState.IsHeld(key);
         public bool wasPressedThisFrame => InputState.WasPressed(key);
     }
 
@@ -29,7 +28,7 @@ namespace UnityEngine.InputSystem
 
     /// <summary>
     /// An action bound to one key ("&lt;Keyboard&gt;/escape"). While enabled it raises started and performed
-    /// on the frame the key goes down and canceled when it is up again.
+    /// on the frame the key goes down.
     /// </summary>
     public class InputAction
     {
@@ -42,7 +41,6 @@ namespace UnityEngine.InputSystem
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
-        public event Action<CallbackContext> canceled;
 
         public void Enable()
         {
@@ -54,11 +52,8 @@ namespace UnityEngine.InputSystem
 
         public void Disable()
         {
-            if (enabledActions.Remove(this) && active)
-            {
-                active = false;
-                Raise(canceled);
-            }
+            enabledActions.Remove(this);
+            active = false;
         }
 
         private void Update()
@@ -66,9 +61,9 @@ namespace UnityEngine.InputSystem
             if (InputState.IsHeld(key) != active)
             {
                 active = !active;
-                Raise(active ? started : canceled);
                 if (active)
                 {
+                    Raise(started);
                     Raise(performed);
                 }
             }

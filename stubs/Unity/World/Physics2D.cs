@@ -43,12 +43,6 @@ namespace UnityEngine
         internal override Vector2 Extent => size / 2f;
     }
 
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-        internal override Vector2 Extent => new Vector2(radius, radius);
-    }
-
     /// <summary>
     /// Each frame: moves bodies by their velocity, then sends OnTriggerEnter2D/OnTriggerExit2D(Collider2D) to the
     /// MonoBehaviours of both objects when the bounds of a trigger and another collider (one of them with a

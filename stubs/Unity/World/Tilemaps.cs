@@ -54,7 +54,6 @@ namespace UnityEngine.Tilemaps
         }
 
         public TileBase GetTile(Vector3Int position) => tiles.GetValueOrDefault(position);
-        public bool HasTile(Vector3Int position) => tiles.ContainsKey(position);
         public Sprite GetSprite(Vector3Int position) => GetTile(position)?.TileSprite;
         public int GetUsedTilesCount() => tiles.Values.Distinct().Count();
         public void CompressBounds() { }

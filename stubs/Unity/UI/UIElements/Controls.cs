@@ -44,7 +44,6 @@ namespace UnityEngine.UIElements
     public class TextField : VisualElement, ITextEdition
     {
         public string value { get; set; } = "";
-        public bool isPasswordField { get; set; }
         public ITextEdition textEdition => this;
 
         string ITextEdition.placeholder { get; set; } = "";

@@ -61,7 +61,7 @@ namespace UnityEngine.UIElements
     }
 
     /// <summary>A parsed UXML file. Tags name element types (VisualElement, Label, Button, TextField,
-    /// ScrollView, DropdownField); attributes name, class, text, picking-mode, is-password-field.</summary>
+    /// ScrollView, DropdownField); attributes name, class, text, picking-mode.</summary>
     public class VisualTreeAsset : ScriptableObject
     {
         private XElement uxml;
@@ -105,10 +105,6 @@ namespace UnityEngine.UIElements
             if (e is TextElement t)
             {
                 t.text = A("text") ?? "";
-            }
-            if (e is TextField f)
-            {
-                f.isPasswordField = A("is-password-field") == "true";
             }
             foreach (XElement child in x.Elements())
             {

@@ -94,7 +94,7 @@ namespace UnityEngine.UIElements
             string text = e switch
             {
                 TextElement t when !string.IsNullOrEmpty(t.text) => $" \"{t.text}\"",
-                TextField f => $" value=\"{(f.isPasswordField ? new string('*', f.value.Length) : f.value)}\"" + (f.value.Length == 0 ? $" placeholder=\"{f.textEdition.placeholder}\"" : ""),
+                TextField f => $" value=\"{f.value}\"" + (f.value.Length == 0 ? $" placeholder=\"{f.textEdition.placeholder}\"" : ""),
                 DropdownField d => $" value=\"{d.value}\" choices=[{string.Join(", ", d.choices)}]",
                 _ => "",
             };
