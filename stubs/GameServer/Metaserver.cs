@@ -107,6 +107,7 @@ namespace GameServer
             app.MapPost("/auth/refresh", (HttpContext ctx) => Authed(ctx, (account, jti) =>
             {
                 revoked.Add(jti);
+                file.Save("revoked", revoked);
                 return SignedIn(200, account);
             }));
 
@@ -198,11 +199,10 @@ namespace GameServer
         private static IResult Invalid(string field, string message) =>
             Program.Reply(422, new { message, errors = new Dictionary<string, string[]> { [field] = new[] { message } } });
 
-        /// <summary>Saves the accounts and revoked tokens (the callers change them), then answers with a new token.</summary>
+        /// <summary>Saves the accounts (register, guest and gamepush add or change one), then answers with a new token.</summary>
         private IResult SignedIn(int status, Account a)
         {
             file.Save("accounts", accounts);
-            file.Save("revoked", revoked);
             var claims = new JsonObject { ["uid"] = a.Id, ["email"] = a.Email, ["jti"] = Guid.NewGuid().ToString("N") };
             var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(claims.ToJsonString()));
             var token = payload + "." + Convert.ToHexStringLower(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(payload)));
