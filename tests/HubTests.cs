@@ -59,6 +59,10 @@ namespace Tests
             Assert.True(TestGame.WaitForLog("Прогресс сохранен успешно"));
             Assert.Contains("Сохранений нет, начинаем новую игру", TestGame.Log);
             Assert.Contains("Прогресс сброшен", TestGame.Log);
+
+            // A save the server never gets is reported as failed.
+            TestGame.StopServer();
+            Assert.False(TestGame.Await(TestGame.Resolve<IPlayerProgressService>().SaveProgressAsync()));
         }
 
         [Fact]

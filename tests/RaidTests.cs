@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Characters.Player;
 using Interfaces;
@@ -128,6 +129,8 @@ namespace Tests
             TestGame.StartServer();
             TestGame.ToHub();
             var matchmaking = TestGame.Resolve<IMatchmakingService>();
+            // Before any socket exists, the match handler disposes quietly.
+            TestGame.Resolve<IMatchEventHandler>().Dispose();
             var accept = TestGame.AcceptMatch("dark_forest");
             var metadata = new Dictionary<string, string> { ["session_token"] = accept.session_token, ["session_id"] = accept.session_id };
             Assert.True(TestGame.Await(matchmaking.JoinMatchAsync(accept.nakama_match_id, metadata)));
@@ -140,6 +143,13 @@ namespace Tests
             results.gameObject.SetActive(true);
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ЭВАКУАЦИЯ\"")));
             Assert.Contains("stat-coins-value (Label) \"+25\"", TestGame.Show());
+            // Shown in the frame it is enabled, before its elements are looked up.
+            results.SetSessionId(null);
+            results.gameObject.SetActive(false);
+            results.gameObject.SetActive(true);
+            results.ShowDeath("Поле", 125, 7);
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"ГИБЕЛЬ\"")));
+            Assert.Contains("stat-time-value (Label) \"2:05\"", TestGame.Show());
 
             TestGame.Run("click btn-menu");
             Assert.True(TestGame.WaitUntil(() => SceneManager.GetActiveScene().name == "MainMenu"));
@@ -160,11 +170,20 @@ namespace Tests
             // Leaving the queue by "back" gives the button its label back (not only its own cancel click).
             TestGame.Run("click btn-back");
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"В рейд!\"")));
-            // The poll under way finds the queue left; only then does a new queue start a single poll.
+            // The poll under way finds the queue left.
             Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("\"Вышли из очереди\"")));
+            // Cancelled and queued again within one poll delay: the first poll loop stops at its
+            // next reply, so two status polls reach the match (not a third from the old loop).
+            TestGame.Run("click btn-raid");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"Отмена\"")));
+            TestGame.Run("click btn-raid");
+            Assert.True(TestGame.WaitUntil(() => TestGame.Show().Contains("btn-raid (Button) \"В рейд!\"")));
+            int requeued = TestGame.Log.Length;
             TestGame.Run("click btn-raid");
 
             Assert.True(TestGame.WaitUntil(() => Local() != null && GameObject.Find("Map_raid_field") != null, 20));
+            TestGame.Run("wait 3");
+            Assert.Equal(2, Regex.Matches(TestGame.Log.Substring(requeued), "GET /matchmaking/status →").Count);
             Assert.Equal("Field", SceneManager.GetActiveScene().name);
             Assert.Null(GameObject.Find("Field"));
             Assert.True(TestGame.WaitUntil(() => Local().GetComponent<PlayerController>().enabled));
@@ -208,6 +227,13 @@ namespace Tests
             Assert.True(GameObject.Find("RemotePlayer_ghost").GetComponent<RemotePlayerController>().enabled);
             Assert.Null(GameObject.Find("RemotePlayer_nan"));
             Assert.Contains("Невалидная позиция для nan", TestGame.Log);
+
+            // An event queued while the main thread drains the queue waits for the next frame.
+            int runs = 0;
+            void Again() { if (++runs < 100) Utils.MainThreadDispatcher.Enqueue(Again); }
+            Utils.MainThreadDispatcher.Enqueue(Again);
+            TestGame.Run("wait 0.01");
+            Assert.Equal(1, runs);
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Tests
             var userId = meta.UserId;
             Assert.True(int.Parse(userId) > 0);
 
-            // A taken email keeps the sign-in; a wrong password (401) ends it, both with the server's message.
+            // A taken email and a wrong password (401, no token sent) keep the sign-in, both with the server's message.
             var taken = TestGame.Await(meta.RegisterAsync(email, "other1"));
             Assert.Equal(422, taken.StatusCode);
             Assert.Equal("The email has already been taken.", taken.Error);
@@ -35,8 +35,8 @@ namespace Tests
             var wrong = TestGame.Await(meta.LoginAsync(email, "secret2"));
             Assert.False(wrong.Success);
             Assert.Equal("Invalid credentials.", wrong.Error);
-            Assert.False(meta.IsAuthenticated);
-            Assert.Equal("", PlayerPrefs.GetString("metaserver.token", ""));
+            Assert.True(meta.IsAuthenticated);
+            Assert.Equal(meta.Token, PlayerPrefs.GetString("metaserver.token"));
 
             Assert.True(TestGame.Await(meta.LoginAsync(email, "secret1")).Success);
             Assert.Equal(userId, meta.UserId);

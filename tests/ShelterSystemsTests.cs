@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Events;
+using Interfaces;
 using SceneBootLoaders;
 using Services;
 using Shelter;
@@ -36,6 +39,10 @@ namespace Tests
             Assert.Contains("\"Кровать ($50)\"", panel);
             Assert.Contains("\"Фонарь ($10)\"", panel);
             Assert.DoesNotContain("Генератор", panel);
+            // The key closes the open panel too.
+            TestGame.Run("key b");
+            Assert.DoesNotContain("Кровать", TestGame.Show());
+            TestGame.Run("key b");
 
             // A cancelled placement leaves nothing behind and is not saved.
             TestGame.Run("click Фонарь", "key escape");
@@ -59,8 +66,17 @@ namespace Tests
             Assert.Equal("bed", bed.GetComponent<ShelterObject>().GetData().CatalogId);
             Assert.Contains("\"Готов к размещению\"", TestGame.Show());
 
-            TestGame.EnterShelter(data, signIn: false);
+            // A pause while the saved state is still loading writes nothing over it.
+            TestGame.ToHub(data, signIn: false);
+            TestGame.Resolve<IEventBus>().Subscribe<PlayerSpawnedEvent>(_ => typeof(ShelterBootLoader)
+                .GetMethod("OnApplicationPause", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Object.FindFirstObjectByType<ShelterBootLoader>(), new object[] { true }));
+            TestGame.Run("click btn-start-game");
+            Assert.True(TestGame.WaitForLog("Убежище готово"));
             Assert.Contains("Загружено 1 объектов убежища", TestGame.Log);
+            var progress = TestGame.Resolve<IPlayerProgressService>();
+            Assert.True(TestGame.Await(progress.LoadProgressAsync()));
+            Assert.Single(progress.PlayerProgress.ShelterObjects);
             var restored = Placed().Cast<Transform>().Single();
             Assert.Equal((Vector2)bed.position, (Vector2)restored.position);
             Assert.Equal(90f, restored.eulerAngles.z, 1);

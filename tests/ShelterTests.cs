@@ -125,9 +125,30 @@ namespace Tests
             manager.ReleaseBundle("shared_tiles");
             Assert.Contains("ReleaseBundle('shared_tiles') called but bundle not tracked", TestGame.Log);
 
-            // Unloaded for real: the same files load again.
+            // Unloaded for real: the same files load again. Loaded twice and released twice, its
+            // dependency goes too.
+            Assert.NotNull(Load("map_birch_grove"));
             Assert.NotNull(Load("map_birch_grove"));
             manager.ReleaseBundle("map_birch_grove");
+            manager.ReleaseBundle("map_birch_grove");
+            Assert.False(manager.IsBundleLoaded("shared_tiles"));
+
+            // Two loads at once share one download of their dependency.
+            var both = new[] { manager.LoadBundleAsync("map_birch_grove"), manager.LoadBundleAsync("map_dark_forest") };
+            Assert.All(both, load => Assert.NotNull(TestGame.Await(load)));
+            manager.ReleaseBundle("map_birch_grove");
+            Assert.True(manager.IsBundleLoaded("shared_tiles"));
+            manager.ReleaseBundle("map_dark_forest");
+            Assert.False(manager.IsBundleLoaded("shared_tiles"));
+
+            // A map without a bundles[] entry loads its bundle directly, and again once unloaded.
+            var meta = DispatchProxy.Create<IMetaserverService, FakeMetaserver>();
+            ((FakeMetaserver)(object)meta).Json = "{\"maps\":[{\"slug\":\"birch_grove\",\"platforms\":{\"windows\":{\"url\":\"http://127.0.0.1:8000/content/bundles/map_birch_grove.bundle\"}}}]}";
+            var loader = new MapLoaderService(meta, null);
+            TestGame.Await(loader.CheckForUpdatesAsync());
+            Assert.NotNull(TestGame.Await(loader.LoadMapAsync("birch_grove")));
+            loader.UnloadMap("birch_grove");
+            Assert.NotNull(TestGame.Await(loader.LoadMapAsync("birch_grove")));
         }
 
         private class FakeMetaserver : DispatchProxy
@@ -187,6 +208,7 @@ namespace Tests
                 layer.transform.SetParent(map.transform);
                 for (int x = 0; x < 12; x++) layer.GetComponent<Tilemap>().SetTile(new Vector3Int(x, 0, 0), tile);
             }
+            map.transform.Find("floor").GetComponent<Tilemap>().SetColor(new Vector3Int(5, 0, 0), Color.red);
             var target = new GameObject("target") { tag = "Player" };
             var go = new GameObject("streamer");
             var provider = go.AddComponent<LoadedMapChunkProvider>();
@@ -200,6 +222,7 @@ namespace Tests
             var floor = go.transform.Find("Chunk_1_0").Cast<Transform>().Single();
             Assert.Equal("Layer_floor", floor.name);
             Assert.Equal(new BoundsInt(4, 0, 0, 4, 1, 1), floor.GetComponent<Tilemap>().cellBounds);
+            Assert.Equal(Color.red, floor.GetComponent<Tilemap>().GetColor(new Vector3Int(5, 0, 0)));
             Assert.Empty(go.transform.Find("Chunk_0_1").Cast<Transform>());
 
             target.transform.position = new Vector3(9, 0, 0);

@@ -52,8 +52,8 @@ namespace Inventory
         private bool isInitialized = false;
 
         /// <summary>
-        /// Player path: mover stays null. When input is given, FixedUpdate passes a null direction
-        /// to the views.
+        /// Player path: mover stays null, so FixedUpdate passes a null direction to the views,
+        /// with or without input.
         /// </summary>
         public void Initialize(IControllableCharacter character, PlayerInput input = null)
         {
@@ -122,9 +122,9 @@ namespace Inventory
             {
                 if (item != null)
                 {
-                    // Player views get no direction; NPC views are driven by the mover's
-                    // direction.
-                    if (input != null)
+                    // Player views (with or without input) get no direction; NPC views are
+                    // driven by the mover's direction.
+                    if (input != null || mover == null)
                     {
                         item.View.UpdateView(null);
                     }
@@ -205,7 +205,7 @@ namespace Inventory
 
         public void EquipSecondWeapon(Items.Weapons.Weapon weapon)
         {
-            SecondWeapon = Instantiate(weapon);
+            SecondWeapon = Instantiate(weapon, character.Transform, false);
             SecondWeapon.View.Initialize(character, input);
             ViewsForProcessing.Add(SecondWeapon);
             ChangeWeapon(SecondWeapon);
@@ -232,6 +232,8 @@ namespace Inventory
             var items = new List<T>();
             foreach (var slot in SlotsWithContainers)
             {
+                // Empty slots (no backpack, no vest) are skipped.
+                if (slot == null) continue;
                 // Items come back grouped by slot in SlotsWithContainers order.
                 items.AddRange(slot.Items.OfType<T>().ToList());
             }
@@ -245,6 +247,7 @@ namespace Inventory
         {
             foreach (var slot in SlotsWithContainers)
             {
+                if (slot == null) continue;
                 // Returning right after the removal stops the enumeration of the modified list.
                 // Only the first matching item is removed, even if duplicates exist.
                 foreach (var currentItem in slot.Items.Where(currentItem => currentItem.Equals(item)))

@@ -63,9 +63,8 @@ namespace Network
 
         public string ToJson()
         {
-            // JsonUtility ignores JsonProperty and cannot write DateTime, so this output uses
-            // field names and leaves out CreatedAt, unlike FromJson.
-            return JsonUtility.ToJson(this);
+            // Newtonsoft, as in FromJson: snake_case keys from JsonProperty, CreatedAt included.
+            return JsonConvert.SerializeObject(this);
         }
 
         public static MatchData FromJson(string json)

@@ -62,8 +62,9 @@ namespace Network
 
         private void UnsubscribeFromNakamaEvents()
         {
-            // Throws if the socket was never created; Dispose calls this before removing the
-            // OnSocketReady handler.
+            // Without a service or a socket there is nothing to leave, and Dispose goes on to
+            // remove the OnSocketReady handler.
+            if (nakamaService?.SocketClient == null) return;
             nakamaService.SocketClient.ReceivedMatchState -= OnMatchState;
         }
 

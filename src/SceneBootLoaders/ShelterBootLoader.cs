@@ -52,6 +52,11 @@ namespace SceneBootLoaders
     /// persist.
     /// </summary>
     private readonly System.Collections.Generic.List<ShelterObject> instantiatedShelterObjects = new System.Collections.Generic.List<ShelterObject>();
+    /// <summary>
+    /// Set once the saved state is restored; until then the list above is not the saved one, and
+    /// a save would write it over the stored objects.
+    /// </summary>
+    private bool isStateLoaded;
 
     private Ui.Inventory.InventoryScreenController inventoryController;
     private Ui.Raid.RaidModalController raidModalController;
@@ -91,8 +96,8 @@ namespace SceneBootLoaders
         matchmakingService.OnMatchLeft += OnMatchLeft;
       }
 
-      // Handlers are attached before the state loads, so a placement finished during loading still
-      // triggers a save.
+      // Handlers are attached before the state loads; a save asked for before the state has loaded
+      // is skipped, so it cannot overwrite the stored objects.
       await LoadShelterStateAsync();
 
       Logger.Info("Убежище готово", TAG);
@@ -405,6 +410,7 @@ namespace SceneBootLoaders
         }
 
         InstantiateShelterObjects(progress.ShelterObjects);
+        isStateLoaded = true;
       }
       catch (System.Exception ex)
       {
@@ -488,6 +494,11 @@ namespace SceneBootLoaders
         if (playerProgressService == null || playerInstance == null)
         {
           Logger.Warning("Невозможно сохранить убежище: нет сервиса или игрока", TAG);
+          return;
+        }
+        if (!isStateLoaded)
+        {
+          Logger.Warning("Убежище ещё не загружено — сохранение пропущено", TAG);
           return;
         }
 

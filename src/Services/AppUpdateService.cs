@@ -197,10 +197,11 @@ namespace Services
             }
             EnsureOverlay();
             // modalLayer stays null when PanelSettings failed to load, so the browser opens
-            // without confirmation.
+            // without confirmation; once per version from the periodic checks, as if dismissed.
             if (modalLayer == null)
             {
                 // overlay не успел построиться — идём напрямую
+                dismissedVersion = latestVersion;
                 Application.OpenURL(downloadUrl);
                 return;
             }

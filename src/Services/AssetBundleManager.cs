@@ -3,6 +3,7 @@ using Maps;
 using Models;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Common.Logging;
 using UnityEngine;
@@ -24,6 +25,11 @@ namespace Services
         private readonly Dictionary<string, ContentBundleEntry> bundleIndex = new Dictionary<string, ContentBundleEntry>();
         private readonly Dictionary<string, AssetBundle> loadedBundles = new Dictionary<string, AssetBundle>();
         private readonly Dictionary<string, int> refCounts = new Dictionary<string, int>();
+        /// <summary>
+        /// Downloads under way, so an overlapping load waits for the same bundle instead of
+        /// downloading it again.
+        /// </summary>
+        private readonly Dictionary<string, Task<AssetBundle>> downloads = new Dictionary<string, Task<AssetBundle>>();
 
         public void SetCatalog(ContentCatalog newCatalog)
         {
@@ -88,6 +94,12 @@ namespace Services
                 }
                 // The indexer is safe here: BuildLoadPlan adds only names present in bundleIndex.
                 var entry = bundleIndex[name];
+                if (GetPlatformInfo(entry) == null)
+                {
+                    // Checked before anything is loaded, so a failed plan holds no references.
+                    Logger.Error($"Bundle '{name}' has no platform-specific info for current platform", TAG);
+                    return null;
+                }
                 long size = GetPlatformInfo(entry)?.size ?? 0;
                 sizes[name] = size;
                 totalBytes += size;
@@ -97,11 +109,16 @@ namespace Services
 
             foreach (var name in loadPlan)
             {
+                if (downloads.TryGetValue(name, out var download))
+                {
+                    await download;
+                }
                 if (loadedBundles.ContainsKey(name))
                 {
-                    // Each load adds one reference to every already loaded bundle in the plan,
-                    // dependencies included, and ReleaseBundle removes them again.
-                    refCounts[name]++;
+                    // The requested bundle gets one reference per load; another already loaded
+                    // bundle gets one for each bundle of the plan that depends on it directly and
+                    // is loaded now, as ReleaseBundle gives one back when that bundle unloads.
+                    refCounts[name] += name == bundleName ? 1 : loadPlan.Count(p => !loadedBundles.ContainsKey(p) && (bundleIndex[p].depends_on?.Contains(name) ?? false));
                     Logger.Debug($"Bundle '{name}' already loaded, refcount → {refCounts[name]}", TAG);
                     continue;
                 }
@@ -117,7 +134,7 @@ namespace Services
                 }
 
                 long bundleSize = sizes.GetValueOrDefault(name, 0);
-                var bundle = await DownloadBundleAsync(name, platformInfo, progressInBundle =>
+                var task = DownloadBundleAsync(name, platformInfo, progressInBundle =>
                 {
                     if (totalBytes > 0)
                     {
@@ -127,6 +144,9 @@ namespace Services
                         onProgress?.Invoke(Mathf.Clamp01(totalProgress));
                     }
                 });
+                downloads[name] = task;
+                var bundle = await task;
+                downloads.Remove(name);
 
                 if (bundle == null)
                 {

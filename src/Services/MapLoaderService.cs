@@ -33,6 +33,7 @@ namespace Services
 
         private readonly Dictionary<string, GameObject> loadedMaps = new Dictionary<string, GameObject>();
         private readonly Dictionary<string, string> mapToBundleName = new Dictionary<string, string>(); // slug → bundle name (для release)
+        private Material fallbackMaterial; // общий для всех карт, создаётся один раз
 
         public MapLoaderService(IMetaserverService metaserverService,
             IAssetBundleManager bundleManager)
@@ -134,7 +135,11 @@ namespace Services
                     return null;
                 }
                 // The name is recorded only for manager-loaded bundles, so UnloadMap releases a
-                // reference only for those; legacy bundles are never released here.
+                // reference only for those; a legacy bundle is unloaded once its prefab is taken.
+                // A map loaded again after its instance was destroyed elsewhere gives back the
+                // reference of the earlier load.
+                if (mapToBundleName.TryGetValue(locationSlug, out var earlier))
+                    bundleManager.ReleaseBundle(earlier);
                 mapToBundleName[locationSlug] = bundleEntry.name;
             }
             else
@@ -146,9 +151,14 @@ namespace Services
             }
 
             var prefab = await LoadEntryPrefabAsync(bundle, mapInfo);
+            // The legacy bundle has no owner to release it; its loaded assets stay, and the same
+            // map can load it again.
+            if (bundleEntry == null || bundleManager == null)
+                bundle.Unload(false);
             if (prefab == null)
             {
                 Logger.Error($"No GameObject found in bundle for '{locationSlug}'", TAG);
+                UnloadMap(locationSlug);
                 return null;
             }
 
@@ -341,8 +351,9 @@ namespace Services
                 return;
             }
 
-            // One new material is shared by every broken renderer in this map.
-            var fallbackMaterial = new Material(fallbackShader);
+            // One material, made for the first map that needs it, is shared by every broken
+            // renderer of every map.
+            fallbackMaterial ??= new Material(fallbackShader);
             foreach (var renderer in renderers)
             {
                 var shaderName = renderer.sharedMaterial?.shader?.name ?? "";

@@ -14,6 +14,12 @@ namespace Services
         public event Action OnReady;
 
         /// <summary>
+        /// The waiters of WaitUntilReadyAsync; Reset keeps them, so they complete at the next
+        /// MarkReady.
+        /// </summary>
+        private event Action waiters;
+
+        /// <summary>
         /// Сбрасывает готовность и снимает всех подписчиков OnReady.
         /// </summary>
         public void Reset()
@@ -28,6 +34,7 @@ namespace Services
             if (IsReady) return;
             IsReady = true;
             OnReady?.Invoke();
+            waiters?.Invoke();
         }
 
         public Task WaitUntilReadyAsync()
@@ -39,10 +46,10 @@ namespace Services
             {
                 // The handler removes itself so each waiter is notified once and not kept alive by
                 // the event.
-                OnReady -= handler;
+                waiters -= handler;
                 tcs.TrySetResult(true);
             };
-            OnReady += handler;
+            waiters += handler;
             return tcs.Task;
         }
     }

@@ -219,10 +219,11 @@ namespace Services
                         Logger.Error($"{method} {path} → {response.StatusCode}: {response.Error}", Tag);
 
                         // 401 → токен протух
-                        if (response.StatusCode == 401)
+                        if (response.StatusCode == 401 && authenticated)
                         {
-                            // Any 401, including one from the refresh or logout calls, removes the
-                            // persisted credentials, and IsAuthenticated becomes false.
+                            // A 401 to a request that sends the token, refresh and logout included,
+                            // removes the persisted credentials, and IsAuthenticated becomes false;
+                            // a rejected sign-in (wrong password) leaves them.
                             ClearToken();
                         }
                     }

@@ -179,8 +179,8 @@ namespace Services
                     PermissionWrite = 1 
                 };
 
-                // Failures are only logged, never thrown, so callers cannot tell a failed save
-                // from a successful one.
+                // Failures are logged and thrown on, so callers can tell a failed save from a
+                // successful one.
                 var ack = await Client.WriteStorageObjectsAsync(Session, new[] { storageObject });
                 // Elevated visibility: raw ACK info
                 if (ack != null && ack.Acks != null)
@@ -198,6 +198,7 @@ namespace Services
             catch (Exception e)
             {
                 Logger.Error($"Ошибка сохранения данных: {e.Message}", "NakamaService");
+                throw;
             }
         }
 
@@ -361,8 +362,7 @@ namespace Services
                 var matchData = new Network.MatchData(matchId, mapName, 4);
                 var matchJson = matchData.ToJson();
                 
-                // SaveDataAsync catches its own errors, so this returns true even if the write
-                // failed.
+                // A failed write throws out of SaveDataAsync and returns false below.
                 await SaveDataAsync("matches", $"match_{matchId}", matchJson);
                 Logger.Debug($"Матч создан: {matchId}", "NakamaService");
                 return true;

@@ -225,6 +225,8 @@ namespace Services
                     // Images are re-encoded as JPG at quality 85, which drops any alpha channel no
                     // matter what the source format was.
                     byte[] bytes = tex.EncodeToJPG(85);
+                    // Only the file is kept; the texture is rebuilt from it.
+                    UnityEngine.Object.Destroy(tex);
 
                     await File.WriteAllBytesAsync(GetCachePath(key), bytes);
                     Logger.Debug($"Фон '{key}' сохранён ({bytes.Length / 1024}KB)", Tag);

@@ -382,6 +382,11 @@ namespace Shelter
             // placed returns false.
             return isPlacementActive;
         }
+
+        /// <summary>
+        /// Whether the placement panel is open.
+        /// </summary>
+        public bool IsUIShown() => placementUI != null && placementUI.activeSelf;
         
         #endregion
     }

@@ -166,10 +166,8 @@ namespace Shelter
             if (placementUIController == null)
                 return;
             
-            // Because the check is placement mode, pressing the key with the panel open and
-            // nothing being placed calls ShowPlacementUI again, rebuilding the list instead of
-            // closing it.
-            if (placementUIController.IsPlacementActive())
+            // An open panel closes whether or not something is being placed.
+            if (placementUIController.IsPlacementActive() || placementUIController.IsUIShown())
             {
                 // Hiding also ends the UI's placement flag, while the placement system's preview
                 // is not cancelled here.

@@ -34,9 +34,11 @@ namespace Utils
 
         private void Update()
         {
-            // Drains everything queued so far in one frame; one action throwing is logged and does
+            // Drains everything queued so far in one frame; what those actions or other threads
+            // queue meanwhile waits for the next frame. One action throwing is logged and does
             // not stop the rest.
-            while (queue.TryDequeue(out var action))
+            int count = queue.Count;
+            while (count-- > 0 && queue.TryDequeue(out var action))
             {
                 try
                 {

@@ -58,13 +58,12 @@ namespace Maps.Streaming
 
             // Снапшотим видимые слои этой карты
             var all = sourceMap.GetComponentsInChildren<Tilemap>(includeInactive: true);
-            // Inactive layers are collected too. Only the layer whose name matches
-            // CollisionLayerName is left out, and case is ignored, so "Collision" is also
-            // excluded.
+            // Hidden (inactive) layers are left out, and so is the layer whose name matches
+            // CollisionLayerName, with case ignored, so "Collision" is also excluded.
             var visualList = new List<Tilemap>(all.Length);
             foreach (var tm in all)
             {
-                if (tm == null) continue;
+                if (tm == null || !tm.gameObject.activeInHierarchy) continue;
                 if (IsCollisionLayer(tm)) continue;
                 visualList.Add(tm);
             }
@@ -153,7 +152,13 @@ namespace Maps.Streaming
                                 // Only z = 0 is read, so tiles on other z levels are not copied.
                                 var pos = new Vector3Int(originX + x, originY + y, 0);
                                 var tile = source.GetTile(pos);
-                                if (tile != null) tilemap.SetTile(pos, tile);
+                                if (tile == null) continue;
+                                tilemap.SetTile(pos, tile);
+                                // The cell's flip, turn and tint go with it; the flags first, so
+                                // an unlocked color is taken.
+                                tilemap.SetTileFlags(pos, source.GetTileFlags(pos));
+                                tilemap.SetTransformMatrix(pos, source.GetTransformMatrix(pos));
+                                tilemap.SetColor(pos, source.GetColor(pos));
                             }
                         }
                     }

@@ -25,8 +25,7 @@ namespace Ui.Control
 
         void Awake()
         {
-            // Zoom input is live from OnEnable, but until the config is read zoomSpeed is 0, so
-            // zoom presses do nothing useful and the clamp range is 0 to 0.
+            // Zoom input is live from OnEnable; presses before the config is read are ignored.
             input = new PlayerInput();
             input.UI.ZoomIn.started += _ => Zoom(true);
             input.UI.ZoomOut.started += _ => Zoom(false);
@@ -47,8 +46,16 @@ namespace Ui.Control
             input.Disable();
         }
 
+        private void OnDestroy()
+        {
+            input.Dispose();
+        }
+
         private void Zoom(bool zoomIn)
         {
+            // The zoom range is still 0 to 0 until InitializeFromConfig has read it.
+            if (zoomMax <= 0f) return;
+
             if (zoomIn)
             {
                 camera.assetsPPU += (int)zoomSpeed;

@@ -54,6 +54,11 @@ namespace Ui.Raid
             set { processing = value; if (!value) btnRaid.text = "В рейд!"; }
         }
         private bool processing;
+        /// <summary>
+        /// Counts the poll loops started; a loop whose number is no longer the latest stops, so a
+        /// cancel followed by a new queue leaves one loop.
+        /// </summary>
+        private int pollGeneration;
 
         private void OnEnable()
         {
@@ -287,18 +292,20 @@ namespace Ui.Raid
         private async Task PollMatchmakingStatus()
         {
             int pollCount = 0;
+            int generation = ++pollGeneration;
             // 60 polls × 2 s delay = about 120 s, which matches the two-minute timeout in the
             // warning.
             const int maxPolls = 60;
 
             // Clearing isProcessing (cancel or back) stops the loop on its next check, up to one
-            // delay later.
+            // delay later; once a newer loop has started, it stops before reading its reply.
             while (isProcessing && pollCount < maxPolls)
             {
                 await AsyncDelay.Seconds(2);
                 pollCount++;
 
                 var resp = await metaserverService.GetAsync("/matchmaking/status");
+                if (generation != pollGeneration) return;
                 // Failed status requests still count toward the timeout.
                 if (!resp.Success) continue;
 
@@ -482,11 +489,10 @@ namespace Ui.Raid
         private async Task CancelQueue()
         {
             SetStatus("Отмена...");
-            await metaserverService.PostAsync("/matchmaking/cancel", null);
-            // The flag is cleared even if the cancel request fails, because the response is not
-            // checked.
+            var resp = await metaserverService.PostAsync("/matchmaking/cancel", null);
+            // The flag is cleared even if the cancel request fails; the failure is shown.
             isProcessing = false;
-            SetStatus("");
+            SetStatus(resp.Success ? "" : "Ошибка: " + resp.Error);
             Logger.Debug("Очередь отменена", TAG);
         }
 

@@ -49,6 +49,10 @@ namespace Ui.Raid
             }
             doc.visualTreeAsset = asset;
             root = doc.rootVisualElement;
+            // The rebuilt tree has no map cards, so the cards and selection of an earlier SetMaps
+            // go with them.
+            mapCards.Clear();
+            selectedMapSlug = null;
 
             QueryElements();
             BindEvents();

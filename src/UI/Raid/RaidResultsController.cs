@@ -36,6 +36,11 @@ namespace Ui.Raid
         private VisualElement btnMenu;
 
         private string sessionId;
+        /// <summary>
+        /// A Show* or RenderResult call made before InitAfterFrame has found the elements of the
+        /// current tree; it runs again there.
+        /// </summary>
+        private System.Action pendingShow;
 
         /// <summary>
         /// Must be called before the component is enabled. The id is read once in InitAfterFrame,
@@ -63,6 +68,8 @@ namespace Ui.Raid
                 return;
             }
             doc.visualTreeAsset = uxml;
+            // Cleared until InitAfterFrame has found the elements of the new tree.
+            root = null;
 
             // Element lookup is deferred one frame after assigning the tree. Querying in the same
             // frame as the assignment may not find the new elements.
@@ -87,6 +94,8 @@ namespace Ui.Raid
             btnMenu = root.Q("btn-menu");
 
             SetupBackground();
+            pendingShow?.Invoke();
+            pendingShow = null;
 
             btnShelter?.RegisterCallback<ClickEvent>(_ =>
             {
@@ -154,6 +163,7 @@ namespace Ui.Raid
 
         public void RenderResult(RaidResult result)
         {
+            if (root == null) { pendingShow = () => RenderResult(result); return; }
             // Any outcome other than "extracted" or "died", including null, is shown as missing.
             switch (result.outcome)
             {
@@ -193,18 +203,21 @@ namespace Ui.Raid
 
         public void ShowEvacuation(string location, int durationSec, int coins)
         {
+            if (root == null) { pendingShow = () => ShowEvacuation(location, durationSec, coins); return; }
             SetOutcome("evacuation", "✓", "ЭВАКУАЦИЯ", location, "Вы успешно эвакуировались из зоны");
             SetStats(durationSec, coins);
         }
 
         public void ShowDeath(string location, int durationSec, int coins)
         {
+            if (root == null) { pendingShow = () => ShowDeath(location, durationSec, coins); return; }
             SetOutcome("death", "✕", "ГИБЕЛЬ", location, "Вы погибли. Снаряжение потеряно");
             SetStats(durationSec, coins);
         }
 
         public void ShowMissing(string location, int durationSec, int coins)
         {
+            if (root == null) { pendingShow = () => ShowMissing(location, durationSec, coins); return; }
             SetOutcome("missing", "?", "ПРОПАЛ БЕЗ ВЕСТИ", location, "Связь потеряна. Часть снаряжения утрачена");
             SetStats(durationSec, coins);
         }

@@ -8,6 +8,11 @@ namespace UnityEngine
     {
         public Vector3 cellSize { get; set; }
     }
+
+    /// <summary>A tile cell's transform; the stand-in only carries it from cell to cell.</summary>
+    public struct Matrix4x4
+    {
+    }
 }
 
 namespace UnityEngine.Tilemaps
@@ -23,9 +28,18 @@ namespace UnityEngine.Tilemaps
         internal override Sprite TileSprite => sprite;
     }
 
+    /// <summary>A cell's locks; the stand-in only carries them.</summary>
+    public enum TileFlags
+    {
+        None
+    }
+
     public class Tilemap : Behaviour
     {
         private Dictionary<Vector3Int, TileBase> tiles = new Dictionary<Vector3Int, TileBase>();
+        private Dictionary<Vector3Int, TileFlags> flags = new Dictionary<Vector3Int, TileFlags>();
+        private Dictionary<Vector3Int, Matrix4x4> matrices = new Dictionary<Vector3Int, Matrix4x4>();
+        private Dictionary<Vector3Int, Color> colors = new Dictionary<Vector3Int, Color>();
 
         /// <summary>The bounds of the placed tiles (always compressed in the stand-in).</summary>
         public BoundsInt cellBounds
@@ -54,6 +68,12 @@ namespace UnityEngine.Tilemaps
         }
 
         public TileBase GetTile(Vector3Int position) => tiles.GetValueOrDefault(position);
+        public TileFlags GetTileFlags(Vector3Int position) => flags.GetValueOrDefault(position);
+        public void SetTileFlags(Vector3Int position, TileFlags value) => flags[position] = value;
+        public Matrix4x4 GetTransformMatrix(Vector3Int position) => matrices.GetValueOrDefault(position);
+        public void SetTransformMatrix(Vector3Int position, Matrix4x4 value) => matrices[position] = value;
+        public Color GetColor(Vector3Int position) => colors.GetValueOrDefault(position, Color.white);
+        public void SetColor(Vector3Int position, Color value) => colors[position] = value;
         public Sprite GetSprite(Vector3Int position) => GetTile(position)?.TileSprite;
         public int GetUsedTilesCount() => tiles.Values.Distinct().Count();
         public void CompressBounds() { }

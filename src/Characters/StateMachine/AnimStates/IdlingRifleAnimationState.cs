@@ -40,6 +40,8 @@ namespace Characters.StateMachine.AnimStates
         {
             base.Update();
             CheckWeaponType();
+            // Once the weapon check has switched away, the checks below no longer apply.
+            if (!IsRifleAnim()) return;
             
             // With no movement input the state stays as it is, as in the plain idle state.
             if (IsMovementInputZero())

@@ -38,6 +38,8 @@ namespace Characters.StateMachine.AnimStates
         {
             base.Update();
             CheckWeaponType();
+            // Once the weapon check has switched away, the checks below no longer apply.
+            if (!IsPistolAnim()) return;
             
             // Idling has no pistol variant, so a stop goes to plain idle.
             if (IsMovementInputZero())

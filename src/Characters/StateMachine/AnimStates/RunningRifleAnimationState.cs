@@ -38,6 +38,8 @@ namespace Characters.StateMachine.AnimStates
         {
             base.Update();
             CheckWeaponType();
+            // Once the weapon check has switched away, the checks below no longer apply.
+            if (!IsRifleAnim()) return;
             
             // A stop keeps the rifle variant by going to the rifle idle state.
             if (IsMovementInputZero())
