@@ -94,13 +94,14 @@ namespace Services
                 }
                 // The indexer is safe here: BuildLoadPlan adds only names present in bundleIndex.
                 var entry = bundleIndex[name];
-                if (GetPlatformInfo(entry) == null)
+                var info = GetPlatformInfo(entry);
+                if (info == null)
                 {
                     // Checked before anything is loaded, so a failed plan holds no references.
                     Logger.Error($"Bundle '{name}' has no platform-specific info for current platform", TAG);
                     return null;
                 }
-                long size = GetPlatformInfo(entry)?.size ?? 0;
+                long size = info.size;
                 sizes[name] = size;
                 totalBytes += size;
             }
