@@ -56,7 +56,7 @@ namespace Tests
             Assert.False(remote.GetComponent<PlayerController>().enabled);
 
             Vector3 start = remote.transform.position;
-            peer.Send(100, Encoding.UTF8.GetBytes(new ClientInputData { sequence = 1, move_x = 1, position_x = start.x + 0.25f, position_y = start.y }.ToJson()));
+            peer.Send(OpCodes.CLIENT_INPUT, Encoding.UTF8.GetBytes(new ClientInputData { sequence = 1, move_x = 1, position_x = start.x + 0.25f, position_y = start.y }.ToJson()));
             Assert.True(TestGame.WaitUntil(() => Mathf.Abs(remote.transform.position.x - (start.x + 0.25f)) < 0.01f));
 
             peer.Leave();
@@ -79,7 +79,7 @@ namespace Tests
             TestGame.Run("hold d 1", "wait 0.1");
 
             Assert.InRange(Local().transform.position.x, x + 2.5f, x + 3.5f);
-            Assert.NotNull(peer.Receive(12, data => BinaryProtocol.ParseDeltaUpdate(data).players.Any(p => p.user_id == localId && p.position.x > x + 2f)));
+            Assert.NotNull(peer.Receive(OpCodes.DELTA_UPDATE, data => BinaryProtocol.ParseDeltaUpdate(data).players.Any(p => p.user_id == localId && p.position.x > x + 2f)));
             Assert.DoesNotContain("Ошибка обработки события", TestGame.Log);
             Assert.DoesNotContain("[BinaryProtocol]", TestGame.Log);
             Assert.Null(BinaryProtocol.ParseDeltaUpdate(new byte[] { 2, 0, 0 }));
@@ -214,7 +214,7 @@ namespace Tests
             TestGame.Start("Raid");
             Assert.True(TestGame.WaitUntil(() => Local() != null && Local().GetComponent<PlayerController>().enabled));
             string localId = TestGame.Resolve<INakamaService>().Session.UserId;
-            var processor = new MatchEventProcessorFactory(TestGame.Resolve<INakamaService>(), TestGame.Resolve<IPlayerSpawnManagerProvider>(), TestGame.Resolve<IConfigService>()).GetProcessor(12);
+            var processor = new MatchEventProcessorFactory(TestGame.Resolve<INakamaService>(), TestGame.Resolve<IPlayerSpawnManagerProvider>(), TestGame.Resolve<IConfigService>()).GetProcessor(OpCodes.DELTA_UPDATE);
             Vector3 at = Local().transform.position;
 
             processor.Process(Encoding.UTF8.GetBytes("{\"players\":[" +
@@ -265,7 +265,7 @@ namespace Tests
         /// <summary>A second player: the NakamaClient package as another device, in the given match.</summary>
         private sealed class Peer : IDisposable
         {
-            private readonly IClient client = new Client("http", "127.0.0.1", 7350, "YOUR_SERVER_KEY");
+            private readonly IClient client = new Client("http", "127.0.0.1", GameServer.Program.NakamaPort, "YOUR_SERVER_KEY");
             private readonly ConcurrentQueue<IMatchState> states = new ConcurrentQueue<IMatchState>();
             private readonly string matchId;
             private ISocket socket;

@@ -457,7 +457,7 @@ namespace Services
 
                 // The server must use the same op code and expect the same encoding (binary or
                 // JSON) as useBinaryProtocol.
-                await SocketClient.SendMatchStateAsync(matchId, 100, data); // OpCode = 100 for CLIENT_INPUT
+                await SocketClient.SendMatchStateAsync(matchId, Network.OpCodes.CLIENT_INPUT, data);
             }
             catch (Exception e)
             {

@@ -19,14 +19,14 @@ namespace Network.MatchEvents
 			// Создаем процессоры для каждого типа события
 			processors = new Dictionary<long, IMatchEventProcessor>
 			{
-				{ 12L, new DeltaUpdateEventProcessor(nakamaService, playerSpawnManagerProvider, configService) },
-				{ 23L, new WorldSnapshotEventProcessor(nakamaService, playerSpawnManagerProvider, configService) },
-				{ 10L, new PlayerJoinedEventProcessor(nakamaService, playerSpawnManagerProvider) },
-				{ 11L, new PlayerLeftEventProcessor(nakamaService, playerSpawnManagerProvider) },
-				{ 13L, new PlayerAttackedEventProcessor(nakamaService, playerSpawnManagerProvider) },
-				{ 14L, new PlayerDiedEventProcessor(nakamaService, playerSpawnManagerProvider) },
-				{ 30L, new MatchStartedEventProcessor(nakamaService, playerSpawnManagerProvider) },
-				{ 31L, new MatchEndedEventProcessor(nakamaService, playerSpawnManagerProvider) }
+				{ OpCodes.DELTA_UPDATE, new DeltaUpdateEventProcessor(nakamaService, playerSpawnManagerProvider, configService) },
+				{ OpCodes.WORLD_SNAPSHOT, new WorldSnapshotEventProcessor(nakamaService, playerSpawnManagerProvider, configService) },
+				{ OpCodes.PLAYER_JOINED, new PlayerJoinedEventProcessor(nakamaService, playerSpawnManagerProvider) },
+				{ OpCodes.PLAYER_LEFT, new PlayerLeftEventProcessor(nakamaService, playerSpawnManagerProvider) },
+				{ OpCodes.PLAYER_ATTACKED, new PlayerAttackedEventProcessor(nakamaService, playerSpawnManagerProvider) },
+				{ OpCodes.PLAYER_DIED, new PlayerDiedEventProcessor(nakamaService, playerSpawnManagerProvider) },
+				{ OpCodes.MATCH_STARTED, new MatchStartedEventProcessor(nakamaService, playerSpawnManagerProvider) },
+				{ OpCodes.MATCH_ENDED, new MatchEndedEventProcessor(nakamaService, playerSpawnManagerProvider) }
 			};
 		}
 
