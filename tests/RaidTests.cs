@@ -23,7 +23,7 @@ namespace Tests
 {
     public class RaidTests
     {
-        // ==================== jobs ====================
+        // ==================== raids as they are played ====================
 
         [Fact]
         public void RaidBootLoaderLoadsTheMapThenOpensTheGateAndJoinsAMatch()
@@ -205,7 +205,7 @@ namespace Tests
             Assert.False(TestGame.Resolve<IMatchmakingService>().IsInMatch());
         }
 
-        // ==================== rules the jobs rest on ====================
+        // ==================== match event rules ====================
 
         [Fact]
         public void DeltaCorrectsTheLocalPlayerSpawnsUnknownRemotesAndDropsNaNPositions()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The project's own Metaserver/Nakama services against the in-process server stand-in (issue 3).</summary>
+    /// <summary>The project's own Metaserver/Nakama services against the in-process server stand-in.</summary>
     public class ServerTests
     {
         private static string Start(string dataPath = null)

@@ -143,7 +143,7 @@ namespace Tests
 
             // A map without a bundles[] entry loads its bundle directly, and again once unloaded.
             var meta = DispatchProxy.Create<IMetaserverService, FakeMetaserver>();
-            ((FakeMetaserver)(object)meta).Json = "{\"maps\":[{\"slug\":\"birch_grove\",\"platforms\":{\"windows\":{\"url\":\"http://127.0.0.1:8000/content/bundles/map_birch_grove.bundle\"}}}]}";
+            ((FakeMetaserver)meta).Json = "{\"maps\":[{\"slug\":\"birch_grove\",\"platforms\":{\"windows\":{\"url\":\"http://127.0.0.1:8000/content/bundles/map_birch_grove.bundle\"}}}]}";
             var loader = new MapLoaderService(meta, null);
             TestGame.Await(loader.CheckForUpdatesAsync());
             Assert.NotNull(TestGame.Await(loader.LoadMapAsync("birch_grove")));
@@ -164,7 +164,7 @@ namespace Tests
         {
             TestGame.Start("TestStartup");
             var meta = DispatchProxy.Create<IMetaserverService, FakeMetaserver>();
-            ((FakeMetaserver)(object)meta).Json = "{\"version\":\"1\",\"maps\":[{\"slug\":\"a\",\"location_slug\":\"x\"},{\"slug\":\"x\",\"location_slug\":\"y\"}]}";
+            ((FakeMetaserver)meta).Json = "{\"version\":\"1\",\"maps\":[{\"slug\":\"a\",\"location_slug\":\"x\"},{\"slug\":\"x\",\"location_slug\":\"y\"}]}";
             var loader = new MapLoaderService(meta, null);
             Assert.False(loader.IsMapAvailable("x"));
 

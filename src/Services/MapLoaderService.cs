@@ -25,7 +25,7 @@ namespace Services
         private const string CatalogHashPrefKey = "content_catalog_hash";
 
         private readonly IMetaserverService metaserverService;
-        private readonly IAssetBundleManager bundleManager; // MVP-18.b: общие ref-counted bundles (может быть null)
+        private readonly IAssetBundleManager bundleManager; // общие ref-counted bundles (может быть null)
         private ContentCatalog catalog;
 
         public bool IsCatalogLoaded => catalog != null;
@@ -95,7 +95,7 @@ namespace Services
 
         /// <summary>
         /// Монолитная загрузка: один bundle с полной картой.
-        /// MVP-18.b: если в каталоге есть запись bundles[] → качается через общий
+        /// Если в каталоге есть запись bundles[] → качается через общий
         /// AssetBundleManager (ref-counted).
         /// Без bundles[]-записи (старый контент) → legacy-путь прямого скачивания.
         /// </summary>
@@ -202,7 +202,7 @@ namespace Services
             {
                 // The true argument is passed through to ReleaseBundle on every unload of a
                 // manager-loaded map.
-                bundleManager?.ReleaseBundle(bundleName, true);  // MVP-18.b: ref-counted release
+                bundleManager?.ReleaseBundle(bundleName, true);  // ref-counted release
                 mapToBundleName.Remove(locationSlug);
             }
             Logger.Debug($"Map '{locationSlug}' unloaded", TAG);

@@ -125,9 +125,8 @@ namespace Services
         {
             // The same device id every run maps to the same Nakama account on this device.
             var deviceId = GetOrCreateDeviceId();
-            var session = await Client.AuthenticateDeviceAsync(deviceId);
             // Replaces the whole session; any earlier session object is dropped.
-            Session = session;
+            Session = await Client.AuthenticateDeviceAsync(deviceId);
 
             Logger.Debug($"Авторизован успешно: UserId: {Session.UserId}, Created: {Session.Created}", "NakamaService");
             
@@ -181,14 +180,14 @@ namespace Services
 
                 // Failures are logged and thrown on, so callers can tell a failed save from a
                 // successful one.
-                var ack = await Client.WriteStorageObjectsAsync(Session, new[] { storageObject });
+                var acks = await Client.WriteStorageObjectsAsync(Session, new[] { storageObject });
                 // Elevated visibility: raw ACK info
-                if (ack != null && ack.Acks != null)
+                if (acks != null && acks.Acks != null)
                 {
-                    foreach (var a in ack.Acks)
+                    foreach (var ack in acks.Acks)
                     {
                         Logger.Debug(
-                            $"Write ACK: collection={a.Collection}, key={a.Key}, version={a.Version}, user_id={a.UserId}, create_time={a.CreateTime}, update_time={a.UpdateTime}",
+                            $"Write ACK: collection={ack.Collection}, key={ack.Key}, version={ack.Version}, user_id={ack.UserId}, create_time={ack.CreateTime}, update_time={ack.UpdateTime}",
                             "NakamaService"
                         );
                     }
@@ -229,9 +228,9 @@ namespace Services
                 if (result.Objects.Any())
                 {
                     // Only one id was requested, so at most one object is expected.
-                    var obj = result.Objects.First();
-                    var value = obj.Value;
-                    Logger.Debug($"Read OK: collection={obj.Collection}, key={obj.Key}, version={obj.Version}, len={value?.Length ?? 0}", "NakamaService");
+                    var storageObject = result.Objects.First();
+                    var value = storageObject.Value;
+                    Logger.Debug($"Read OK: collection={storageObject.Collection}, key={storageObject.Key}, version={storageObject.Version}, len={value?.Length ?? 0}", "NakamaService");
                     return value;
                 }
                 else
