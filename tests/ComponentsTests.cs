@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 9: layout helpers, language components, debug displays, the test scene, the boot spinner.</summary>
+    /// <summary>Layout helpers, language components, debug displays, the test scene, the boot spinner.</summary>
     public class ComponentsTests
     {
         private static string Line(string start) => TestGame.Show().Split('\n').FirstOrDefault(l => l.TrimStart().StartsWith(start)) ?? "";

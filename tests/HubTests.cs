@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The hub (issue 5): start button, overlays, language, logout and the app update prompt.</summary>
+    /// <summary>The hub: start button, overlays, language, logout and the app update prompt.</summary>
     public class HubTests
     {
         /// <summary>The server, then the hub: signed in as a guest in a new data folder, by the stored token in a given one.</summary>

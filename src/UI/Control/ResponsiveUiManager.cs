@@ -162,16 +162,16 @@ namespace Ui.Control
         {
             // The panel's visualTree is used only for its laid-out width, from which the
             // pixel-to-panel ratio is derived.
-            var panelScale = el.panel?.visualTree;
-            if (panelScale == null) return; // not attached to a panel yet
-            var layoutRoot = panelScale.layout;
+            var panelRoot = el.panel?.visualTree;
+            if (panelRoot == null) return; // not attached to a panel yet
+            var panelLayout = panelRoot.layout;
             // Before the first layout pass the width is 0. Skipping avoids dividing by zero, and
             // the next scan retries.
-            if (layoutRoot.width <= 0 || Screen.width <= 0) return;
+            if (panelLayout.width <= 0 || Screen.width <= 0) return;
 
             // Example: a 1080 px wide screen with an 800-unit-wide panel gives 0.74, so a 90 px
             // notch becomes about 67 units of padding.
-            var pxToPanel = layoutRoot.width / Screen.width;
+            var pxToPanel = panelLayout.width / Screen.width;
             if (float.IsNaN(pxToPanel) || pxToPanel <= 0f) return;
 
             var safe = Screen.safeArea;

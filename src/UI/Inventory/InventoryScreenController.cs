@@ -176,8 +176,8 @@ namespace Ui.Inventory
             Label emojiLabel = root.Q($"slot-special-{index}")?.Q<Label>(className: "inv-slot-mini-emoji");
             if (emojiLabel != null) emojiLabel.text = emoji;
 
-            Label labelLabel = root.Q<Label>($"slot-special-{index}-item");
-            if (labelLabel != null) labelLabel.text = label;
+            Label itemLabel = root.Q<Label>($"slot-special-{index}-item");
+            if (itemLabel != null) itemLabel.text = label;
         }
 
         private void OnSlotClicked(string slotName)

@@ -82,8 +82,7 @@ namespace Ui.LoadingScreen
                 }
             }
 
-            var path = "UI/Backgrounds/loading_bg";
-            var texture = Resources.Load<Texture2D>(path);
+            var texture = Resources.Load<Texture2D>("UI/Backgrounds/loading_bg");
             if (texture != null)
                 loadingBg.style.backgroundImage = new StyleBackground(texture);
         }

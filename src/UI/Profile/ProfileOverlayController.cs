@@ -83,8 +83,7 @@ namespace Ui.Profile
                 }
             }
 
-            var path = "UI/Backgrounds/profile_bg";
-            var texture = Resources.Load<Texture2D>(path);
+            var texture = Resources.Load<Texture2D>("UI/Backgrounds/profile_bg");
             if (texture != null)
                 profileBg.style.backgroundImage = new StyleBackground(texture);
         }

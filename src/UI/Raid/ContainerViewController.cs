@@ -138,11 +138,11 @@ namespace Ui.Raid
 
             var request = new InteractRequest { container_id = containerId };
             var json = JsonConvert.SerializeObject(request);
-            var playerResp = Encoding.UTF8.GetBytes(json);
+            var payload = Encoding.UTF8.GetBytes(json);
             nakamaService.SocketClient.SendMatchStateAsync(
                 matchmakingService.CurrentMatch.MatchId,
                 (long)MatchCommand.MSG_INTERACT_OBJECT,
-                playerResp);
+                payload);
 
             // Remembered at once so a reply can be matched even before the contents message
             // arrives.
@@ -216,11 +216,11 @@ namespace Ui.Raid
                 loot_item_id = lootItemId
             };
             var json = JsonConvert.SerializeObject(request);
-            var playerResp = Encoding.UTF8.GetBytes(json);
+            var payload = Encoding.UTF8.GetBytes(json);
             nakamaService.SocketClient.SendMatchStateAsync(
                 matchmakingService.CurrentMatch.MatchId,
                 (long)MatchCommand.MSG_PICKUP_ITEM,
-                playerResp);
+                payload);
 
             Common.Logging.Logger.Debug($"Запрос на взятие предмета: {lootItemId}", TAG);
         }

@@ -129,8 +129,7 @@ namespace Ui.Raid
 
             // Used when the theme service is absent, not loaded, or has no "results" background.
             // If this texture is missing too, the style is left untouched.
-            var path = "UI/Backgrounds/results_bg";
-            var texture = Resources.Load<Texture2D>(path);
+            var texture = Resources.Load<Texture2D>("UI/Backgrounds/results_bg");
             if (texture != null)
                 resultsBg.style.backgroundImage = new StyleBackground(texture);
         }
