@@ -110,7 +110,7 @@ namespace SceneBootLoaders
             {
                 MapRoot      = mapObject,
                 LocationSlug = slug,
-                LocationType = "raid"
+                LocationType = Models.GameLocationType.Raid
             });
             return mapObject;
         }

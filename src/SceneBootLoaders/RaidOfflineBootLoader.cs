@@ -77,7 +77,7 @@ namespace SceneBootLoaders
                     {
                         MapRoot      = mapObject,
                         LocationSlug = slug,
-                        LocationType = "raid_offline"
+                        LocationType = Models.GameLocationType.RaidOffline
                     });
 
                     loadingHandle.Controller.SetStatus("Подготовка тайлов...");

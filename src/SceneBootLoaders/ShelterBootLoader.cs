@@ -352,7 +352,7 @@ namespace SceneBootLoaders
         {
           MapRoot = mapObject,
           LocationSlug = locationSlug,
-          LocationType = DefaultShelterSlug
+          LocationType = Models.GameLocationType.Shelter
         });
 
         // Ждём, пока тайлы карты начнут рендериться (не дольше 5 секунд).

@@ -73,11 +73,11 @@ namespace Maps.Streaming
             visualRenderers = new TilemapRenderer[visualTilemaps.Length];
             for (int i = 0; i < visualTilemaps.Length; i++)
             {
-                var tmPresenter = visualTilemaps[i].GetComponent<TilemapRenderer>();
-                visualRenderers[i] = tmPresenter;
+                var tilemapRenderer = visualTilemaps[i].GetComponent<TilemapRenderer>();
+                visualRenderers[i] = tilemapRenderer;
                 // The source tilemaps stay as tile data for GetTile. Only their drawing is turned
                 // off, so each tile is drawn once, by its chunk copy.
-                if (tmPresenter != null) tmPresenter.enabled = false;
+                if (tilemapRenderer != null) tilemapRenderer.enabled = false;
             }
 
             // Set last, so a waiting LoadChunkAsync never reads visualTilemaps or visualRenderers
