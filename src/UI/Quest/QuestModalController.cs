@@ -128,9 +128,9 @@ namespace Ui.Quest
                 objectivesList.Clear();
                 // Both lists must be non-null. Since QuestInfo is a struct, a default instance has
                 // null lists and would throw here.
-                foreach (var obj in quest.objectives)
+                foreach (var objective in quest.objectives)
                 {
-                    var label = new Label($"☐  {obj}");
+                    var label = new Label($"☐  {objective}");
                     label.AddToClassList("quest-objective");
                     objectivesList.Add(label);
                 }
